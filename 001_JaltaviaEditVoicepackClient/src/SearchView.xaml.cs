@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Jaltavia.EditVoicepack.Client
+{
+    ///<summary>View for the "Recordings" tab.</summary>
+    public partial class SearchView: UserControl
+    {
+        ///<summary>Initializes a new instance of the <see cref="SearchView"/> class.</summary>
+        public SearchView()
+        {
+            // This loads the XAML layout; the view has no other code-behind.
+            this.InitializeComponent();
+        }
+    }
+}
