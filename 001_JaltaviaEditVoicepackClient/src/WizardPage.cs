@@ -17,7 +17,7 @@ namespace Jaltavia.EditVoicepack.Client
             DependencyProperty.Register("Description", typeof(string), typeof(WizardPage));
 
         public static readonly DependencyProperty IsStartPageProperty =
-            DependencyProperty.Register("IsStartPageEnabled", typeof(bool), typeof(WizardPage));
+            DependencyProperty.Register("IsStartPage", typeof(bool), typeof(WizardPage));
 
         public static readonly DependencyProperty DisplayNavigationPanelProperty =
             DependencyProperty.Register("DisplayNavigationPanel", typeof(bool), typeof(WizardPage));

@@ -417,7 +417,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                             var isExcluded = !includedModifications.Contains(new Tuple<string, int>(id.Text, variationIndex));
                             // The index is only reported when an identifier has more than one
                             // variation; a single one gets null.
-                            yield return new CsvExportableVariation(id, id[variationIndex], (id.Count > 1) ? variationIndex : (int?)null, isExcluded);
+                            yield return new CsvExportableVariation(id, id[variationIndex], (id.Count > 1) ? variationIndex : (int?)null, !isExcluded);
                         }
                     }
                 }

@@ -106,9 +106,8 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.Search
 			{
 				try
 				{
-					// Records scoring zero are dropped. The rest are sorted ascending, so lower
-					// scores come first; for example a 0.9 substring hit lands before a 1.0 exact
-					// hit.
+					// Records scoring zero are dropped. The rest are sorted descending, so the
+					// best matches come first.
 					var results = searchCollection.Values
 												  .AsParallel()
 												  .WithDegreeOfParallelism(MaxConcurrent)
@@ -119,7 +118,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.Search
 													  match = record.GetMatch(queryPartList)
 												  })
 												  .Where(a => a.match > 0)
-												  .OrderBy(a => a.match)
+												  .OrderByDescending(a => a.match)
 												  .Select(a => a.record.SourceItem);
 					// The result is materialised inside the worker so cancellation and any
 					// exceptions surface here, not in the caller's later enumeration.
@@ -194,8 +193,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.Search
 				}
 			}
 
-			// This branch tests the sender, not e, against ListChangedEventArgs.
-			var list = sender as ListChangedEventArgs<TRecord>;
+			var list = e as ListChangedEventArgs<TRecord>;
 			if (list != null)
 			{
 				switch (list.Action)

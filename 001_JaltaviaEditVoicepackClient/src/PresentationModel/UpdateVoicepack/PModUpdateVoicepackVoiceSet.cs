@@ -30,6 +30,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.UpdateVoicepack
             // holding this wrapper alive.
             WeakListChangedEventManager<FlightSimInfo>.AddListener(this.model.SourceFlightSimulators, this);
             WeakListChangedEventManager<FlightSimInfo>.AddListener(this.model.TargetFlightSimulators, this);
+            WeakPropertyChangedEventManager.AddListener(this.model, this);
 
             // Voice sources are sorted by name once; sources added to the model later are not
             // picked up.

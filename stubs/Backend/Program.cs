@@ -1,0 +1,99 @@
+// Stand-in for the EditVoicepack backend server (https://backend-service.example/ and the update
+// check the client reaches through its `updatecheckurl` app setting). It answers exactly the calls
+// the client makes, keeps what it is sent in memory, and hands out SAS tokens for Azurite, the
+// stand-in for Azure Table and Blob storage (its public development account, ports 10000-10002).
+// Started by ../start-backend.sh; listens on http://127.0.0.1:5080/.
+using System.Collections.Concurrent;
+using Jaltavia.EditVoicepack.BackendData;
+using Jaltavia.EditVoicepack.BackendData.ModificationDistribution;
+using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Blob;
+using Microsoft.WindowsAzure.Storage.Table;
+
+var account = CloudStorageAccount.DevelopmentStorageAccount;
+var tableClient = account.CreateCloudTableClient();
+// One table of DataUpdate rows per voice source (GvpContentIdentifier name).
+var updateTables = new[] { "FS9", "Dovetail" }.ToDictionary(v => v, v => tableClient.GetTableReference("DataUpdates" + v));
+foreach (var table in updateTables.Values)
+{
+    await table.CreateIfNotExistsAsync();
+}
+var errorDetails = account.CreateCloudBlobClient().GetContainerReference("uploaderrordetails");
+await errorDetails.CreateIfNotExistsAsync();
+
+// Uploaded modifications by full identifier, and the missing-modification reports by the token
+// handed back for them.
+var uploads = new ConcurrentDictionary<string, ModificationUpload>();
+var missingReports = new ConcurrentDictionary<string, MissingModificationsReport>();
+
+var builder = WebApplication.CreateBuilder(args);
+builder.WebHost.UseUrls("http://127.0.0.1:5080");
+var app = builder.Build();
+
+// Update check: <updatecheckurl><client version>?OSVersion=...; no newer version, and the tables
+// the client reads distributed modification updates from, with a query-only SAS each.
+app.MapGet("/{version}", (string version) => new ProductUpdate
+{
+    Version = version,
+    NewFeatures = [],
+    ServerTime = DateTime.UtcNow,
+    ModificationUpdateParameters = updateTables.Select(t => new ModificationUpdateParameters
+    {
+        VoiceSourceIdentifier = t.Key,
+        BaseUri = tableClient.BaseUri.ToString(),
+        TableName = t.Value.Name,
+        UpdateToken = t.Value.GetSharedAccessSignature(new SharedAccessTablePolicy
+        {
+            Permissions = SharedAccessTablePermissions.Query,
+            SharedAccessExpiryTime = DateTimeOffset.UtcNow.AddDays(1)
+        })
+    }).ToList()
+});
+
+app.MapGet("/api/v1/DirectUris", () => new[]
+{
+    new DirectUri { Id = DirectUri.HomepageUriId, Uri = "https://editvoicepack.example/" },
+    new DirectUri { Id = DirectUri.DownloadUriId, Uri = "https://editvoicepack.example/download" },
+    new DirectUri { Id = DirectUri.TutorialsUriId, Uri = "https://editvoicepack.example/tutorials" },
+    new DirectUri { Id = DirectUri.SupportUriId, Uri = "https://editvoicepack.example/support" },
+    new DirectUri { Id = DirectUri.ForumUriId, Uri = "https://editvoicepack.example/forum" },
+    new DirectUri { Id = DirectUri.SupportEmailUriId, Uri = "mailto:support@helpdesk.example" },
+    new DirectUri { Id = DirectUri.BuyLicenseUriId, Uri = "https://editvoicepack.example/purchase" }
+});
+
+// A write-only SAS URL for one new blob, where the client puts the troubleshooting ZIP.
+app.MapGet("/api/v1/UploadErrorDetailsToken", () =>
+{
+    var id = Guid.NewGuid().ToString();
+    var blob = errorDetails.GetBlockBlobReference(id + ".zip");
+    var sas = blob.GetSharedAccessSignature(new SharedAccessBlobPolicy
+    {
+        Permissions = SharedAccessBlobPermissions.Create | SharedAccessBlobPermissions.Write,
+        SharedAccessExpiryTime = DateTimeOffset.UtcNow.AddHours(1)
+    });
+    return new GetUploadErrorDetailsTokenResponse { Id = id, BlobUri = blob.Uri + sas };
+});
+
+app.MapPost("/api/v1/Modifications", (ModificationUpload upload) =>
+    uploads.TryAdd(upload.FullIdentifier, upload) ? Results.Ok() : Results.Conflict());
+
+// Review mode: every uploaded modification's JSON.
+app.MapGet("/api/v1/Modifications", () => new ModificationDownloadInfo
+{
+    ModificationsPendingReview = uploads.Values.Select(u => u.ModificationJson).ToList()
+});
+
+// A JSON string: empty when the upload is allowed, else the reason it is denied. The server
+// decodes the path but leaves an escaped "/" (%2F) as it is.
+app.MapGet("/api/v1/UploadStatus/{fullIdentifier}", (string fullIdentifier) =>
+    Results.Json(uploads.ContainsKey(Uri.UnescapeDataString(fullIdentifier)) ? "A modification with this identifier has already been uploaded." : ""));
+
+// Answers with the new reporting token as a JSON string.
+app.MapPost("/api/v1/MissingModifications", (MissingModificationsReport report) =>
+{
+    var token = Guid.NewGuid().ToString();
+    missingReports[token] = report;
+    return Results.Json(token);
+});
+
+app.Run();
