@@ -124,7 +124,7 @@ namespace Jaltavia.EditVoicepack.Client {
          if (!await IsBackendAvailable) {
             throw new Exception("The EditVoicepack server is not available");
          }
-         const string baseUrl = "https://backend-service.example/";
+         var baseUrl = ConfigurationManager.AppSettings["backendbaseurl"];
          var client = new HttpClient();
          // If building the headers throws (for example, while computing the token), the client is
          // disposed before the error is passed on, so it does not leak.

@@ -366,7 +366,7 @@ namespace Jaltavia.EditVoicepack.Client
 				{
 					// Closing the window cancels a running upload so it does not continue after
 					// the dialog is gone.
-					GetWindow(this).Closed += (s, ec) =>
+					Window.GetWindow(this).Closed += (s, ec) =>
 					{
 						if (this.uploadCancellationTokenSource != null)
 						{
@@ -418,7 +418,7 @@ namespace Jaltavia.EditVoicepack.Client
 						message = ex.Message;
 					}
 
-					MessageBox.Show(GetWindow(this), 
+					MessageBox.Show(Window.GetWindow(this), 
 						message, 
 						"EditVoicepack is unable to upload error details.", 
 						MessageBoxButton.OK);
@@ -494,7 +494,7 @@ namespace Jaltavia.EditVoicepack.Client
 			}
 			catch (Exception exception)
 			{
-				ExceptionDialog.Show(GetWindow(this), exception);
+				ExceptionDialog.Show(Window.GetWindow(this), exception);
 			}
 			// Marked handled so that the window-level Hyperlink.Click handler in ExceptionDialog
 			// does not open the link a second time.

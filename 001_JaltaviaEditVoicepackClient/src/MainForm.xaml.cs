@@ -17,7 +17,6 @@ using Jaltavia.EditVoicepack.DataModel;
 using Jaltavia.EditVoicepack.DomainModel;
 using Microsoft.Win32;
 using System.ComponentModel;
-using Jaltavia.EditVoicepack.DomainModel.Entities;
 using Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances;
 
 namespace Jaltavia.EditVoicepack.Client
@@ -122,9 +121,9 @@ namespace Jaltavia.EditVoicepack.Client
                 FlightSimMonitor.Instance.PropertyChanged -= FlightSimMonitorPropertyChangedEventHandler;
             };
 
-            ((NavigationSearchView.ToolTip as FrameworkElement).DataContext
+            (NavigationSearchView.ToolTip as FrameworkElement).DataContext
              = new PModToolTipContentWithHints("Filter the navigation tree below.",
-                                               "Groups containing items matching the search will remain visible, even if the group itself does not match the search."));
+                                               "Groups containing items matching the search will remain visible, even if the group itself does not match the search.");
         }
 
         private PModNavigationRoot NavigationRoot

@@ -4,7 +4,6 @@ using Jaltavia.EditVoicepack.Client.PresentationModel.Search;
 using Jaltavia.EditVoicepack.DataModel;
 using Jaltavia.EditVoicepack.DataModel.Gvp;
 using Jaltavia.EditVoicepack.DomainModel;
-using Jaltavia.EditVoicepack.DomainModel.Persistence;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -329,7 +328,7 @@ namespace Jaltavia.EditVoicepack.Client
 
       // play sound
       WaveFile waveFile = gvpIdentifier[variation][this.VoiceIndex].GetWaveFile();
-      SoundPlayerAsync.PlaySound(waveFile);
+      SoundPlayerAsync.PlaySound(waveFile, null);
       // Selects the row that was played, so a following double-click adds that row.
       this.List.SelectedItem = segmentData;
     }

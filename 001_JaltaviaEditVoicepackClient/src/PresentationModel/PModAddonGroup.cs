@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Windows;
 using System.Windows.Controls;
-using Jaltavia.EditVoicepack.Client.PresentationModel.Interfaces;
 using Jaltavia.EditVoicepack.Client.WeakEvents;
 using Jaltavia.EditVoicepack.DataModel;
 

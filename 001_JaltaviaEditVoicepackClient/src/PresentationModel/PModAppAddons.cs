@@ -9,12 +9,10 @@ using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Media;
 using Jaltavia.EditVoicepack.BackendData.ModificationDistribution;
-using Jaltavia.EditVoicepack.Client.PresentationModel.Interfaces;
 using Jaltavia.EditVoicepack.Client.Properties;
 using Jaltavia.EditVoicepack.Client.WeakEvents;
 using Jaltavia.EditVoicepack.DataModel;
 using Jaltavia.EditVoicepack.DataModel.Collections;
-using Jaltavia.EditVoicepack.DataModel.Interfaces;
 
 namespace Jaltavia.EditVoicepack.Client.PresentationModel
 {

@@ -5,7 +5,6 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using Jaltavia.EditVoicepack.Client.PresentationModel.Interfaces;
 using Jaltavia.EditVoicepack.Client.WeakEvents;
 using Jaltavia.EditVoicepack.DataModel.Collections;
 

@@ -5,14 +5,13 @@ using System.ComponentModel;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Formatting;
-using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using Jaltavia.EditVoicepack.Client.Properties;
 using Jaltavia.EditVoicepack.DataModel;
 using Jaltavia.EditVoicepack.DomainModel;
+using FlightSimulatorDefinitions = Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions;
 using Microsoft.Win32;
-using UiMiscClasses.ThirdPartyExtensions;
 
 namespace Jaltavia.EditVoicepack.Client.PresentationModel
 {

@@ -10,8 +10,8 @@ using System.Windows.Media;
 using System.Xml.Linq;
 using Jaltavia.EditVoicepack.Client.Properties;
 using Jaltavia.EditVoicepack.DataModel;
-using Jaltavia.EditVoicepack.DataModel.xml;
 using Jaltavia.EditVoicepack.DomainModel;
+using FlightSimulatorDefinitions = Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions;
 using Microsoft.Win32;
 
 namespace Jaltavia.EditVoicepack.Client.PresentationModel

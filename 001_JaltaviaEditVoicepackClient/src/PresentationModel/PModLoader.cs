@@ -2,6 +2,7 @@ using Jaltavia.EditVoicepack.Client.Exceptions;
 using Jaltavia.EditVoicepack.Client.ModificationDistribution;
 using Jaltavia.EditVoicepack.DataModel;
 using Jaltavia.EditVoicepack.DomainModel;
+using FlightSimulatorDefinitions = Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -136,6 +136,8 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
         #region properties
 
+        internal new Modification Item => this.modification;
+
         #region data bound properties
 
         /// <summary>

@@ -5,11 +5,7 @@ using System.Windows;
 using System.Windows.Resources;
 
 using Jaltavia.EditVoicepack.DataModel;
-using Jaltavia.EditVoicepack.DataModel.Phrases;
-using Jaltavia.EditVoicepack.DataModel.Waves;
 using Jaltavia.EditVoicepack.DomainModel;
-using Jaltavia.EditVoicepack.DomainModel.Audio;
-using Jaltavia.EditVoicepack.DomainModel.Validation;
 
 
 namespace Jaltavia.EditVoicepack.Client.PresentationModel

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
-using Jaltavia.EditVoicepack.Client.PresentationModel.Interfaces;
 using Jaltavia.EditVoicepack.Client.WeakEvents;
 using Jaltavia.EditVoicepack.DataModel;
 using Jaltavia.EditVoicepack.DataModel.Collections;
-using Jaltavia.EditVoicepack.DataModel.Interfaces;
 
 namespace Jaltavia.EditVoicepack.Client.PresentationModel
 {

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using Jaltavia.EditVoicepack.Client.PresentationModel.Interfaces;
 using Jaltavia.EditVoicepack.DataModel;
 using Jaltavia.EditVoicepack.DataModel.Collections;
-using Jaltavia.EditVoicepack.DataModel.Interfaces;
 
 namespace Jaltavia.EditVoicepack.Client.PresentationModel
 {

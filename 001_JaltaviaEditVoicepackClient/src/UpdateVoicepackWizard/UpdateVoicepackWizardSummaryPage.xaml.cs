@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Windows;
 using Jaltavia.EditVoicepack.Client.PresentationModel.UpdateVoicepack;
-using Jaltavia.EditVoicepack.DataModel.EditVoicepackInstaller;
 
 namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
 {
