@@ -75,6 +75,9 @@ namespace Jaltavia.EditVoicepack.Client
 
             InitializeComponent();
 
+            // The tree's selection and the list's double-click both raise this one routed event.
+            AddHandler(NavigatorView.DisplayedNodeChangedEvent, new RoutedEventHandler(DisplayedNodeChanged));
+
             DataContextChanged += (sender, args) =>
             {
                 DefaultNodeList.DisplayedItems = NavigationRoot.Items;
@@ -658,16 +661,13 @@ namespace Jaltavia.EditVoicepack.Client
                     Save(true, isUpdateVoicepackClose);
                 }
             }
-            else
-            {
-                // Clean close: the update request is copied out here, because
-                // isUpdateVoicepackClose is reset as soon as Close returns.
-                UpdateVoicepackOnClose = isUpdateVoicepackClose;
-            }
             // IsDirty must be read before Clear. RequireReloadAfterClose is therefore true only
-            // when the window closes after No discarded changes.
+            // when the window closes after No discarded changes. The update request is copied
+            // out on every close that goes ahead, because isUpdateVoicepackClose is reset as soon
+            // as Close returns.
             if (!e.Cancel)
             {
+                UpdateVoicepackOnClose = isUpdateVoicepackClose;
                 RequireReloadAfterClose = UndoBuffer.IsDirty;
                 UndoBuffer.Clear();
             }

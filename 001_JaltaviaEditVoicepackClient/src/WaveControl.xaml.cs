@@ -194,6 +194,9 @@ namespace Jaltavia.EditVoicepack.Client
         {
             this.RehookEvents();
             this.UpdateWaveLine(true);
+            // The selection is clamped to the file, so a selection bound before it is clamped again.
+            this.CoerceValue(SelectionStartSampleProperty);
+            this.CoerceValue(SelectionEndSampleProperty);
 
             // A selected marker that does not belong to the new file is dropped. Every marker of
             // the new file starts out unselected.

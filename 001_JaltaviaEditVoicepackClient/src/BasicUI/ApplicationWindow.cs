@@ -75,9 +75,9 @@ namespace Jaltavia.EditVoicepack.Client.BasicUI
                                   {
                                       using (Telemetry.CreateCommandContext("Cancel", "Button"))
                                       {
-                                          // On the first-run consent page no main menu exists yet,
-                                          // so Cancel closes the application.
-                                          if (this.CurrentPage is ApplicationInsightsSettingsPage && ApplicationInsightsTelemetry.Level == TelemetryLevel.Unknown)
+                                          // On the first-run consent page and during the first load
+                                          // no main menu exists yet, so Cancel closes the application.
+                                          if (this.CurrentPage is ApplicationInsightsSettingsPage && ApplicationInsightsTelemetry.Level == TelemetryLevel.Unknown || this.mainMenuPage == null)
                                           {
                                               Close();
                                           }

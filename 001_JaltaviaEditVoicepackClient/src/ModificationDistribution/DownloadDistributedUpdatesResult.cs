@@ -257,7 +257,7 @@ namespace Jaltavia.EditVoicepack.Client.ModificationDistribution
                 }
             }
 
-            var group = new Group(title, parent) { Description = description, Inclusion = inclusion, Timestamp = timestamp };
+            var group = new Group(title, parent) { Id = id, Description = description, Inclusion = inclusion, Timestamp = timestamp };
 
             // Overwrites the lookup entry so later updates in the batch find the new group, not
             // the removed one.

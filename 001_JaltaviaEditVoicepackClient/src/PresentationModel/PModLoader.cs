@@ -41,6 +41,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
         public PModLoader(bool isReviewEnabled)
         {
             this.isReviewEnabled = isReviewEnabled;
+            NavigationRoot = new PModNavigationRoot(loadFinishedCompletionSource.Task, dataStoragesCompletionSource.Task, downloadUpdatesForReviewCompletionSource.Task, flightSimInfoCompletionSource.Task);
 
             try
             {
@@ -49,10 +50,11 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
                 if (flightSimInstances == null || !flightSimInstances.Any())
                 {
-                    // Thrown and caught at once so the exception carries a stack trace. The load
-                    // thread is still started below.
+                    // Thrown and caught at once so the exception carries a stack trace. The caller
+                    // learns of it through the tasks; no load thread is started.
                     try { throw new FlightSimulatorNotFoundException(); }
                     catch (FlightSimulatorNotFoundException ex) { SetException(ex); }
+                    return;
                 }
 
                 Thread loadThread = new Thread(Load);
@@ -65,10 +67,6 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             {
                 SetException(ex);
             }
-
-            // The load thread may already be running when this is assigned, which is why Load
-            // checks it for null at the end.
-            NavigationRoot = new PModNavigationRoot(loadFinishedCompletionSource.Task, dataStoragesCompletionSource.Task, downloadUpdatesForReviewCompletionSource.Task, flightSimInfoCompletionSource.Task);
         }
 
         public PModNavigationRoot NavigationRoot { get; private set; }
@@ -123,7 +121,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                 {
                     var downloadTask = ModificationDistribution.DownloadUpdatesForReviewResult.Download(cancellationTokenSource.Token);
 
-                    downloadTask.ContinueWith(t => downloadUpdatesForReviewCompletionSource.TrySetResult(t.Result));
+                    downloadTask.ContinueWith(t => t.IsFaulted ? downloadUpdatesForReviewCompletionSource.TrySetException(t.Exception.InnerExceptions) : downloadUpdatesForReviewCompletionSource.TrySetResult(t.Result));
                 }
                 else
                 {

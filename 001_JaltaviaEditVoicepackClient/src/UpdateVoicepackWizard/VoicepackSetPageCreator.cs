@@ -51,12 +51,17 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
 			}
 
 			// The filter is lazy, so it sees pages added by earlier loop passes, and a voice set
-			// listed twice gets only one pair of pages.
+			// listed twice gets its pages only once.
 			IEnumerable<PModUpdateVoicepackVoiceSet> visibleVoiceSets = settings.VoiceSetsForSpeed
 				.Where(voiceSet => pages.All(p => p.DataContext != voiceSet)
 					&& (voiceSet.Contains32BitTargetsVisibility == Visibility.Visible || voiceSet.Contains64BitTargetsVisibility == Visibility.Visible));
 			foreach (PModUpdateVoicepackVoiceSet voiceSet in visibleVoiceSets)
 			{
+				WizardPage useInFlightSimPage = new UpdateVoicepackUseVoiceSetInFlightSimPage();
+				wizard.InsertPage(firstPageIndex + pages.Count, useInFlightSimPage);
+				pages.Add(useInFlightSimPage);
+				useInFlightSimPage.DataContext = voiceSet;
+
 				WizardPage speedPage = new UpdateVoicepackVoiceSetSpeedPage();
 				wizard.InsertPage(firstPageIndex + pages.Count, speedPage);
 				pages.Add(speedPage);
