@@ -1,0 +1,37 @@
+using System.ComponentModel;
+
+namespace Jaltavia.EditVoicepack.DataModel
+{
+    /// <summary>
+    /// A modification's phrase in one other language.
+    /// </summary>
+    public class TranslatableText : INotifyPropertyChanged
+    {
+        private string text;
+
+        internal TranslatableText(string language)
+        {
+            Language = language;
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>
+        /// The language code, e.g. "de".
+        /// </summary>
+        internal string Language { get; }
+
+        public string Text
+        {
+            get { return text; }
+            set
+            {
+                if (text != value)
+                {
+                    text = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Text)));
+                }
+            }
+        }
+    }
+}

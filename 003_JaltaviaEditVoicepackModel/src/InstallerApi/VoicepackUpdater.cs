@@ -1,0 +1,312 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using Jaltavia.EditVoicepack.DataModel;
+using Jaltavia.EditVoicepack.DataModel.Gvp;
+using Jaltavia.EditVoicepack.DomainModel;
+using Jaltavia.EditVoicepack.DomainModel.TroubleShoot;
+using Jaltavia.EditVoicepack.DomainModel.UpdateVoicepack;
+
+namespace Jaltavia.EditVoicepack.InstallerApi
+{
+    /// <summary>
+    /// Writes the saved EditVoicepack data into the simulators: each selected installation gets its
+    /// original voice pack (kept once as a backup) rebuilt with the included modifications, the
+    /// saved tempos and extra variations, a record of what was applied and, when asked, the
+    /// telephony call signs in airlines.cfg; installations no longer selected get their original
+    /// back. Runs in this process on a background thread and announces its properties through the
+    /// SynchronizationContext current in <see cref="Execute"/> (inline without one), never before
+    /// Execute returns.
+    /// </summary>
+    public class VoicepackUpdater : INotifyPropertyChanged
+    {
+        /// <summary>
+        /// Added to the phrase text of the modified messages when not licensed.
+        /// </summary>
+        internal const string EvaluationReference = " (EditVoicepack evaluation: https://homepage.example)";
+
+        private readonly string flightSimulatorFolder;
+        private readonly object startLock = new object();
+        private SynchronizationContext synchronizationContext;
+        private volatile bool cancelRequested;
+
+        /// <param name="flightSimulatorFolder">The primary installation, restored like the others when it is not selected.</param>
+        public VoicepackUpdater(string flightSimulatorFolder)
+        {
+            this.flightSimulatorFolder = flightSimulatorFolder;
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public int ProgressPercentage { get; private set; }
+
+        public string ProgressText { get; private set; }
+
+        /// <summary>
+        /// True while the update has not begun to write.
+        /// </summary>
+        public bool IsCancelAllowed { get; private set; }
+
+        public bool IsCanceled { get; private set; }
+
+        /// <summary>
+        /// The update ended successfully or was canceled.
+        /// </summary>
+        public bool IsCompleted { get; private set; }
+
+        /// <summary>
+        /// The <see cref="UpdateVoicepackException"/> of a failed update.
+        /// </summary>
+        public Exception UpdateError { get; private set; }
+
+        /// <summary>
+        /// The updater runs in this process, so this sets <see cref="SystemAccess.TroubleShootFolder"/>.
+        /// </summary>
+        public void SetTroubleshootFolder(string troubleshootFolder)
+        {
+            SystemAccess.TroubleShootFolder = troubleshootFolder;
+        }
+
+        /// <summary>
+        /// Stops the update if it has not begun to write.
+        /// </summary>
+        public void Cancel()
+        {
+            this.cancelRequested = true;
+        }
+
+        /// <summary>
+        /// Starts the update of the installations in <paramref name="flightSimulatorFolders"/>. In
+        /// this process there is no window to own or keep silent (<paramref name="hWndParent"/>,
+        /// <paramref name="isSilent"/>); the tempos come from the saved settings, not from the legacy
+        /// acceleration level (<paramref name="unknownInt"/>), and <paramref name="unknownBool"/> is
+        /// ignored. <paramref name="thirdPartyModsPath"/> is the list of third-party modification
+        /// files the client wrote.
+        /// </summary>
+        public void Execute(IntPtr hWndParent, bool updateAirlinesCfg, int unknownInt, bool unknownBool, IEnumerable<string> flightSimulatorFolders, bool isSilent, bool isLicensed, string thirdPartyModsPath)
+        {
+            this.synchronizationContext = SynchronizationContext.Current;
+            var folders = flightSimulatorFolders.Select(SystemAccess.NormalizePathName).ToList();
+            var deselected = FlightSimInfo.GetFlightSimulatorInstances().Select(fsi => fsi.FlightSimulatorFolder)
+                .Concat(new[] { SystemAccess.NormalizePathName(this.flightSimulatorFolder) }).Except(folders).ToList();
+            lock (this.startLock)
+            {
+                new Thread(() =>
+                {
+                    // Waits for Execute to return.
+                    lock (this.startLock)
+                    {
+                    }
+                    this.Run(updateAirlinesCfg, folders, deselected, isLicensed, thirdPartyModsPath);
+                })
+                { IsBackground = true }.Start();
+            }
+        }
+
+        private static string GetAppliedFile(string folder) => Path.Combine(folder, "EditVoicepack.applied");
+
+        /// <summary>
+        /// The entry played <paramref name="tempo"/> times as fast and, for an extra variation,
+        /// resampled to <paramref name="pitch"/> times the pitch; the entry itself when neither changes.
+        /// </summary>
+        private static GvpSoundAndPhrase Adjust(GvpSoundAndPhrase soundAndPhrase, float tempo, double pitch)
+        {
+            if (tempo == 1 && pitch == 1 || soundAndPhrase.SoundOffset == 0)
+            {
+                return soundAndPhrase;
+            }
+            var waveFile = soundAndPhrase.GetWaveFile();
+            var markers = new WaveMarkerCollection(null);
+            foreach (var marker in waveFile.WaveMarkers)
+            {
+                new WaveMarker((int)(marker.Position / pitch), marker.Name, markers);
+            }
+            var rawData = Enumerable.Range(0, (int)(waveFile.RawData.Length / pitch)).Select(i => waveFile.RawData[(int)(i * pitch)]).ToArray();
+            var result = new WaveFile(WaveFile.GetPCMWaveData(waveFile.SamplesPerSecond, 16,
+                WaveFile.GetChangedSpeedRawWaveData(rawData, waveFile.SamplesPerSecond, tempo, 0, markers)));
+            result.WaveMarkers.AddRange(markers);
+            return new GvpSoundAndPhrase(soundAndPhrase.Phrase, result);
+        }
+
+        /// <summary>
+        /// Adds an [airline.N] section for each call sign the file does not list yet.
+        /// </summary>
+        private static void AddCallSigns(string airlinesCfgFile, IEnumerable<string> callSigns)
+        {
+            var text = SystemAccess.FileExists(airlinesCfgFile) ? SystemAccess.ReadAllText(airlinesCfgFile) : string.Empty;
+            var lines = text.Split('\n').Select(line => line.Trim()).ToList();
+            var count = lines.Count(line => line.StartsWith("[airline.", StringComparison.OrdinalIgnoreCase));
+            var listed = new HashSet<string>(lines.Where(line => line.StartsWith("callsign=", StringComparison.OrdinalIgnoreCase)).Select(line => line.Substring(9)), StringComparer.OrdinalIgnoreCase);
+            foreach (var callSign in callSigns.Where(listed.Add))
+            {
+                text += Environment.NewLine + "[airline." + count++ + "]" + Environment.NewLine + "callsign=" + callSign + Environment.NewLine;
+            }
+            SystemAccess.WriteAllText(airlinesCfgFile, text);
+        }
+
+        /// <summary>
+        /// The included modifications of the storage's content family in the client's third-party
+        /// list. The client writes the list outside the troubleshoot folder, so it is read directly.
+        /// </summary>
+        private static IEnumerable<Modification> ReadThirdPartyModifications(DataStorage storage, string thirdPartyModsPath)
+        {
+            XNamespace ns = "http://www.voicepack-tools.example/EditVoicepack/ThirdPartyMods/1";
+            return from dataStorage in thirdPartyModsPath == null ? Enumerable.Empty<XElement>() : XDocument.Load(thirdPartyModsPath).Root.Elements(ns + "DataStorage")
+                   where (string)dataStorage.Attribute("gvpContentIdentifier") == storage.GvpContentIdentifier.ToString()
+                   from thirdPartyMod in dataStorage.Elements(ns + "ThirdPartyMod")
+                   from result in new FileDataMapper().Import(new[] { storage }, (string)thirdPartyMod.Attribute("path"), true, storage.GvpContentIdentifier)
+                   where string.IsNullOrEmpty(result.ValidationError)
+                   select result.Modification;
+        }
+
+        private void Run(bool updateAirlinesCfg, List<string> folders, List<string> deselected, bool isLicensed, string thirdPartyModsPath)
+        {
+            try
+            {
+                this.IsCancelAllowed = true;
+                this.Raise(nameof(this.IsCancelAllowed));
+                var updates = new List<Action>();
+                while (updates.Count < folders.Count && !this.cancelRequested)
+                {
+                    this.Report(updates.Count * 50 / folders.Count, "Preparing the voice pack for " + folders[updates.Count] + "...");
+                    updates.Add(this.Prepare(new FlightSimInfo(folders[updates.Count]), updateAirlinesCfg, isLicensed, thirdPartyModsPath));
+                }
+                if (this.cancelRequested)
+                {
+                    this.IsCanceled = true;
+                    this.Raise(nameof(this.IsCanceled));
+                }
+                else
+                {
+                    this.IsCancelAllowed = false;
+                    this.Raise(nameof(this.IsCancelAllowed));
+                    for (var i = 0; i < updates.Count; i++)
+                    {
+                        this.Report(50 + (i * 50 / updates.Count), "Updating " + folders[i] + "...");
+                        updates[i]();
+                    }
+                    foreach (var folder in deselected.Where(folder => SystemAccess.FileExists(GetAppliedFile(folder))))
+                    {
+                        this.Report(100, "Restoring the original voice pack of " + folder + "...");
+                        var fsi = new FlightSimInfo(folder);
+                        SystemAccess.CopyFile(fsi.OriginalGvpBackupFullPath, fsi.GvpFullPath, true);
+                        SystemAccess.DeleteFile(fsi.OriginalGvpBackupFullPath);
+                        SystemAccess.DeleteFile(GetAppliedFile(folder));
+                    }
+                    this.Report(100, "The voice pack is updated.");
+                }
+                this.IsCompleted = true;
+                this.Raise(nameof(this.IsCompleted));
+            }
+            catch (Exception exception)
+            {
+                this.UpdateError = new UpdateVoicepackException(exception, string.Join(Environment.NewLine,
+                    "Primary installation: " + this.flightSimulatorFolder,
+                    "Selected installations: " + string.Join("; ", folders),
+                    "Deselected installations: " + string.Join("; ", deselected),
+                    "Update airlines.cfg: " + updateAirlinesCfg,
+                    "Licensed: " + isLicensed,
+                    "Third-party modifications: " + thirdPartyModsPath,
+                    "Troubleshoot folder: " + SystemAccess.TroubleShootFolder,
+                    "Operating system: " + Environment.OSVersion));
+                this.Raise(nameof(this.UpdateError));
+            }
+        }
+
+        /// <summary>
+        /// Reads and builds everything for one installation; the returned action writes it.
+        /// </summary>
+        private Action Prepare(FlightSimInfo fsi, bool updateAirlinesCfg, bool isLicensed, string thirdPartyModsPath)
+        {
+            var original = new GvpHandler(fsi.CurrentOriginalGvpFullPath, fsi.FlightSimulatorDefinition.GvpContentIdentifier);
+            var storage = FileDataMapper.Load(original);
+            var modifications = storage.GetAppliedModifications(false).Concat(ReadThirdPartyModifications(storage, thirdPartyModsPath)).ToList();
+            var voiceSet = UpdateVoicepackSettings.LoadVoiceSet(original);
+            var tempos = voiceSet.VoiceSources.Select(voice => voice.Tempo).ToList();
+            var voiceCount = original.Voices.Count;
+            var extraVariations = Math.Max(0, Math.Min(10, fsi.FlightSimulatorDefinition.Is64Bit ? voiceSet.NumberOfVariationsFor64BitSimulators : voiceSet.NumberOfVariationsFor32BitSimulators));
+            var voiceNames = Enumerable.Range(0, voiceCount * (extraVariations + 1))
+                .Select(voice => voice < voiceCount ? original.Voices[voice] : $"Voice {voice + 1} (variation {voice / voiceCount} of {original.Voices[voice % voiceCount]})").ToList();
+
+            // Each identifier's variations give the entry of an original voice.
+            var identifiers = original.Identifiers.Select(identifier => (identifier.Id, identifier.Text, Variations: Enumerable.Range(0, identifier.Count)
+                .Select(variation => (Func<int, GvpSoundAndPhrase>)(voice => identifier[variation][voice])).ToList())).ToList();
+            var nextId = identifiers.Max(identifier => identifier.Id) + 1;
+            Func<int, GvpSoundAndPhrase> Modified(Modification modification) => voice => new GvpSoundAndPhrase(modification.Phrase + (isLicensed ? null : EvaluationReference),
+                modification.GetSoundSegments(voice).Count == 0 ? null : new ModificationWaveFile(modification, voice));
+
+            // Modifications replace the voice pack's variations, or with ForceVariation only the one they name.
+            foreach (var group in modifications.GroupBy(modification => modification.FullIdentifier, StringComparer.OrdinalIgnoreCase))
+            {
+                var variations = identifiers.FirstOrDefault(identifier => string.Equals(identifier.Text, group.Key, StringComparison.OrdinalIgnoreCase)).Variations;
+                if (variations == null)
+                {
+                    variations = new List<Func<int, GvpSoundAndPhrase>>();
+                    identifiers.Add((nextId++, group.Key, variations));
+                }
+                if (group.Any(modification => !modification.ForceVariation))
+                {
+                    variations.Clear();
+                    variations.AddRange(group.Where(modification => !modification.ForceVariation).Select(Modified));
+                }
+                foreach (var modification in group.Where(modification => modification.ForceVariation))
+                {
+                    if (modification.Variation < variations.Count)
+                    {
+                        variations[modification.Variation] = Modified(modification);
+                    }
+                    else
+                    {
+                        variations.Add(Modified(modification));
+                    }
+                }
+            }
+            var gvpIdentifiers = identifiers.Select(identifier => new GvpIdentifier(identifier.Id, identifier.Text, identifier.Variations.Select(variation =>
+                new GvpVariation(voiceNames.Select((name, voice) => Adjust(variation(voice % voiceCount), tempos[voice % voiceCount], 1 + (0.05 * (voice / voiceCount)))))))).ToList();
+            var callSigns = modifications.Where(modification => modification.ModificationType == ModificationType.Telephony).Select(modification => modification.Identifier).ToList();
+
+            return () =>
+            {
+                if (!SystemAccess.FileExists(fsi.OriginalGvpBackupFullPath))
+                {
+                    SystemAccess.CopyFile(fsi.GvpFullPath, fsi.OriginalGvpBackupFullPath, false);
+                }
+                // Written beside the voice pack first, so that a failure leaves the old one intact.
+                var newGvpPath = fsi.GvpFullPath + ".new";
+                GvpHandler.Write(newGvpPath, voiceNames, gvpIdentifiers);
+                SystemAccess.CopyFile(newGvpPath, fsi.GvpFullPath, true);
+                SystemAccess.DeleteFile(newGvpPath);
+                SystemAccess.WriteAllText(GetAppliedFile(fsi.FlightSimulatorFolder), (isLicensed ? AppliedEditVoicepack.EditVoicepack : AppliedEditVoicepack.E3EditVoicepack).ToString());
+                if (updateAirlinesCfg)
+                {
+                    AddCallSigns(fsi.AirlinesCfgFile, callSigns);
+                }
+            };
+        }
+
+        private void Report(int percentage, string text)
+        {
+            this.ProgressPercentage = percentage;
+            this.ProgressText = text;
+            this.Raise(nameof(this.ProgressPercentage));
+            this.Raise(nameof(this.ProgressText));
+        }
+
+        private void Raise(string propertyName)
+        {
+            SendOrPostCallback raise = state => this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            if (this.synchronizationContext == null)
+            {
+                raise(null);
+            }
+            else
+            {
+                this.synchronizationContext.Post(raise, null);
+            }
+        }
+    }
+}

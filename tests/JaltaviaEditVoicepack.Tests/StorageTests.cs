@@ -1,0 +1,205 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Jaltavia.EditVoicepack.DataModel;
+using Jaltavia.EditVoicepack.DataModel.Gvp;
+using Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions;
+using Jaltavia.EditVoicepack.DomainModel.TroubleShoot;
+using Xunit;
+
+namespace Jaltavia.EditVoicepack.Tests
+{
+    /// <summary>
+    /// Each test works on a copy of the stand-in installation in a fresh troubleshooting folder,
+    /// which also receives the database; afterwards the installations are reloaded without it.
+    /// </summary>
+    public class StorageTests : IDisposable
+    {
+        private readonly string previousTroubleShootFolder = SystemAccess.TroubleShootFolder;
+        private readonly bool previousIsReview = FileDataMapper.IsReview;
+        private readonly string machine = Directory.CreateTempSubdirectory("evp-storage").FullName;
+        private readonly string installation;
+
+        public StorageTests()
+        {
+            installation = StandIn.CopyTo(Path.Combine(machine, "FlightSimulator"));
+            SystemAccess.TroubleShootFolder = machine;
+        }
+
+        public void Dispose()
+        {
+            FileDataMapper.SetReviewMode(previousIsReview);
+            SystemAccess.TroubleShootFolder = previousTroubleShootFolder;
+            Directory.Delete(machine, true);
+            FlightSimInfo.ReloadFlightSimulatorInstances();
+        }
+
+        [Fact]
+        public void CreateDataStorages_WithoutDatabase_GivesOneStorageWithTheDefaultTreeAndTheVoicepack()
+        {
+            FlightSimInfo.SetFallbackFlightSimulatorInstallation(installation);
+            FlightSimInfo.ReloadFlightSimulatorInstances();
+            object announced = null;
+            bool? suppressedWhileApplyingUpdates = null;
+
+            var storages = DataStorage.CreateDataStorages(DataStorageLoadType.LoadFromVoicepackAndDatabase, 2, dataStorages => announced = dataStorages,
+                (text, progress) => { }, (content, key) => Task.CompletedTask, (result, dataStorage) => suppressedWhileApplyingUpdates = dataStorage.SuppressUndoBuffer,
+                new CancelationRequester(), null);
+
+            var storage = Assert.Single(storages);
+            Assert.Same(storages, announced);
+            Assert.True(suppressedWhileApplyingUpdates);
+            Assert.False(storage.SuppressUndoBuffer);
+            Assert.NotNull(storage.GvpHandler.Identifiers["AIRLINE SPEED BIRD"]);
+            Assert.Equal(new[] { "My Modifications", "Community Modifications", "ATC Phraseology" }, storage.Groups.Select(group => group.Title));
+            Assert.Equal(new[] { ModificationType.CallSign, ModificationType.Airport, ModificationType.Aircraft, ModificationType.Manufacturer, ModificationType.Telephony, ModificationType.Phraseology },
+                storage.GetSpecialGroup(SpecialGroupType.MyModifications).Groups.Select(group => group.CanCreate));
+            Assert.Empty(storage.AllModifications);
+            Assert.Empty(storage.ThirdPartyDevelopers);
+        }
+
+        [Fact]
+        public void CreateDataStorages_CancelRequested_EndsWithCancellationBeforeHandingOver()
+        {
+            FlightSimInfo.SetFallbackFlightSimulatorInstallation(installation);
+            FlightSimInfo.ReloadFlightSimulatorInstances();
+            var cancelationRequester = new CancelationRequester();
+            var announced = false;
+
+            Assert.Throws<OperationCanceledException>(() => DataStorage.CreateDataStorages(DataStorageLoadType.LoadFromVoicepackAndDatabase, 2, dataStorages => announced = true,
+                (text, progress) => cancelationRequester.RequestCancelation(), (content, key) => null, (result, dataStorage) => { }, cancelationRequester, null));
+            Assert.False(announced);
+        }
+
+        [Fact]
+        public void SaveThenLoad_KeepsGroupsModificationsSegmentsMarkersInclusionAndPhraseology()
+        {
+            var storage = LoadStorage();
+            var telephony = storage.GetSpecialGroup(SpecialGroupType.MyModifications).Groups.Single(group => group.CanCreate == ModificationType.Telephony);
+            var europe = new Group("Europe", telephony) { Inclusion = Inclusion.Disabled, Description = "Airlines of Europe" };
+            var modification = NewModification(storage);
+            telephony.Modifications.Add(modification);
+            europe.Modifications.Add(modification);
+            storage.AtcPhraseology = AtcPhraseologyVariant.Faa;
+
+            new FileDataMapper().Save(storage, false, false);
+            var loaded = LoadStorage();
+
+            Assert.Equal(AtcPhraseologyVariant.Faa, loaded.AtcPhraseology);
+            Assert.Equal(storage.Descendents.Select(DescribeGroup), loaded.Descendents.Select(DescribeGroup));
+            var loadedModification = Assert.Single(loaded.AllModifications);
+            Assert.Equal(Describe(modification), Describe(loadedModification));
+            Assert.Same(loadedModification, loaded.Descendents.Single(group => group.Id == europe.Id).Modifications.Single());
+        }
+
+        [Fact]
+        public void ExportThenImport_GivesTheSameModification()
+        {
+            var storage = LoadStorage();
+            var modification = NewModification(storage);
+            var file = Path.Combine(machine, "AGNT_AC_IFR_CLEARANCE.evpmod");
+            var xml = new FileDataMapper().GetModificationsXml(new[] { modification });
+            File.WriteAllText(file, xml, Encoding.UTF8);
+
+            var result = Assert.Single(new FileDataMapper().Import(new[] { storage }, file, false, GvpContentIdentifier.Unknown));
+
+            Assert.StartsWith("<?xml version=\"1.0\" encoding=\"utf-8\"?>", xml);
+            Assert.Null(result.ValidationError);
+            Assert.False(result.Modification.ImportedFromUnknownFsVersion);
+            Assert.Same(storage, result.Modification.Storage);
+            Assert.Equal(Describe(modification), Describe(result.Modification));
+        }
+
+        [Fact]
+        public void Import_OfVcpmod_IsRefusedWithAValidationError()
+        {
+            var file = Path.Combine(machine, "SPEEDBIRD.vcpmod");
+            File.WriteAllText(file, "EditVoicepack 3");
+
+            var result = Assert.Single(new FileDataMapper().Import(new[] { LoadStorage() }, file, false, GvpContentIdentifier.Unknown));
+
+            Assert.Contains(".vcpmod", result.ValidationError);
+            Assert.Equal("SPEEDBIRD", result.Modification.Identifier);
+        }
+
+        [Fact]
+        public void JsonOutAndBack_KeepsTheModificationAndItsGroups()
+        {
+            var storage = LoadStorage();
+            var modification = NewModification(storage);
+            var groups = new[] { storage.GetSpecialGroup(SpecialGroupType.CommunityModifications), storage.Descendents.Single(group => group.Title == "ICAO") };
+            foreach (var group in groups)
+            {
+                group.Modifications.Add(modification);
+            }
+
+            var read = JsonSerialization.ReadModificationFromJson(JsonSerialization.GetModificationJson(modification, false), storage, out var groupReferences);
+            var uploaded = JsonSerialization.ReadModificationFromJson(JsonSerialization.GetModificationJson(modification, true), new[] { storage });
+
+            Assert.Equal(Describe(modification), Describe(read));
+            Assert.Equal(groups.Select(group => group.Id), groupReferences);
+            Assert.NotEqual(modification.Id, uploaded.Id);
+            Assert.Equal(modification.Phrase, uploaded.Phrase);
+        }
+
+        [Fact]
+        public void ReviewMode_SavesToAndLoadsFromTheOtherStore()
+        {
+            var storage = LoadStorage();
+            new Group("Pending", storage.GetSpecialGroup(SpecialGroupType.CommunityModifications));
+
+            FileDataMapper.SetReviewMode(true);
+            new FileDataMapper().Save(storage, false, false);
+
+            Assert.Contains(LoadStorage().Descendents, group => group.Title == "Pending");
+            FileDataMapper.SetReviewMode(false);
+            Assert.DoesNotContain(LoadStorage().Descendents, group => group.Title == "Pending");
+        }
+
+        private DataStorage LoadStorage()
+        {
+            return FileDataMapper.Load(new GvpHandler(Path.Combine(installation, "voicepack.gvp"), GvpContentIdentifier.FS9));
+        }
+
+        /// <summary>
+        /// A phraseology modification with every field set and, in voice 1, a segment of the
+        /// clearance's second variation and a callsign marker.
+        /// </summary>
+        private static Modification NewModification(DataStorage storage)
+        {
+            var clearance = storage.GvpHandler.Identifiers["AGNT_AC_IFR_CLEARANCE"];
+            var modification = new Modification(ModificationType.Phraseology, clearance.Text, storage, GvpContentIdentifier.FS9)
+            {
+                Phrase = "{callsign}, cleared to {airport_destination}",
+                Description = "Shorter clearance",
+                Author = "M4",
+                Comment = "none",
+                ForceVariation = true,
+                Variation = 1,
+                Inclusion = Inclusion.NotIncluded,
+            };
+            modification.TranslatedPhrases["de"].Text = "{callsign}, Freigabe nach {airport_destination}";
+            modification.IgnoredWarnings.Add("Modification.Voices.0.NoSegments");
+            modification.GetSoundSegments(1).Add(new SoundSegment(clearance.Text, 1, clearance[1][1].WaveFileHash) { SampleStart = 10, SampleEnd = 900 });
+            new WaveMarker(200, "callsign", modification.GetWaveMarkers(1));
+            return modification;
+        }
+
+        private static string Describe(Modification modification)
+        {
+            return string.Join("|", modification.Id, modification.ModificationType, modification.GvpContentIdentifier, modification.Identifier, modification.Phrase,
+                modification.Description, modification.Author, modification.Comment, modification.ForceVariation, modification.Variation, modification.Inclusion,
+                modification.Timestamp.ToString("o"), string.Join(",", modification.TranslatedPhrases.Select(translation => translation.Text)),
+                string.Join(",", modification.IgnoredWarnings), string.Join(",", modification.DefinedVoiceNumbers.OrderBy(voice => voice).Select(voice => voice + ":"
+                    + string.Join(" ", modification.GetSoundSegments(voice).Select(segment => segment + " " + segment.Hash)) + "/"
+                    + string.Join(" ", modification.GetWaveMarkers(voice).Select(marker => marker.Name + "@" + marker.Position)))));
+        }
+
+        private static string DescribeGroup(Group group)
+        {
+            return string.Join("|", group.Id, group.Title, group.Description, group.Inclusion, group.CanCreate, group.Parent?.Id, group.Timestamp.ToString("o"), group.Modifications.Count);
+        }
+    }
+}
