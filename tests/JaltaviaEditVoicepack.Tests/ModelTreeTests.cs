@@ -54,6 +54,21 @@ namespace Jaltavia.EditVoicepack.Tests
         }
 
         [Fact]
+        public void EventedList_MayChangeWhileEnumerated()
+        {
+            var root = new Group(GvpContentIdentifier.FS9);
+            new Group("A", root);
+            new Group("B", root);
+
+            foreach (var group in root.Groups)
+            {
+                root.Groups.Remove(group);
+            }
+
+            Assert.Empty(root.Groups);
+        }
+
+        [Fact]
         public void CoerceMarkerPositions_MovesMarkersIntoTheSplicedAudio()
         {
             var modification = new Modification(ModificationType.Phraseology, "AGNT_AC_IFR_CLEARANCE", null, GvpContentIdentifier.FS9);

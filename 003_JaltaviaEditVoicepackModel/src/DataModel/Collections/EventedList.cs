@@ -90,7 +90,11 @@ namespace Jaltavia.EditVoicepack.DataModel.Collections
 
         public void CopyTo(T[] array, int arrayIndex) => items.CopyTo(array, arrayIndex);
 
-        public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
+        /// <summary>
+        /// Enumerates a copy, so the list may change while it is enumerated (e.g. removing each
+        /// child group in turn).
+        /// </summary>
+        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items.ToArray()).GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
