@@ -158,6 +158,20 @@ namespace Jaltavia.EditVoicepack.Tests
             Assert.DoesNotContain(LoadStorage().Descendents, group => group.Title == "Pending");
         }
 
+        [Fact]
+        public void SaveThenLoad_ReviewedUploadTwiceInTheTree_GivesOneModificationInBothGroups()
+        {
+            var storage = LoadStorage();
+            var community = storage.GetSpecialGroup(SpecialGroupType.CommunityModifications);
+            var modification = NewModification(storage);
+            community.Modifications.Add(modification);
+            new Group("Pending", community).Modifications.Add(JsonSerialization.ReadModificationFromJson(JsonSerialization.GetModificationJson(modification, false), new[] { storage }));
+
+            new FileDataMapper().Save(storage, false, false);
+
+            Assert.Equal(2, Assert.Single(LoadStorage().AllModifications).Groups.Count);
+        }
+
         private DataStorage LoadStorage()
         {
             return FileDataMapper.Load(new GvpHandler(Path.Combine(installation, "voicepack.gvp"), GvpContentIdentifier.FS9));

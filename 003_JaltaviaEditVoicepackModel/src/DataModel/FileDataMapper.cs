@@ -66,7 +66,9 @@ namespace Jaltavia.EditVoicepack.DataModel
             var root = WriteGroup(Namespace + "EditVoicepackData", dataStorage);
             root.Add(new XAttribute("atcPhraseology", dataStorage.AtcPhraseology),
                 Attribute("lastReceivedUpdatesPartitionKey", dataStorage.LastReceivedUpdatesPartitionKey),
-                dataStorage.AllModifications.Select(WriteModification));
+                // Once per id: groups refer to modifications by id, and review mode can put a second
+                // copy of a reviewed upload (same id) into the tree.
+                dataStorage.AllModifications.GroupBy(modification => modification.Id).Select(same => WriteModification(same.First())));
             using (var stream = SystemAccess.CreateFileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.None))
             {
                 new XDocument(root).Save(stream);
