@@ -29,6 +29,9 @@ namespace Jaltavia.EditVoicepack.Tests
         {
             installation = StandIn.CopyTo(Path.Combine(machine, "FlightSimulator"));
             SystemAccess.TroubleShootFolder = machine;
+            // Listed as the application lists it, so the update settings see it as a target.
+            FlightSimInfo.SetFallbackFlightSimulatorInstallation(installation);
+            FlightSimInfo.ReloadFlightSimulatorInstances();
             originalGvp = File.ReadAllBytes(GvpPath);
             storage = FileDataMapper.Load(new GvpHandler(GvpPath, GvpContentIdentifier.FS9));
         }
@@ -39,6 +42,7 @@ namespace Jaltavia.EditVoicepack.Tests
         {
             SystemAccess.TroubleShootFolder = previousTroubleShootFolder;
             Directory.Delete(machine, true);
+            FlightSimInfo.ReloadFlightSimulatorInstances();
         }
 
         [Fact]
@@ -95,6 +99,22 @@ namespace Jaltavia.EditVoicepack.Tests
             var written = new GvpHandler(GvpPath, GvpContentIdentifier.FS9).Identifiers["AIRLINE DELTA"][0];
             Assert.InRange(written[0].GetWaveFile().SampleLength / (double)original[0].GetWaveFile().SampleLength, 0.45, 0.55);
             Assert.Equal(original[1].GetWaveFile().SampleLength, written[1].GetWaveFile().SampleLength);
+        }
+
+        [Fact]
+        public void Update_OfAnInstallationNotUsingTheVoiceSet_KeepsItsVoicesAsRecorded()
+        {
+            var settings = new UpdateVoicepackSettings(new[] { storage }, UpdateVoicepackSettingsSaveType.UserOnly);
+            settings.VoiceSets[0].VoiceSources.First().Tempo = 2f;
+            settings.VoiceSets[0].NumberOfVariationsFor32BitSimulators = 1;
+            settings.VoiceSets[0].TargetFlightSimulators.Clear();
+            settings.Save(UpdateVoicepackSettingsSaveType.DataOnly);
+
+            Update();
+
+            var written = new GvpHandler(GvpPath, GvpContentIdentifier.FS9);
+            Assert.Equal(2, written.Voices.Count);
+            Assert.Equal(storage.GvpHandler.Identifiers["AIRLINE DELTA"][0][0].WaveFileHash, written.Identifiers["AIRLINE DELTA"][0][0].WaveFileHash);
         }
 
         [Fact]

@@ -16,11 +16,11 @@ namespace Jaltavia.EditVoicepack.InstallerApi
     /// <summary>
     /// Writes the saved EditVoicepack data into the simulators: each selected installation gets its
     /// original voice pack (kept once as a backup) rebuilt with the included modifications, the
-    /// saved tempos and extra variations, a record of what was applied and, when asked, the
-    /// telephony call signs in airlines.cfg; installations no longer selected get their original
-    /// back. Runs in this process on a background thread and announces its properties through the
-    /// SynchronizationContext current in <see cref="Execute"/> (inline without one), never before
-    /// Execute returns.
+    /// saved tempos and extra variations (when it is a target of the voice set), a record of what
+    /// was applied and, when asked, the telephony call signs in airlines.cfg; installations no
+    /// longer selected get their original back. Runs in this process on a background thread and
+    /// announces its properties through the SynchronizationContext current in
+    /// <see cref="Execute"/> (inline without one), never before Execute returns.
     /// </summary>
     public class VoicepackUpdater : INotifyPropertyChanged
     {
@@ -226,9 +226,11 @@ namespace Jaltavia.EditVoicepack.InstallerApi
             var storage = FileDataMapper.Load(original);
             var modifications = storage.GetAppliedModifications(false).Concat(ReadThirdPartyModifications(storage, thirdPartyModsPath)).ToList();
             var voiceSet = UpdateVoicepackSettings.LoadVoiceSet(original);
-            var tempos = voiceSet.VoiceSources.Select(voice => voice.Tempo).ToList();
+            // An installation that does not use the voice set keeps its voices as recorded.
+            var usesVoiceSet = voiceSet.TargetFlightSimulators.Any(target => target.FlightSimulatorFolder == fsi.FlightSimulatorFolder);
+            var tempos = voiceSet.VoiceSources.Select(voice => usesVoiceSet ? voice.Tempo : 1).ToList();
             var voiceCount = original.Voices.Count;
-            var extraVariations = Math.Max(0, Math.Min(10, fsi.FlightSimulatorDefinition.Is64Bit ? voiceSet.NumberOfVariationsFor64BitSimulators : voiceSet.NumberOfVariationsFor32BitSimulators));
+            var extraVariations = !usesVoiceSet ? 0 : Math.Max(0, Math.Min(10, fsi.FlightSimulatorDefinition.Is64Bit ? voiceSet.NumberOfVariationsFor64BitSimulators : voiceSet.NumberOfVariationsFor32BitSimulators));
             var voiceNames = Enumerable.Range(0, voiceCount * (extraVariations + 1))
                 .Select(voice => voice < voiceCount ? original.Voices[voice] : $"Voice {voice + 1} (variation {voice / voiceCount} of {original.Voices[voice % voiceCount]})").ToList();
 
