@@ -3,6 +3,7 @@ using Jaltavia.EditVoicepack.Client.BasicUI;
 using Jaltavia.EditVoicepack.Client.Controls;
 using Jaltavia.EditVoicepack.Client.Extensions;
 using Jaltavia.EditVoicepack.Client.PresentationModel;
+using Jaltavia.EditVoicepack.Client.PresentationModel.Warnings.Actions;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -154,6 +155,11 @@ namespace Jaltavia.EditVoicepack.Client
       {
         ApplicationWindow.OnException(ex);
       }
+    }
+
+    private void WarningActionClick(object sender, RoutedEventArgs e)
+    {
+      ((PModWarningAction)((FrameworkElement)sender).DataContext).Execute();
     }
 
     private void OnPhraseTextBoxGotFocus(object sender, RoutedEventArgs e)

@@ -91,13 +91,13 @@ namespace Jaltavia.EditVoicepack.Client
             {
                 UpdateSegmentListAndMainWaveControl();
 
-                // When an undo reselects the voice, selectSegment keeps its voice index and
+                // Replacing the voice list clears the selection first, which leaves no entry.
+                // selectSegment always adds to the shown voice; when an undo reselects the voice,
                 // nothing is played.
-                if (!suppressSoundOnVoiceChange)
+                if (this.voiceList.SelectedValue is VoiceListEntry entry)
                 {
-                    VoiceListEntry entry = (VoiceListEntry)this.voiceList.SelectedValue;
                     this.selectSegment.VoiceIndex = entry.VoiceNumber;
-                    if (MainWaveControl != null && this.voiceList.SelectedIndex >= 0)
+                    if (!suppressSoundOnVoiceChange)
                         MainWaveControl.Play();
                 }
             }

@@ -24,6 +24,7 @@ namespace Jaltavia.EditVoicepack.Client
     {
         private enum SelectionPoint { None = 0, Start, End }
         private List<UIElement> scaleUIElements = new List<UIElement>();
+        private readonly List<UIElement> markerUIElements = new List<UIElement>();
         private SelectionPoint currentSelectionDrag = SelectionPoint.None;
         private Color scaleColor = Colors.Black;
         private bool selectedMarkerIsDragging;
@@ -80,11 +81,17 @@ namespace Jaltavia.EditVoicepack.Client
             if (this.hookedWaveFile != null)
             {
                 WeakPropertyChangedEventManager.RemoveListener(this.hookedWaveFile, this);
+                WeakPropertyChangedEventManager.RemoveListener(this.hookedWaveFile.WaveMarkers, this);
+                WeakCollectionChangedEventManager.RemoveListener(this.hookedWaveFile.WaveMarkers, this);
             }
             this.hookedWaveFile = this.WaveFile;
             if (this.hookedWaveFile != null)
             {
                 WeakPropertyChangedEventManager.AddListener(this.hookedWaveFile, this);
+                // The markers are redrawn when one is added, removed, moved or (de)selected.
+                this.hookedWaveFile.WaveMarkers.RelayMemberPropertyChanged = true;
+                WeakPropertyChangedEventManager.AddListener(this.hookedWaveFile.WaveMarkers, this);
+                WeakCollectionChangedEventManager.AddListener(this.hookedWaveFile.WaveMarkers, this);
             }
         }
 
@@ -731,6 +738,28 @@ namespace Jaltavia.EditVoicepack.Client
                     Canvas.SetLeft(scaleLabel, line);
                 }
             }
+            this.DrawMarkers();
+        }
+
+        /// <summary>
+        /// Draws each marker as a line over the full height in its MarkerBrush (white while
+        /// selected), at its sample scaled to pixels like the selection.
+        /// </summary>
+        private void DrawMarkers()
+        {
+            foreach (UIElement ui in this.markerUIElements)
+            {
+                this.container.Children.Remove(ui);
+            }
+            this.markerUIElements.Clear();
+            if (this.WaveFile == null) return;
+            foreach (var marker in this.WaveFile.WaveMarkers)
+            {
+                var x = marker.Position * this.scaleToSamples.ScaleX;
+                var markerLine = new Line { X1 = x, X2 = x, Y2 = this.sizer.ActualHeight, Stroke = marker.MarkerBrush, StrokeThickness = 2 };
+                this.container.Children.Add(markerLine);
+                this.markerUIElements.Add(markerLine);
+            }
         }
 
         private void ScaleLabelSizeChanged(object sender, SizeChangedEventArgs e)
@@ -975,6 +1004,10 @@ namespace Jaltavia.EditVoicepack.Client
                         this.UpdateWaveLine(true);
                         break;
                 }
+            }
+            else if (this.WaveFile != null && sender == this.WaveFile.WaveMarkers)
+            {
+                this.DrawMarkers();
             }
 
             return true;

@@ -121,7 +121,8 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                 {
                     var downloadTask = ModificationDistribution.DownloadUpdatesForReviewResult.Download(cancellationTokenSource.Token);
 
-                    downloadTask.ContinueWith(t => t.IsFaulted ? downloadUpdatesForReviewCompletionSource.TrySetException(t.Exception.InnerExceptions) : downloadUpdatesForReviewCompletionSource.TrySetResult(t.Result));
+                    downloadTask.ContinueWith(t => t.IsFaulted ? downloadUpdatesForReviewCompletionSource.TrySetException(t.Exception.InnerExceptions)
+                        : t.IsCanceled ? downloadUpdatesForReviewCompletionSource.TrySetCanceled() : downloadUpdatesForReviewCompletionSource.TrySetResult(t.Result));
                 }
                 else
                 {

@@ -172,10 +172,10 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                     // raised after the model is updated.
                     RaisePropertyChanged("IsForceVariationEnabled");
                     RaisePropertyChanged("MaximumVariationIndex");
-                    // If the new identifier is unknown to the GVP handler, force variation is
-                    // switched off. This goes through the property setter, so the switch-off gets
-                    // its own undo entry.
-                    if (this.ForceVariation && GvpHandler.Identifiers[value] == null)
+                    // If the new identifier (with its prefix) is unknown to the GVP handler, force
+                    // variation is switched off. This goes through the property setter, so the
+                    // switch-off gets its own undo entry.
+                    if (this.ForceVariation && GvpHandler.Identifiers[this.GetFullIdentifier()] == null)
                     {
                         this.ForceVariation = false;
                     }

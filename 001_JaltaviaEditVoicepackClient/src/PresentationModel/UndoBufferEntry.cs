@@ -85,6 +85,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             }
         }
 
-        public override IHasVisualParent VisualObject => modifications.First().Value;
+        // An import that added nothing has no group to show.
+        public override IHasVisualParent VisualObject => modifications.Values.FirstOrDefault();
     }
 }
