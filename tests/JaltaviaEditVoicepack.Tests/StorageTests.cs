@@ -61,6 +61,25 @@ namespace Jaltavia.EditVoicepack.Tests
         }
 
         [Fact]
+        public void CreateDataStorages_LoadsTheAddOnModificationsByDeveloperAndProduct()
+        {
+            var storage = LoadStorage();
+            var file = Path.Combine(FileDataMapper.DataFolder, "ThirdParty", "Wombat Works", "Koala Pack", "clearance.evpmod");
+            SystemAccess.WriteAllText(file, new FileDataMapper().GetModificationsXml(new[] { NewModification(storage) }));
+            FlightSimInfo.SetFallbackFlightSimulatorInstallation(installation);
+            FlightSimInfo.ReloadFlightSimulatorInstances();
+
+            var loaded = Assert.Single(DataStorage.CreateDataStorages(DataStorageLoadType.LoadFromVoicepackAndDatabase, 2, dataStorages => { },
+                (text, progress) => { }, (content, key) => null, (result, dataStorage) => { }, new CancelationRequester(), null));
+
+            var developer = Assert.Single(loaded.ThirdPartyDevelopers);
+            var modification = Assert.Single(Assert.Single(developer.Products).Modifications);
+            Assert.Equal(new[] { "Wombat Works", "Koala Pack" }, new[] { developer.Name, developer.Products[0].Name });
+            Assert.True(modification.IsSigned3rdPartyModification && modification.IsIncluded);
+            Assert.Equal(file, modification.FilePath);
+        }
+
+        [Fact]
         public void CreateDataStorages_CancelRequested_EndsWithCancellationBeforeHandingOver()
         {
             FlightSimInfo.SetFallbackFlightSimulatorInstallation(installation);

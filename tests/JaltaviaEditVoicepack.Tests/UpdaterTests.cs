@@ -102,6 +102,41 @@ namespace Jaltavia.EditVoicepack.Tests
         }
 
         [Fact]
+        public void Update_WithAnExtraVariation_AddsEachVoiceAgainAtAHigherPitch()
+        {
+            var settings = new UpdateVoicepackSettings(new[] { storage }, UpdateVoicepackSettingsSaveType.UserOnly);
+            settings.VoiceSets[0].NumberOfVariationsFor32BitSimulators = 1;
+            settings.Save(UpdateVoicepackSettingsSaveType.DataOnly);
+
+            Update();
+
+            var written = new GvpHandler(GvpPath, GvpContentIdentifier.FS9);
+            Assert.Equal(new[] { 0, 1, 2, 3 }, written.Voices.Select(GvpVoiceNameCollection.VoiceNumberFromName));
+            var delta = written.Identifiers["AIRLINE DELTA"][0];
+            Assert.InRange(delta[2].GetWaveFile().SampleLength * 1.05 / delta[0].GetWaveFile().SampleLength, 0.99, 1.01);
+        }
+
+        [Fact]
+        public void Update_WithIcaoPhraseology_WritesTheIcaoGroupsMessagesNotTheFaaOnes()
+        {
+            var icao = AddTelephony("ICAO AIR");
+            var faa = AddTelephony("FAA AIR");
+            foreach (var (modification, title) in new[] { (icao, "ICAO"), (faa, "FAA") })
+            {
+                storage.GetSpecialGroup(SpecialGroupType.MyModifications).Modifications.Remove(modification);
+                storage.Descendents.Single(group => group.Title == title).Modifications.Add(modification);
+                modification.Inclusion = Inclusion.NotIncluded;
+            }
+            storage.AtcPhraseology = AtcPhraseologyVariant.Icao;
+
+            Update();
+
+            var written = new GvpHandler(GvpPath, GvpContentIdentifier.FS9);
+            Assert.NotNull(written.Identifiers["AIRLINE ICAO AIR"]);
+            Assert.Null(written.Identifiers["AIRLINE FAA AIR"]);
+        }
+
+        [Fact]
         public void Update_OfAnInstallationNotUsingTheVoiceSet_KeepsItsVoicesAsRecorded()
         {
             var settings = new UpdateVoicepackSettings(new[] { storage }, UpdateVoicepackSettingsSaveType.UserOnly);
