@@ -1,10 +1,8 @@
 using System;
-using System.IO;
 using System.Linq;
 using Jaltavia.EditVoicepack.DataModel;
 using Jaltavia.EditVoicepack.DataModel.Gvp;
 using Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions;
-using Jaltavia.EditVoicepack.DomainModel.TroubleShoot;
 using Xunit;
 
 namespace Jaltavia.EditVoicepack.Tests
@@ -38,36 +36,22 @@ namespace Jaltavia.EditVoicepack.Tests
         [Fact]
         public void ModificationWaveFile_IsItsSegmentsSampleRangesInOrder()
         {
-            var previousFolder = SystemAccess.TroubleShootFolder;
-            var folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            var gvpPath = Path.Combine(folder, "voicepack.gvp");
-            Directory.CreateDirectory(folder);
-            File.Copy(StandIn.Voicepack, gvpPath);
-            SystemAccess.TroubleShootFolder = folder;
-            try
-            {
-                var handler = new GvpHandler(gvpPath, GvpContentIdentifier.FS9);
-                var modification = new Modification(ModificationType.Telephony, "SPEED BIRD", FileDataMapper.Load(handler), GvpContentIdentifier.FS9);
-                var segments = modification.GetSoundSegments(1);
-                segments.Add(new SoundSegment("AIRLINE DELTA", 0, string.Empty) { SampleEnd = 2000 });
-                segments.Add(new SoundSegment("LITERAL_7_MIDDLE", 0, string.Empty) { SampleStart = 300, SampleEnd = 3000 });
-                var waveFile = new ModificationWaveFile(modification, 1);
-                var rawDataChanges = 0;
-                waveFile.PropertyChanged += (sender, e) => rawDataChanges += e.PropertyName == nameof(WaveFile.RawData) ? 1 : 0;
+            var handler = new GvpHandler(StandIn.Voicepack, GvpContentIdentifier.FS9);
+            var modification = new Modification(ModificationType.Telephony, "SPEED BIRD", new DataStorage(handler, AtcPhraseologyVariant.LeaveUnchanged), GvpContentIdentifier.FS9);
+            var segments = modification.GetSoundSegments(1);
+            segments.Add(new SoundSegment("AIRLINE DELTA", 0, string.Empty) { SampleEnd = 2000 });
+            segments.Add(new SoundSegment("LITERAL_7_MIDDLE", 0, string.Empty) { SampleStart = 300, SampleEnd = 3000 });
+            var waveFile = new ModificationWaveFile(modification, 1);
+            var rawDataChanges = 0;
+            waveFile.PropertyChanged += (sender, e) => rawDataChanges += e.PropertyName == nameof(WaveFile.RawData) ? 1 : 0;
 
-                segments[0].SampleStart = 100;
+            segments[0].SampleStart = 100;
 
-                var expected = handler.Identifiers["AIRLINE DELTA"][0][1].GetWaveFile().GetRawData(100, 2000)
-                    .Concat(handler.Identifiers["LITERAL_7_MIDDLE"][0][1].GetWaveFile().GetRawData(300, 3000));
-                Assert.Equal(expected, waveFile.RawData);
-                Assert.Equal(1, rawDataChanges);
-                Assert.Same(modification.GetWaveMarkers(1), waveFile.WaveMarkers);
-            }
-            finally
-            {
-                SystemAccess.TroubleShootFolder = previousFolder;
-                Directory.Delete(folder, true);
-            }
+            var expected = handler.Identifiers["AIRLINE DELTA"][0][1].GetWaveFile().GetRawData(100, 2000)
+                .Concat(handler.Identifiers["LITERAL_7_MIDDLE"][0][1].GetWaveFile().GetRawData(300, 3000));
+            Assert.Equal(expected, waveFile.RawData);
+            Assert.Equal(1, rawDataChanges);
+            Assert.Same(modification.GetWaveMarkers(1), waveFile.WaveMarkers);
         }
 
         [Fact]

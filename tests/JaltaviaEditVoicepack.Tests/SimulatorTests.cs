@@ -11,27 +11,8 @@ using Xunit;
 
 namespace Jaltavia.EditVoicepack.Tests
 {
-    /// <summary>
-    /// Each test runs against a fresh troubleshooting folder, so what the program keeps on the
-    /// machine lands there; afterwards the installations are reloaded without it.
-    /// </summary>
-    public class SimulatorTests : IDisposable
+    public class SimulatorTests : FreshMachine
     {
-        private readonly string previousTroubleShootFolder = SystemAccess.TroubleShootFolder;
-        private readonly string machine = Directory.CreateTempSubdirectory("evp-simulators").FullName;
-
-        public SimulatorTests()
-        {
-            SystemAccess.TroubleShootFolder = machine;
-        }
-
-        public void Dispose()
-        {
-            SystemAccess.TroubleShootFolder = previousTroubleShootFolder;
-            Directory.Delete(machine, true);
-            FlightSimInfo.ReloadFlightSimulatorInstances();
-        }
-
         [Fact]
         public void Reload_FindsNothingWithoutInstallation_AndTheStandInThroughTheFallback()
         {

@@ -12,35 +12,30 @@ using Xunit;
 namespace Jaltavia.EditVoicepack.Tests
 {
     /// <summary>
-    /// Each test works on a copy of the stand-in installation in a fresh troubleshooting folder,
-    /// which also receives the database; afterwards the installations are reloaded without it.
+    /// Each test works on a copy of the stand-in installation, listed as the application lists it,
+    /// in the fresh troubleshooting folder, which also receives the database.
     /// </summary>
-    public class StorageTests : IDisposable
+    public class StorageTests : FreshMachine
     {
-        private readonly string previousTroubleShootFolder = SystemAccess.TroubleShootFolder;
         private readonly bool previousIsReview = FileDataMapper.IsReview;
-        private readonly string machine = Directory.CreateTempSubdirectory("evp-storage").FullName;
         private readonly string installation;
 
         public StorageTests()
         {
             installation = StandIn.CopyTo(Path.Combine(machine, "FlightSimulator"));
-            SystemAccess.TroubleShootFolder = machine;
+            FlightSimInfo.SetFallbackFlightSimulatorInstallation(installation);
+            FlightSimInfo.ReloadFlightSimulatorInstances();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             FileDataMapper.SetReviewMode(previousIsReview);
-            SystemAccess.TroubleShootFolder = previousTroubleShootFolder;
-            Directory.Delete(machine, true);
-            FlightSimInfo.ReloadFlightSimulatorInstances();
+            base.Dispose();
         }
 
         [Fact]
         public void CreateDataStorages_WithoutDatabase_GivesOneStorageWithTheDefaultTreeAndTheVoicepack()
         {
-            FlightSimInfo.SetFallbackFlightSimulatorInstallation(installation);
-            FlightSimInfo.ReloadFlightSimulatorInstances();
             object announced = null;
             bool? suppressedWhileApplyingUpdates = null;
 
@@ -66,8 +61,6 @@ namespace Jaltavia.EditVoicepack.Tests
             var storage = LoadStorage();
             var file = Path.Combine(FileDataMapper.DataFolder, "ThirdParty", "Wombat Works", "Koala Pack", "clearance.evpmod");
             SystemAccess.WriteAllText(file, new FileDataMapper().GetModificationsXml(new[] { NewModification(storage) }));
-            FlightSimInfo.SetFallbackFlightSimulatorInstallation(installation);
-            FlightSimInfo.ReloadFlightSimulatorInstances();
 
             var loaded = Assert.Single(DataStorage.CreateDataStorages(DataStorageLoadType.LoadFromVoicepackAndDatabase, 2, dataStorages => { },
                 (text, progress) => { }, (content, key) => null, (result, dataStorage) => { }, new CancelationRequester(), null));
@@ -82,8 +75,6 @@ namespace Jaltavia.EditVoicepack.Tests
         [Fact]
         public void CreateDataStorages_CancelRequested_EndsWithCancellationBeforeHandingOver()
         {
-            FlightSimInfo.SetFallbackFlightSimulatorInstallation(installation);
-            FlightSimInfo.ReloadFlightSimulatorInstances();
             var cancelationRequester = new CancelationRequester();
             var announced = false;
 

@@ -6,7 +6,6 @@ using Jaltavia.EditVoicepack.DataModel;
 using Jaltavia.EditVoicepack.DataModel.Gvp;
 using Jaltavia.EditVoicepack.DomainModel;
 using Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions;
-using Jaltavia.EditVoicepack.DomainModel.TroubleShoot;
 using Jaltavia.EditVoicepack.DomainModel.UpdateVoicepack;
 using Jaltavia.EditVoicepack.InstallerApi;
 using Xunit;
@@ -14,13 +13,11 @@ using Xunit;
 namespace Jaltavia.EditVoicepack.Tests
 {
     /// <summary>
-    /// Each test updates a copy of the stand-in installation in a fresh troubleshooting folder,
+    /// Each test updates a copy of the stand-in installation in the fresh troubleshooting folder,
     /// which also receives the database and the update settings.
     /// </summary>
-    public class UpdaterTests : IDisposable
+    public class UpdaterTests : FreshMachine
     {
-        private readonly string previousTroubleShootFolder = SystemAccess.TroubleShootFolder;
-        private readonly string machine = Directory.CreateTempSubdirectory("evp-updater").FullName;
         private readonly string installation;
         private readonly byte[] originalGvp;
         private readonly DataStorage storage;
@@ -28,7 +25,6 @@ namespace Jaltavia.EditVoicepack.Tests
         public UpdaterTests()
         {
             installation = StandIn.CopyTo(Path.Combine(machine, "FlightSimulator"));
-            SystemAccess.TroubleShootFolder = machine;
             // Listed as the application lists it, so the update settings see it as a target.
             FlightSimInfo.SetFallbackFlightSimulatorInstallation(installation);
             FlightSimInfo.ReloadFlightSimulatorInstances();
@@ -37,13 +33,6 @@ namespace Jaltavia.EditVoicepack.Tests
         }
 
         private string GvpPath => Path.Combine(installation, "voicepack.gvp");
-
-        public void Dispose()
-        {
-            SystemAccess.TroubleShootFolder = previousTroubleShootFolder;
-            Directory.Delete(machine, true);
-            FlightSimInfo.ReloadFlightSimulatorInstances();
-        }
 
         [Fact]
         public void Update_WritesTheIncludedModificationsPhraseAndAudio_NotTheExcludedOnes()

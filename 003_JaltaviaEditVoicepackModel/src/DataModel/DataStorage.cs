@@ -249,12 +249,12 @@ namespace Jaltavia.EditVoicepack.DataModel
                     .Select(files => new
                     {
                         Developer = Path.GetFileName(Path.GetDirectoryName(files.Key)),
-                        Product = new ThirdPartyProduct(Path.GetFileName(files.Key), null, null, files
+                        Product = new ThirdPartyProduct(Path.GetFileName(files.Key), files
                             .SelectMany(file => mapper.Import(new[] { storage }, file, true, GvpContentIdentifier.Unknown))
                             .Where(result => result.ValidationError == null).Select(result => result.Modification).ToList()),
                     });
                 return products.Where(product => product.Product.Modifications.Any()).GroupBy(product => product.Developer)
-                    .Select(developer => new ThirdPartyDeveloper(developer.Key, null, null, developer.Select(product => product.Product).ToList()))
+                    .Select(developer => new ThirdPartyDeveloper(developer.Key, developer.Select(product => product.Product).ToList()))
                     .ToList();
             }
             catch (Exception exception)
@@ -352,11 +352,11 @@ namespace Jaltavia.EditVoicepack.DataModel
         {
             var modifications = AllModifications;
             var counts = modifications.Where(modification => modification.IsIncluded)
-                .GroupBy(modification => modification.FullIdentifier ?? string.Empty, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(modification => modification.FullIdentifier, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(sameIdentifier => sameIdentifier.Key, sameIdentifier => sameIdentifier.Count(), StringComparer.OrdinalIgnoreCase);
             foreach (var modification in modifications)
             {
-                modification.IsDuplicate = modification.IsIncluded && counts[modification.FullIdentifier ?? string.Empty] > 1;
+                modification.IsDuplicate = modification.IsIncluded && counts[modification.FullIdentifier] > 1;
             }
         }
     }

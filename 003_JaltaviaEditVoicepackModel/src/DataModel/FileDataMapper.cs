@@ -188,7 +188,7 @@ namespace Jaltavia.EditVoicepack.DataModel
             group.Timestamp = (DateTime)element.Attribute("timestamp");
         }
 
-        private static XElement WriteModification(Modification modification)
+        internal static XElement WriteModification(Modification modification)
         {
             return new XElement(Namespace + "Modification",
                 new XAttribute("id", modification.Id),
@@ -219,7 +219,7 @@ namespace Jaltavia.EditVoicepack.DataModel
                         new XAttribute("position", marker.Position))))));
         }
 
-        private static Modification ReadModification(XElement element, DataStorage storage, GvpContentIdentifier gvpContentIdentifier)
+        internal static Modification ReadModification(XElement element, DataStorage storage, GvpContentIdentifier gvpContentIdentifier)
         {
             var modification = new Modification((ModificationType)(int)element.Attribute("type"), (string)element.Attribute("identifier"), storage, gvpContentIdentifier)
             {
@@ -261,7 +261,7 @@ namespace Jaltavia.EditVoicepack.DataModel
             return value == null ? null : new XAttribute(name, value);
         }
 
-        private static T ParseEnum<T>(XAttribute attribute)
+        internal static T ParseEnum<T>(XAttribute attribute)
         {
             return (T)Enum.Parse(typeof(T), attribute.Value);
         }

@@ -20,7 +20,7 @@ namespace Jaltavia.EditVoicepack.DataModel
     public class FlightSimInfo
     {
         private static readonly EventedList<FlightSimInfo> instances = new EventedList<FlightSimInfo>();
-        private static readonly string FallbackFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Jaltavia", "EditVoicepack", "FallbackFlightSimulator.txt");
+        private static readonly string FallbackFile = Path.Combine(FileDataMapper.DataFolder, "FallbackFlightSimulator.txt");
 
         /// <summary>
         /// The applied state at the last reload; null for an installation added since.
@@ -187,7 +187,7 @@ namespace Jaltavia.EditVoicepack.DataModel
         /// </summary>
         public AppliedEditVoicepack GetAppliedEditVoicepack(GvpContentIdentifier gvpContentIdentifier)
         {
-            var appliedFile = Path.Combine(FlightSimulatorFolder, "EditVoicepack.applied");
+            var appliedFile = GetAppliedFile(FlightSimulatorFolder);
             if (gvpContentIdentifier != FlightSimulatorDefinition.GvpContentIdentifier || !SystemAccess.FileExists(appliedFile))
             {
                 return AppliedEditVoicepack.None;
@@ -233,10 +233,10 @@ namespace Jaltavia.EditVoicepack.DataModel
             }
         }
 
-        public override string ToString()
-        {
-            return FlightSimulatorFolder;
-        }
+        /// <summary>
+        /// The file in which the updater records what it applied to the installation in the folder.
+        /// </summary>
+        internal static string GetAppliedFile(string folder) => Path.Combine(folder, "EditVoicepack.applied");
 
         /// <summary>
         /// The first of <paramref name="candidates"/> whose executable is in the folder, when the

@@ -36,42 +36,15 @@ namespace Jaltavia.EditVoicepack.DataModel
         public int SampleStart
         {
             get { return sampleStart; }
-            set { Set(ref sampleStart, value, nameof(SampleStart)); }
+            set { PropertyChange.Set(this, PropertyChanged, ref sampleStart, value); }
         }
 
         public int SampleEnd
         {
             get { return sampleEnd; }
-            set { Set(ref sampleEnd, value, nameof(SampleEnd)); }
-        }
-
-        /// <summary>
-        /// <see cref="SampleStart"/> under its other name.
-        /// </summary>
-        internal int StartSample
-        {
-            get { return SampleStart; }
-            set { SampleStart = value; }
-        }
-
-        /// <summary>
-        /// <see cref="SampleEnd"/> under its other name.
-        /// </summary>
-        internal int EndSample
-        {
-            get { return SampleEnd; }
-            set { SampleEnd = value; }
+            set { PropertyChange.Set(this, PropertyChanged, ref sampleEnd, value); }
         }
 
         public override string ToString() => $"{Identifier} ({Variation}) {sampleStart}-{sampleEnd}";
-
-        private void Set(ref int field, int value, string propertyName)
-        {
-            if (field != value)
-            {
-                field = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            }
-        }
     }
 }

@@ -7,22 +7,20 @@ namespace Jaltavia.EditVoicepack.DataModel
     /// </summary>
     public class ThirdPartyDeveloper
     {
-        internal ThirdPartyDeveloper(string name, string description, string logoXaml, IList<ThirdPartyProduct> products)
+        internal ThirdPartyDeveloper(string name, IList<ThirdPartyProduct> products)
         {
             Name = name;
-            Description = description;
-            LogoXaml = logoXaml;
             Products = products;
         }
 
         public string Name { get; }
 
-        public string Description { get; }
-
         /// <summary>
-        /// XAML text of an image source; may be empty.
+        /// The add-on folders give neither a description nor a logo (XAML of an image source).
         /// </summary>
-        public string LogoXaml { get; }
+        public string Description => null;
+
+        public string LogoXaml => null;
 
         public IList<ThirdPartyProduct> Products { get; }
     }

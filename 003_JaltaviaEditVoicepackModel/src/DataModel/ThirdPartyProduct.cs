@@ -7,22 +7,20 @@ namespace Jaltavia.EditVoicepack.DataModel
     /// </summary>
     public class ThirdPartyProduct
     {
-        internal ThirdPartyProduct(string name, string description, string logoXaml, IEnumerable<Modification> modifications)
+        internal ThirdPartyProduct(string name, IEnumerable<Modification> modifications)
         {
             Name = name;
-            Description = description;
-            LogoXaml = logoXaml;
             Modifications = modifications;
         }
 
         public string Name { get; }
 
-        public string Description { get; }
-
         /// <summary>
-        /// XAML text of an image source; may be empty.
+        /// The add-on folders give neither a description nor a logo (XAML of an image source).
         /// </summary>
-        public string LogoXaml { get; }
+        public string Description => null;
+
+        public string LogoXaml => null;
 
         public IEnumerable<Modification> Modifications { get; }
     }

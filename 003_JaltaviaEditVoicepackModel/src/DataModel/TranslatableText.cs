@@ -24,14 +24,7 @@ namespace Jaltavia.EditVoicepack.DataModel
         public string Text
         {
             get { return text; }
-            set
-            {
-                if (text != value)
-                {
-                    text = value;
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Text)));
-                }
-            }
+            set { PropertyChange.Set(this, PropertyChanged, ref text, value); }
         }
     }
 }

@@ -37,15 +37,15 @@ namespace Jaltavia.EditVoicepack.DataModel
         }
 
         /// <summary>
-        /// Reads a RIFF/WAVE image: mono 8- or 16-bit PCM or IMA-ADPCM, with its markers in
-        /// position order.
+        /// Reads a RIFF/WAVE image: mono 16-bit PCM or IMA-ADPCM, with its markers in position
+        /// order.
         /// </summary>
         public WaveFile(byte[] pcmWaveData)
             : this()
         {
             var cuePositions = new Dictionary<int, int>();
             var labels = new Dictionary<int, string>();
-            int format = 0, bitsPerSample = 0, blockAlign = 0, sampleCount = -1;
+            int format = 0, blockAlign = 0, sampleCount = 0;
             byte[] data = null;
             var reader = new BinaryReader(new MemoryStream(pcmWaveData));
             reader.BaseStream.Position = 12;
@@ -62,7 +62,6 @@ namespace Jaltavia.EditVoicepack.DataModel
                         this.SamplesPerSecond = reader.ReadUInt32();
                         reader.ReadInt32();
                         blockAlign = reader.ReadInt16();
-                        bitsPerSample = reader.ReadInt16();
                         break;
                     case "fact":
                         sampleCount = reader.ReadInt32();
@@ -100,10 +99,6 @@ namespace Jaltavia.EditVoicepack.DataModel
             if (format == AdpcmFormat)
             {
                 this.RawData = DecodeAdpcm(data, blockAlign, sampleCount);
-            }
-            else if (bitsPerSample == 8)
-            {
-                this.RawData = data.Select(b => (short)((b - 128) << 8)).ToArray();
             }
             else
             {
@@ -156,29 +151,20 @@ namespace Jaltavia.EditVoicepack.DataModel
         }
 
         /// <summary>
-        /// A PCM RIFF/WAVE image (8 or 16 bits per sample) of the samples.
+        /// A 16-bit PCM RIFF/WAVE image of the samples; the callers ask for 16 bits per sample.
         /// </summary>
         public static byte[] GetPCMWaveData(uint samplesPerSecond, int bitsPerSample, short[] rawData)
         {
-            byte[] data;
-            if (bitsPerSample == 8)
-            {
-                data = rawData.Select(s => (byte)((s >> 8) + 128)).ToArray();
-            }
-            else
-            {
-                data = new byte[rawData.Length * 2];
-                Buffer.BlockCopy(rawData, 0, data, 0, data.Length);
-            }
-            var blockAlign = (short)(bitsPerSample / 8);
+            var data = new byte[rawData.Length * 2];
+            Buffer.BlockCopy(rawData, 0, data, 0, data.Length);
             return WriteWave(w =>
             {
                 w.Write((short)1);
                 w.Write((short)1);
                 w.Write(samplesPerSecond);
-                w.Write(samplesPerSecond * (uint)blockAlign);
-                w.Write(blockAlign);
-                w.Write((short)bitsPerSample);
+                w.Write(samplesPerSecond * 2);
+                w.Write((short)2);
+                w.Write((short)16);
             }, rawData.Length, data, null);
         }
 
@@ -310,7 +296,7 @@ namespace Jaltavia.EditVoicepack.DataModel
                     samples.Add(DecodeAdpcmNibble(data[i] >> 4, ref predictor, ref index));
                 }
             }
-            return samples.Take(sampleCount < 0 ? samples.Count : sampleCount).ToArray();
+            return samples.Take(sampleCount).ToArray();
         }
 
         private static short DecodeAdpcmNibble(int nibble, ref int predictor, ref int index)

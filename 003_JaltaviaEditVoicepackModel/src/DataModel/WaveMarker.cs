@@ -26,27 +26,13 @@ namespace Jaltavia.EditVoicepack.DataModel
         public string Name
         {
             get { return name; }
-            set
-            {
-                if (name != value)
-                {
-                    name = value;
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Name)));
-                }
-            }
+            set { PropertyChange.Set(this, PropertyChanged, ref name, value); }
         }
 
         public int Position
         {
             get { return position; }
-            set
-            {
-                if (position != value)
-                {
-                    position = value;
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Position)));
-                }
-            }
+            set { PropertyChange.Set(this, PropertyChanged, ref position, value); }
         }
     }
 }

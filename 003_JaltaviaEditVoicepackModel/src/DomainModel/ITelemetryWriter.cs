@@ -14,20 +14,7 @@ namespace Jaltavia.EditVoicepack.DomainModel
 
         void TrackPageView(string name, TimeSpan viewDuration, IDictionary<string, string> properties, IDictionary<string, double> metrics);
 
-        void TrackTraceVerbose(string message, IDictionary<string, string> properties, IDictionary<string, double> metrics);
-
         void TrackTraceInformation(string message, IDictionary<string, string> properties, IDictionary<string, double> metrics);
-
-        void TrackTraceWarning(string message, IDictionary<string, string> properties, IDictionary<string, double> metrics);
-
-        void TrackTraceError(string message, IDictionary<string, string> properties, IDictionary<string, double> metrics);
-
-        void TrackTraceCritical(string message, IDictionary<string, string> properties, IDictionary<string, double> metrics);
-
-        /// <summary>
-        /// Adds a folder's files to what a support upload contains.
-        /// </summary>
-        void CollectFolderInCaseOfError(string path, string pattern, bool recursive);
 
         /// <summary>
         /// Adds a file to what a support upload contains.

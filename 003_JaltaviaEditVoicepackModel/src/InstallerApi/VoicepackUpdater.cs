@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
@@ -107,8 +106,6 @@ namespace Jaltavia.EditVoicepack.InstallerApi
             }
         }
 
-        private static string GetAppliedFile(string folder) => Path.Combine(folder, "EditVoicepack.applied");
-
         /// <summary>
         /// The entry played <paramref name="tempo"/> times as fast and, for an extra variation,
         /// resampled to <paramref name="pitch"/> times the pitch; the entry itself when neither changes.
@@ -189,13 +186,13 @@ namespace Jaltavia.EditVoicepack.InstallerApi
                         this.Report(50 + (i * 50 / updates.Count), "Updating " + folders[i] + "...");
                         updates[i]();
                     }
-                    foreach (var folder in deselected.Where(folder => SystemAccess.FileExists(GetAppliedFile(folder))))
+                    foreach (var folder in deselected.Where(folder => SystemAccess.FileExists(FlightSimInfo.GetAppliedFile(folder))))
                     {
                         this.Report(100, "Restoring the original voice pack of " + folder + "...");
                         var fsi = new FlightSimInfo(folder);
                         SystemAccess.CopyFile(fsi.OriginalGvpBackupFullPath, fsi.GvpFullPath, true);
                         SystemAccess.DeleteFile(fsi.OriginalGvpBackupFullPath);
-                        SystemAccess.DeleteFile(GetAppliedFile(folder));
+                        SystemAccess.DeleteFile(FlightSimInfo.GetAppliedFile(folder));
                     }
                     this.Report(100, "The voice pack is updated.");
                 }
@@ -282,7 +279,7 @@ namespace Jaltavia.EditVoicepack.InstallerApi
                 GvpHandler.Write(newGvpPath, voiceNames, gvpIdentifiers);
                 SystemAccess.CopyFile(newGvpPath, fsi.GvpFullPath, true);
                 SystemAccess.DeleteFile(newGvpPath);
-                SystemAccess.WriteAllText(GetAppliedFile(fsi.FlightSimulatorFolder), (isLicensed ? AppliedEditVoicepack.EditVoicepack : AppliedEditVoicepack.E3EditVoicepack).ToString());
+                SystemAccess.WriteAllText(FlightSimInfo.GetAppliedFile(fsi.FlightSimulatorFolder), (isLicensed ? AppliedEditVoicepack.EditVoicepack : AppliedEditVoicepack.E3EditVoicepack).ToString());
                 if (updateAirlinesCfg)
                 {
                     AddCallSigns(fsi.AirlinesCfgFile, callSigns);

@@ -15,7 +15,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions;
 using Jaltavia.EditVoicepack.DomainModel.TroubleShoot;
@@ -86,18 +85,18 @@ namespace Jaltavia.EditVoicepack.DataModel.Gvp
         public static void Write(string path, IEnumerable<string> voiceNames, IEnumerable<GvpIdentifier> identifiers)
         {
             var identifierList = identifiers.ToList();
-            var entries = identifierList.SelectMany(i => Enumerable.Range(0, i.Count).SelectMany(v => i[v].Voices));
+            IEnumerable<GvpSoundAndPhrase> Entries(GvpIdentifier identifier) => Enumerable.Range(0, identifier.Count).SelectMany(v => identifier[v].Voices);
             using (var stream = SystemAccess.CreateFileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.None))
             using (var writer = new BinaryWriter(stream, Encoding.UTF8))
             {
                 writer.Write(Magic);
                 writer.Write(Version);
                 writer.Write(0L);
-                var stored = new Queue<(long Offset, string Hash)>();
-                foreach (var entry in entries)
+                var offsets = new Queue<long>();
+                foreach (var entry in identifierList.SelectMany(Entries))
                 {
                     var data = entry.GetWaveData();
-                    stored.Enqueue(data == null ? (0L, string.Empty) : (stream.Position, GetHash(data)));
+                    offsets.Enqueue(data == null ? 0L : stream.Position);
                     if (data != null)
                     {
                         writer.Write(data.Length);
@@ -115,24 +114,15 @@ namespace Jaltavia.EditVoicepack.DataModel.Gvp
                     writer.Write(identifier.Id);
                     writer.Write(identifier.Text);
                     writer.Write(identifier.Count);
-                    foreach (var entry in Enumerable.Range(0, identifier.Count).SelectMany(v => identifier[v].Voices))
+                    foreach (var entry in Entries(identifier))
                     {
-                        var (offset, hash) = stored.Dequeue();
                         writer.Write(entry.Phrase);
-                        writer.Write(offset);
-                        writer.Write(hash);
+                        writer.Write(offsets.Dequeue());
+                        writer.Write(entry.WaveFileHash);
                     }
                 }
                 stream.Position = 8;
                 writer.Write(tableOffset);
-            }
-        }
-
-        internal static string GetHash(byte[] data)
-        {
-            using (var sha1 = SHA1.Create())
-            {
-                return string.Concat(sha1.ComputeHash(data).Select(b => b.ToString("x2")));
             }
         }
     }

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using Jaltavia.EditVoicepack.DomainModel.TroubleShoot;
 
 namespace Jaltavia.EditVoicepack.DataModel.Gvp
@@ -24,7 +26,10 @@ namespace Jaltavia.EditVoicepack.DataModel.Gvp
             {
                 this.waveData = WaveFile.GetAdpcmWaveData(waveFile.SamplesPerSecond, waveFile.RawData, waveFile.WaveMarkers);
                 this.SoundOffset = -1;
-                this.WaveFileHash = GvpHandler.GetHash(this.waveData);
+                using (var sha1 = SHA1.Create())
+                {
+                    this.WaveFileHash = string.Concat(sha1.ComputeHash(this.waveData).Select(b => b.ToString("x2")));
+                }
             }
         }
 

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Jaltavia.EditVoicepack.DataModel;
 
 namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
 {
@@ -34,7 +35,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
         public string Title
         {
             get { return title; }
-            internal set { Set(ref title, value, nameof(Title)); }
+            internal set { PropertyChange.Set(this, PropertyChanged, ref title, value); }
         }
 
         /// <summary>
@@ -43,16 +44,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
         public string AtcAirline
         {
             get { return atcAirline; }
-            internal set { Set(ref atcAirline, value, nameof(AtcAirline)); }
-        }
-
-        private void Set(ref string field, string value, string propertyName)
-        {
-            if (field != value)
-            {
-                field = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            }
+            internal set { PropertyChange.Set(this, PropertyChanged, ref atcAirline, value); }
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using Jaltavia.EditVoicepack.DataModel;
 
 namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
 {
@@ -28,7 +29,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
         public string AtcType
         {
             get { return atcType; }
-            internal set { Set(ref atcType, value, nameof(AtcType)); }
+            internal set { PropertyChange.Set(this, PropertyChanged, ref atcType, value); }
         }
 
         /// <summary>
@@ -37,7 +38,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
         public string AtcModel
         {
             get { return atcModel; }
-            internal set { Set(ref atcModel, value, nameof(AtcModel)); }
+            internal set { PropertyChange.Set(this, PropertyChanged, ref atcModel, value); }
         }
 
         internal List<AircraftCfgEntry> Entries { get; } = new List<AircraftCfgEntry>();
@@ -83,15 +84,6 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
         private static string Value(Dictionary<string, string> section, string key)
         {
             return section != null && section.TryGetValue(key, out var value) && value.Length > 0 ? value : null;
-        }
-
-        private void Set(ref string field, string value, string propertyName)
-        {
-            if (field != value)
-            {
-                field = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            }
         }
     }
 }

@@ -27,7 +27,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
 
         public override int GetHashCode()
         {
-            return StringComparer.OrdinalIgnoreCase.GetHashCode(StringIdentifier ?? "") ^ (int)GvpContentIdentifier;
+            return StringComparer.OrdinalIgnoreCase.GetHashCode(StringIdentifier) ^ (int)GvpContentIdentifier;
         }
     }
 }

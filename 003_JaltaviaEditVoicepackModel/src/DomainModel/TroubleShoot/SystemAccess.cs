@@ -104,11 +104,6 @@ namespace Jaltavia.EditVoicepack.DomainModel.TroubleShoot
             File.Delete(MapPath(path));
         }
 
-        public static DateTime GetLastWriteTimeUtc(string path)
-        {
-            return File.GetLastWriteTimeUtc(MapPath(path));
-        }
-
         /// <summary>
         /// A registry value as a string, or null where the key or value does not exist
         /// (always null on a system without a registry).

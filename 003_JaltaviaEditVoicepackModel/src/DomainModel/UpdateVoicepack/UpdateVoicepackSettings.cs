@@ -18,7 +18,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.UpdateVoicepack
     public class UpdateVoicepackSettings : INotifyPropertyChanged, IDisposable
     {
         private static readonly string UserFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Jaltavia", "EditVoicepack", "UpdateVoicepackUser.xml");
-        private static readonly string DataFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Jaltavia", "EditVoicepack", "UpdateVoicepackData.xml");
+        private static readonly string DataFile = Path.Combine(FileDataMapper.DataFolder, "UpdateVoicepackData.xml");
 
         private readonly UpdateVoicepackSettingsSaveType saveType;
         private bool changeSettings;
@@ -56,7 +56,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.UpdateVoicepack
         public bool ChangeSettings
         {
             get { return changeSettings; }
-            set { Set(ref changeSettings, value, nameof(ChangeSettings)); }
+            set { PropertyChange.Set(this, PropertyChanged, ref changeSettings, value); }
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.UpdateVoicepack
         public bool UpdateAirlinesCfg
         {
             get { return updateAirlinesCfg; }
-            set { Set(ref updateAirlinesCfg, value, nameof(UpdateAirlinesCfg)); }
+            set { PropertyChange.Set(this, PropertyChanged, ref updateAirlinesCfg, value); }
         }
 
         public IList<UpdateVoicepackVoiceSet> VoiceSets { get; }
@@ -110,15 +110,6 @@ namespace Jaltavia.EditVoicepack.DomainModel.UpdateVoicepack
         private static XElement FindVoiceSet(XElement data, GvpHandler gvpHandler)
         {
             return data?.Elements("VoiceSet").FirstOrDefault(voiceSet => (string)voiceSet.Attribute("gvpContentIdentifier") == gvpHandler.GvpContentIdentifier.ToString());
-        }
-
-        private void Set(ref bool field, bool value, string propertyName)
-        {
-            if (field != value)
-            {
-                field = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            }
         }
     }
 }

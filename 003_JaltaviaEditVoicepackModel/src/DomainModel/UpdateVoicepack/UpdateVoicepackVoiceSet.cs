@@ -54,7 +54,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.UpdateVoicepack
         public int NumberOfVariationsFor32BitSimulators
         {
             get { return numberOfVariationsFor32BitSimulators; }
-            set { Set(ref numberOfVariationsFor32BitSimulators, value, nameof(NumberOfVariationsFor32BitSimulators)); }
+            set { PropertyChange.Set(this, PropertyChanged, ref numberOfVariationsFor32BitSimulators, value); }
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.UpdateVoicepack
         public int NumberOfVariationsFor64BitSimulators
         {
             get { return numberOfVariationsFor64BitSimulators; }
-            set { Set(ref numberOfVariationsFor64BitSimulators, value, nameof(NumberOfVariationsFor64BitSimulators)); }
+            set { PropertyChange.Set(this, PropertyChanged, ref numberOfVariationsFor64BitSimulators, value); }
         }
 
         internal XElement ToXml()
@@ -74,15 +74,6 @@ namespace Jaltavia.EditVoicepack.DomainModel.UpdateVoicepack
                 new XAttribute("variations64", NumberOfVariationsFor64BitSimulators),
                 TargetFlightSimulators.Select(fsi => new XElement("Target", new XAttribute("folder", fsi.FlightSimulatorFolder))),
                 VoiceSources.Select(voice => new XElement("Voice", new XAttribute("name", voice.Name), new XAttribute("tempo", voice.Tempo))));
-        }
-
-        private void Set(ref int field, int value, string propertyName)
-        {
-            if (field != value)
-            {
-                field = value;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Jaltavia.EditVoicepack.DataModel;
 
 namespace Jaltavia.EditVoicepack.DomainModel.UpdateVoicepack
 {
@@ -30,14 +31,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.UpdateVoicepack
         public float Tempo
         {
             get { return tempo; }
-            set
-            {
-                if (tempo != value)
-                {
-                    tempo = value;
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Tempo)));
-                }
-            }
+            set { PropertyChange.Set(this, PropertyChanged, ref tempo, value); }
         }
     }
 }
