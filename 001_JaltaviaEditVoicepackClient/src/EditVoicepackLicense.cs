@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Jaltavia.EditVoicepack.Client.Properties;
@@ -55,19 +54,17 @@ namespace Jaltavia.EditVoicepack.Client
         public static Exception ConfiguredLicenseKeyError { get; private set; }
 
         /// <summary>
-        /// The setter throws for a key that is not valid and then changes nothing. A valid key
-        /// (white space removed) is stored in the user settings, and PropertyChanged is raised for
-        /// all properties.
+        /// The setter throws for a key that is not valid and then changes nothing. A valid key is
+        /// stored in the user settings, and PropertyChanged is raised for all properties.
         /// </summary>
         public string LicenseKey
         {
             get => this.licenseKey;
             set
             {
-                var key = new string(value.Where(c => !char.IsWhiteSpace(c)).ToArray());
-                this.license = Verify(key);
-                this.licenseKey = key;
-                Settings.Default.LicenseKey = key;
+                this.license = Verify(value);
+                this.licenseKey = value;
+                Settings.Default.LicenseKey = value;
                 Settings.Default.Save();
                 this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
             }

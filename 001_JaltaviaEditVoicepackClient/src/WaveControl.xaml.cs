@@ -82,7 +82,6 @@ namespace Jaltavia.EditVoicepack.Client
             {
                 WeakPropertyChangedEventManager.RemoveListener(this.hookedWaveFile, this);
                 WeakPropertyChangedEventManager.RemoveListener(this.hookedWaveFile.WaveMarkers, this);
-                WeakCollectionChangedEventManager.RemoveListener(this.hookedWaveFile.WaveMarkers, this);
             }
             this.hookedWaveFile = this.WaveFile;
             if (this.hookedWaveFile != null)
@@ -91,7 +90,6 @@ namespace Jaltavia.EditVoicepack.Client
                 // The markers are redrawn when one is added, removed, moved or (de)selected.
                 this.hookedWaveFile.WaveMarkers.RelayMemberPropertyChanged = true;
                 WeakPropertyChangedEventManager.AddListener(this.hookedWaveFile.WaveMarkers, this);
-                WeakCollectionChangedEventManager.AddListener(this.hookedWaveFile.WaveMarkers, this);
             }
         }
 

@@ -30,13 +30,11 @@ var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseUrls("http://127.0.0.1:5080");
 var app = builder.Build();
 
-// Update check: <updatecheckurl><client version>?OSVersion=...; no newer version, and the tables
-// the client reads distributed modification updates from, with a query-only SAS each.
-app.MapGet("/{version}", (string version) => new ProductUpdate
+// Update check: <updatecheckurl><client version>?OSVersion=...; no new features (no newer
+// version), and the tables the client reads distributed modification updates from, with a
+// query-only SAS each.
+app.MapGet("/{version}", () => new ProductUpdate
 {
-    Version = version,
-    NewFeatures = [],
-    ServerTime = DateTime.UtcNow,
     ModificationUpdateParameters = updateTables.Select(t => new ModificationUpdateParameters
     {
         VoiceSourceIdentifier = t.Key,
@@ -54,11 +52,9 @@ app.MapGet("/api/v1/DirectUris", () => new[]
 {
     new DirectUri { Id = DirectUri.HomepageUriId, Uri = "https://editvoicepack.example/" },
     new DirectUri { Id = DirectUri.DownloadUriId, Uri = "https://editvoicepack.example/download" },
-    new DirectUri { Id = DirectUri.TutorialsUriId, Uri = "https://editvoicepack.example/tutorials" },
     new DirectUri { Id = DirectUri.SupportUriId, Uri = "https://editvoicepack.example/support" },
     new DirectUri { Id = DirectUri.ForumUriId, Uri = "https://editvoicepack.example/forum" },
-    new DirectUri { Id = DirectUri.SupportEmailUriId, Uri = "mailto:support@helpdesk.example" },
-    new DirectUri { Id = DirectUri.BuyLicenseUriId, Uri = "https://editvoicepack.example/purchase" }
+    new DirectUri { Id = DirectUri.SupportEmailUriId, Uri = "mailto:support@helpdesk.example" }
 });
 
 // A write-only SAS URL for one new blob, where the client puts the troubleshooting ZIP.

@@ -23,7 +23,6 @@ namespace Jaltavia.EditVoicepack.Client.BasicUI
 
         public Exception Exception
         {
-            get { return exceptionControl.Exception; }
             set { exceptionControl.Exception = value; }
         }
 

@@ -9,24 +9,15 @@ namespace Jaltavia.EditVoicepack.Client.WeakEvents
     {
         /// <summary>
         /// Delivers PropertyChanged without the source holding strong references to listeners.
-        /// Sources that are not INotifyPropertyChanged are ignored.
         /// </summary>
         protected override void StartListening(object source)
         {
-            INotifyPropertyChanged observer = source as INotifyPropertyChanged;
-            if (observer != null)
-            {
-                observer.PropertyChanged += PropertyChangedHandler;
-            }
+            ((INotifyPropertyChanged)source).PropertyChanged += PropertyChangedHandler;
         }
 
         protected override void StopListening(object source)
         {
-            INotifyPropertyChanged observer = source as INotifyPropertyChanged;
-            if (observer != null)
-            {
-                observer.PropertyChanged -= PropertyChangedHandler;
-            }
+            ((INotifyPropertyChanged)source).PropertyChanged -= PropertyChangedHandler;
         }
 
         void PropertyChangedHandler(object sender, PropertyChangedEventArgs e)

@@ -17,7 +17,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.Search
 
 		public DoubleMetaphone(string word)
 		{
-			var w = (word ?? string.Empty).ToUpperInvariant();
+			var w = word.ToUpperInvariant();
 			var primary = new StringBuilder();
 			var alternate = new StringBuilder();
 			var i = SilentFirstLetterStarts.Any(s => w.StartsWith(s, StringComparison.Ordinal)) ? 1 : 0;
