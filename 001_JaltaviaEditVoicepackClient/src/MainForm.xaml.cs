@@ -76,7 +76,7 @@ namespace Jaltavia.EditVoicepack.Client
             InitializeComponent();
 
             // The tree's selection and the list's double-click both raise this one routed event.
-            AddHandler(NavigatorView.DisplayedNodeChangedEvent, new RoutedEventHandler(DisplayedNodeChanged));
+            AddHandler(NavigatorView.DisplayedNodeChangedEvent, new RoutedPropertyChangedEventHandler<PModMyItem>(DisplayedNodeChanged));
 
             DataContextChanged += (sender, args) =>
             {

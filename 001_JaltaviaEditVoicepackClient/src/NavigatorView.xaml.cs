@@ -88,7 +88,7 @@ namespace Jaltavia.EditVoicepack.Client
             if (firstPmodMyItem != null) this.SelectedItem = firstPmodMyItem;
         }
         public static readonly RoutedEvent DisplayedNodeChangedEvent = EventManager.RegisterRoutedEvent("DisplayedNodeChanged",
-                 RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(NavigatorView));
+                 RoutingStrategy.Bubble, typeof(RoutedPropertyChangedEventHandler<Jaltavia.EditVoicepack.Client.PresentationModel.PModMyItem>), typeof(NavigatorView));
 
         internal event RoutedPropertyChangedEventHandler<Jaltavia.EditVoicepack.Client.PresentationModel.PModMyItem> DisplayedNodeChanged
         {

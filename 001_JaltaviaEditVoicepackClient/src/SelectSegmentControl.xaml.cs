@@ -180,9 +180,8 @@ namespace Jaltavia.EditVoicepack.Client
           if (header.Role != GridViewColumnHeaderRole.Padding)
           {
             // The header text must equal a property name ("Phrase", "Identifier", "Variation")
-            // that is present in SortDescriptions. Identifier rows sort by their text.
+            // that is present in SortDescriptions.
             string sortBy = header.Column.Header as string;
-            if (sortBy == "Identifier") sortBy = "Identifier.Text";
 
             ListSortDirection direction = ListSortDirection.Ascending;
 
@@ -194,7 +193,7 @@ namespace Jaltavia.EditVoicepack.Client
               direction = ListSortDirection.Descending;
 
             // enforce secondary sorting by variation
-            if (sortBy == "Identifier.Text")
+            if (sortBy == "Identifier")
             {
               // Variation in the chosen direction goes to the front first, and Identifier is then
               // inserted before it. This leaves Identifier primary and Variation secondary.
@@ -281,8 +280,8 @@ namespace Jaltavia.EditVoicepack.Client
       // ascending Phrase the default primary sort.
       List.Items.SortDescriptions.Add(new SortDescription("Phrase", ListSortDirection.Ascending));
       List.Items.SortDescriptions.Add(new SortDescription("Phrase", ListSortDirection.Descending));
-      List.Items.SortDescriptions.Add(new SortDescription("Identifier.Text", ListSortDirection.Ascending));
-      List.Items.SortDescriptions.Add(new SortDescription("Identifier.Text", ListSortDirection.Descending));
+      List.Items.SortDescriptions.Add(new SortDescription("Identifier", ListSortDirection.Ascending));
+      List.Items.SortDescriptions.Add(new SortDescription("Identifier", ListSortDirection.Descending));
       List.Items.SortDescriptions.Add(new SortDescription("Variation", ListSortDirection.Ascending));
       List.Items.SortDescriptions.Add(new SortDescription("Variation", ListSortDirection.Descending));
     }

@@ -395,8 +395,8 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
         /// <summary>
         /// Lists every variation of every identifier in the GVP handlers used by exportable
-        /// modifications. A variation counts as included only when some included modification
-        /// forces that exact identifier and index.
+        /// modifications. A variation counts as included (it stays in the voice pack) unless some
+        /// included modification forces that exact identifier and index, replacing it.
         /// </summary>
         private IEnumerable<CsvExportableVariation> ExportableVariations
         {
@@ -412,7 +412,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                             var isExcluded = !includedModifications.Contains(new Tuple<string, int>(id.Text, variationIndex));
                             // The index is only reported when an identifier has more than one
                             // variation; a single one gets null.
-                            yield return new CsvExportableVariation(id, id[variationIndex], (id.Count > 1) ? variationIndex : (int?)null, !isExcluded);
+                            yield return new CsvExportableVariation(id, id[variationIndex], (id.Count > 1) ? variationIndex : (int?)null, isExcluded);
                         }
                     }
                 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -5,9 +6,9 @@ namespace Jaltavia.EditVoicepack.DataModel.Gvp
 {
     /// <summary>
     /// One token of a voice pack (e.g. "AIRLINE SPEED BIRD", "AGNT_AC_IFR_CLEARANCE") with its
-    /// alternative recordings (variations).
+    /// alternative recordings (variations). Identifiers sort by their text.
     /// </summary>
-    public class GvpIdentifier
+    public class GvpIdentifier : IComparable
     {
         private readonly GvpVariation[] variations;
 
@@ -31,5 +32,7 @@ namespace Jaltavia.EditVoicepack.DataModel.Gvp
         public int Count => this.variations.Length;
 
         public GvpVariation this[int variation] => this.variations[variation];
+
+        public int CompareTo(object obj) => string.Compare(this.Text, (obj as GvpIdentifier)?.Text, StringComparison.CurrentCulture);
     }
 }
