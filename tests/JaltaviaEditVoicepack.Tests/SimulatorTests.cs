@@ -31,6 +31,20 @@ namespace Jaltavia.EditVoicepack.Tests
         }
 
         [Fact]
+        public void Reload_ListsAnInstallationAddedByHandInALaterRun()
+        {
+            var folder = StandIn.CopyTo(Path.Combine(machine, "FlightSimulator"));
+            var instances = FlightSimInfo.GetFlightSimulatorInstances();
+            instances.Add(new FlightSimInfo(folder));
+            // A later run starts with an empty list.
+            instances.Clear();
+
+            FlightSimInfo.ReloadFlightSimulatorInstances();
+
+            Assert.Equal(folder, Assert.Single(instances).FlightSimulatorFolder);
+        }
+
+        [Fact]
         public void Monitor_ListsWhatTheStandInAircraftNeed_AndFollowsAChangedAircraftCfg()
         {
             var folder = StandIn.CopyTo(Path.Combine(machine, "FlightSimulator"));

@@ -142,13 +142,49 @@ namespace Jaltavia.EditVoicepack.Tests
         }
 
         [Fact]
-        public void Update_WithAirlinesCfg_AddsTheTelephonyCallSigns()
+        public void Update_OfANonSourceInstallation_UsingTheVoiceSet_GetsTheSourcesVoices_ElseKeepsItsOwn()
         {
+            var fs9 = Path.Combine(machine, "FS9");
+            Directory.CreateDirectory(fs9);
+            File.WriteAllText(Path.Combine(fs9, "fs9.exe"), string.Empty);
+            GvpHandler.Write(Path.Combine(fs9, "voicepack.gvp"), new[] { "Voice 1 (FS9)" }, new GvpIdentifier[0]);
+            var fs9Gvp = File.ReadAllBytes(Path.Combine(fs9, "voicepack.gvp"));
+            FlightSimInfo.GetFlightSimulatorInstances().Add(new FlightSimInfo(fs9));
+            AddTelephony("KOALA AIR");
+
+            Update(folder: fs9);
+
+            var written = new GvpHandler(Path.Combine(fs9, "voicepack.gvp"), GvpContentIdentifier.FS9);
+            Assert.Equal(storage.GvpHandler.Voices, written.Voices);
+            Assert.Equal(storage.GvpHandler.Identifiers["AIRLINE DELTA"][0][1].WaveFileHash, written.Identifiers["AIRLINE DELTA"][0][1].WaveFileHash);
+            Assert.NotNull(written.Identifiers["AIRLINE KOALA AIR"]);
+
+            var settings = new UpdateVoicepackSettings(new[] { storage }, UpdateVoicepackSettingsSaveType.UserOnly);
+            settings.VoiceSets[0].TargetFlightSimulators.Clear();
+            settings.Save(UpdateVoicepackSettingsSaveType.DataOnly);
+            Update(folder: fs9);
+
+            Assert.Equal(fs9Gvp, File.ReadAllBytes(Path.Combine(fs9, "voicepack.gvp")));
+        }
+
+        [Fact]
+        public void Update_WithAirlinesCfg_AddsTheCallSignsAfterTheHighestSection_AndDeselectingRestoresTheFile()
+        {
+            var airlinesCfg = Path.Combine(installation, "airlines.cfg");
+            File.WriteAllText(airlinesCfg, "[airline.0]\r\ncallsign=SPEED BIRD\r\n\r\n[airline.5]\r\ncallsign=DELTA\r\n");
+            var original = File.ReadAllBytes(airlinesCfg);
             AddTelephony("KOALA AIR");
 
             Update(updateAirlinesCfg: true);
+            Update(updateAirlinesCfg: true);
 
-            Assert.Contains("callsign=KOALA AIR", File.ReadAllLines(Path.Combine(installation, "airlines.cfg")));
+            var lines = File.ReadAllLines(airlinesCfg);
+            Assert.Equal(new[] { "[airline.6]", "callsign=KOALA AIR" }, lines.SkipWhile(line => line != "[airline.6]").Take(2));
+            Assert.Single(lines, "callsign=KOALA AIR");
+
+            Update(selected: false);
+
+            Assert.Equal(original, File.ReadAllBytes(airlinesCfg));
         }
 
         [Fact]

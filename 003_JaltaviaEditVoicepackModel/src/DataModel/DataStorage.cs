@@ -221,7 +221,7 @@ namespace Jaltavia.EditVoicepack.DataModel
         /// <summary>
         /// The installation whose voice pack supplies the family's voices: a selected one first.
         /// </summary>
-        private static FlightSimInfo GetGvpSource(GvpContentIdentifier content)
+        internal static FlightSimInfo GetGvpSource(GvpContentIdentifier content)
         {
             return FlightSimInfo.GetFlightSimulatorInstances().ToList()
                 .Where(fsi => fsi.FlightSimulatorDefinition.IsGvpSource && fsi.FlightSimulatorDefinition.GvpContentIdentifier == content)

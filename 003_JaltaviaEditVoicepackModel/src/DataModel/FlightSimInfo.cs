@@ -21,11 +21,28 @@ namespace Jaltavia.EditVoicepack.DataModel
     {
         private static readonly EventedList<FlightSimInfo> instances = new EventedList<FlightSimInfo>();
         private static readonly string FallbackFile = Path.Combine(FileDataMapper.DataFolder, "FallbackFlightSimulator.txt");
+        private static readonly string AddedFile = Path.Combine(FileDataMapper.DataFolder, "AddedFlightSimulators.txt");
 
         /// <summary>
         /// The applied state at the last reload; null for an installation added since.
         /// </summary>
         private AppliedEditVoicepack? appliedAtReload;
+
+        /// <summary>
+        /// Keeps the folder of each installation added to the list by hand (not by a reload, which
+        /// sets <see cref="appliedAtReload"/> first) for later runs, one per line.
+        /// </summary>
+        static FlightSimInfo()
+        {
+            instances.ListChanged += (sender, e) =>
+            {
+                if (e.Action == ListAction.Insert && e.Item.appliedAtReload == null)
+                {
+                    var added = SystemAccess.FileExists(AddedFile) ? SystemAccess.ReadAllText(AddedFile) : string.Empty;
+                    SystemAccess.WriteAllText(AddedFile, added + e.Item.FlightSimulatorFolder + Environment.NewLine);
+                }
+            };
+        }
 
         /// <summary>
         /// The installation in <paramref name="flightSimulatorFolder"/>; throws when the folder
@@ -83,6 +100,11 @@ namespace Jaltavia.EditVoicepack.DataModel
         public string AirlinesCfgFile => Path.Combine(FlightSimulatorFolder, "airlines.cfg");
 
         /// <summary>
+        /// The copy of the original airlines.cfg the updater keeps.
+        /// </summary>
+        public string OriginalAirlinesCfgBackupFile => Path.Combine(FlightSimulatorFolder, "airlines.original.cfg");
+
+        /// <summary>
         /// Whether the voice pack is the one of an add-on that other changes would break. No such
         /// add-on is recognised.
         /// </summary>
@@ -126,9 +148,10 @@ namespace Jaltavia.EditVoicepack.DataModel
             {
                 AddIfValid(found, SystemAccess.ReadAllText(FallbackFile), null, false);
             }
-            foreach (var added in instances.Where(fsi => !fsi.IsAutoDetected))
+            var addedFolders = SystemAccess.FileExists(AddedFile) ? SystemAccess.ReadAllText(AddedFile).Split('\n') : new string[0];
+            foreach (var added in instances.Where(fsi => !fsi.IsAutoDetected).Select(fsi => fsi.FlightSimulatorFolder).Concat(addedFolders))
             {
-                AddIfValid(found, added.FlightSimulatorFolder, null, false);
+                AddIfValid(found, added, null, false);
             }
 
             for (var i = instances.Count - 1; i >= 0; i--)

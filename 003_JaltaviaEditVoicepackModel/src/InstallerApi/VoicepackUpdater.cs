@@ -15,9 +15,10 @@ namespace Jaltavia.EditVoicepack.InstallerApi
     /// <summary>
     /// Writes the saved EditVoicepack data into the simulators: each selected installation gets its
     /// original voice pack (kept once as a backup) rebuilt with the included modifications, the
-    /// saved tempos and extra variations (when it is a target of the voice set), a record of what
-    /// was applied and, when asked, the telephony call signs in airlines.cfg; installations no
-    /// longer selected get their original back. Runs in this process on a background thread and
+    /// saved tempos and extra variations (when it is a target of the voice set, from the voices of
+    /// the set's source), a record of what was applied and, when asked, the telephony call signs in
+    /// its original airlines.cfg (kept once as a backup); installations no longer selected get their
+    /// originals back. Runs in this process on a background thread and
     /// announces its properties through the SynchronizationContext current in
     /// <see cref="Execute"/> (inline without one), never before Execute returns.
     /// </summary>
@@ -130,19 +131,59 @@ namespace Jaltavia.EditVoicepack.InstallerApi
         }
 
         /// <summary>
-        /// Adds an [airline.N] section for each call sign the file does not list yet.
+        /// Writes the installation's original airlines.cfg (kept beside it the first time) with an
+        /// [airline.N] section, numbered after the highest one, for each call sign it does not list yet.
         /// </summary>
-        private static void AddCallSigns(string airlinesCfgFile, IEnumerable<string> callSigns)
+        private static void AddCallSigns(FlightSimInfo fsi, IEnumerable<string> callSigns)
         {
-            var text = SystemAccess.FileExists(airlinesCfgFile) ? SystemAccess.ReadAllText(airlinesCfgFile) : string.Empty;
+            if (!SystemAccess.FileExists(fsi.OriginalAirlinesCfgBackupFile))
+            {
+                if (SystemAccess.FileExists(fsi.AirlinesCfgFile))
+                {
+                    SystemAccess.CopyFile(fsi.AirlinesCfgFile, fsi.OriginalAirlinesCfgBackupFile, false);
+                }
+                else
+                {
+                    SystemAccess.WriteAllText(fsi.OriginalAirlinesCfgBackupFile, string.Empty);
+                }
+            }
+            var text = SystemAccess.ReadAllText(fsi.OriginalAirlinesCfgBackupFile);
             var lines = text.Split('\n').Select(line => line.Trim()).ToList();
-            var count = lines.Count(line => line.StartsWith("[airline.", StringComparison.OrdinalIgnoreCase));
+            var count = lines.Where(line => line.StartsWith("[airline.", StringComparison.OrdinalIgnoreCase))
+                .Select(line => int.TryParse(line.Substring(9).TrimEnd(']'), out var number) ? number + 1 : 0).DefaultIfEmpty(0).Max();
             var listed = new HashSet<string>(lines.Where(line => line.StartsWith("callsign=", StringComparison.OrdinalIgnoreCase)).Select(line => line.Substring(9)), StringComparer.OrdinalIgnoreCase);
             foreach (var callSign in callSigns.Where(listed.Add))
             {
                 text += Environment.NewLine + "[airline." + count++ + "]" + Environment.NewLine + "callsign=" + callSign + Environment.NewLine;
             }
-            SystemAccess.WriteAllText(airlinesCfgFile, text);
+            SystemAccess.WriteAllText(fsi.AirlinesCfgFile, text);
+        }
+
+        /// <summary>
+        /// Gives the installation back its original airlines.cfg when an update changed it.
+        /// </summary>
+        private static void RestoreAirlinesCfg(FlightSimInfo fsi)
+        {
+            if (SystemAccess.FileExists(fsi.OriginalAirlinesCfgBackupFile))
+            {
+                SystemAccess.CopyFile(fsi.OriginalAirlinesCfgBackupFile, fsi.AirlinesCfgFile, true);
+                SystemAccess.DeleteFile(fsi.OriginalAirlinesCfgBackupFile);
+            }
+        }
+
+        /// <summary>
+        /// Gives the installation back its original airlines.cfg and, when an update applied
+        /// EditVoicepack, its original voice pack.
+        /// </summary>
+        private static void Restore(FlightSimInfo fsi)
+        {
+            RestoreAirlinesCfg(fsi);
+            if (SystemAccess.FileExists(FlightSimInfo.GetAppliedFile(fsi.FlightSimulatorFolder)))
+            {
+                SystemAccess.CopyFile(fsi.OriginalGvpBackupFullPath, fsi.GvpFullPath, true);
+                SystemAccess.DeleteFile(fsi.OriginalGvpBackupFullPath);
+                SystemAccess.DeleteFile(FlightSimInfo.GetAppliedFile(fsi.FlightSimulatorFolder));
+            }
         }
 
         /// <summary>
@@ -189,10 +230,7 @@ namespace Jaltavia.EditVoicepack.InstallerApi
                     foreach (var folder in deselected.Where(folder => SystemAccess.FileExists(FlightSimInfo.GetAppliedFile(folder))))
                     {
                         this.Report(100, "Restoring the original voice pack of " + folder + "...");
-                        var fsi = new FlightSimInfo(folder);
-                        SystemAccess.CopyFile(fsi.OriginalGvpBackupFullPath, fsi.GvpFullPath, true);
-                        SystemAccess.DeleteFile(fsi.OriginalGvpBackupFullPath);
-                        SystemAccess.DeleteFile(FlightSimInfo.GetAppliedFile(folder));
+                        Restore(new FlightSimInfo(folder));
                     }
                     this.Report(100, "The voice pack is updated.");
                 }
@@ -219,12 +257,20 @@ namespace Jaltavia.EditVoicepack.InstallerApi
         /// </summary>
         private Action Prepare(FlightSimInfo fsi, bool updateAirlinesCfg, bool isLicensed, string thirdPartyModsPath)
         {
-            var original = new GvpHandler(fsi.CurrentOriginalGvpFullPath, fsi.FlightSimulatorDefinition.GvpContentIdentifier);
+            var content = fsi.FlightSimulatorDefinition.GvpContentIdentifier;
+            // An installation that uses the voice set gets the voices of its source; one that does
+            // not keeps its voices as recorded, and one that is no voice source its own voice pack.
+            var usesVoiceSet = UpdateVoicepackSettings.LoadVoiceSet(new GvpHandler(fsi.CurrentOriginalGvpFullPath, content)).TargetFlightSimulators
+                .Any(target => target.FlightSimulatorFolder == fsi.FlightSimulatorFolder);
+            var source = (usesVoiceSet ? DataStorage.GetGvpSource(content) : null) ?? fsi;
+            if (!source.FlightSimulatorDefinition.IsGvpSource)
+            {
+                return () => Restore(fsi);
+            }
+            var original = new GvpHandler(source.CurrentOriginalGvpFullPath, content);
             var storage = FileDataMapper.Load(original);
             var modifications = storage.GetAppliedModifications(false).Concat(ReadThirdPartyModifications(storage, thirdPartyModsPath)).ToList();
             var voiceSet = UpdateVoicepackSettings.LoadVoiceSet(original);
-            // An installation that does not use the voice set keeps its voices as recorded.
-            var usesVoiceSet = voiceSet.TargetFlightSimulators.Any(target => target.FlightSimulatorFolder == fsi.FlightSimulatorFolder);
             var tempos = voiceSet.VoiceSources.Select(voice => usesVoiceSet ? voice.Tempo : 1).ToList();
             var voiceCount = original.Voices.Count;
             var extraVariations = !usesVoiceSet ? 0 : Math.Max(0, Math.Min(10, fsi.FlightSimulatorDefinition.Is64Bit ? voiceSet.NumberOfVariationsFor64BitSimulators : voiceSet.NumberOfVariationsFor32BitSimulators));
@@ -282,7 +328,11 @@ namespace Jaltavia.EditVoicepack.InstallerApi
                 SystemAccess.WriteAllText(FlightSimInfo.GetAppliedFile(fsi.FlightSimulatorFolder), (isLicensed ? AppliedEditVoicepack.EditVoicepack : AppliedEditVoicepack.E3EditVoicepack).ToString());
                 if (updateAirlinesCfg)
                 {
-                    AddCallSigns(fsi.AirlinesCfgFile, callSigns);
+                    AddCallSigns(fsi, callSigns);
+                }
+                else
+                {
+                    RestoreAirlinesCfg(fsi);
                 }
             };
         }
