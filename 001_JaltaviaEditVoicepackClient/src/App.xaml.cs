@@ -9,6 +9,7 @@ using Jaltavia.EditVoicepack.Client.BasicUI;
 using Jaltavia.EditVoicepack.Client.Properties;
 using Jaltavia.EditVoicepack.DomainModel;
 using Jaltavia.EditVoicepack.DomainModel.TroubleShoot;
+using Jaltavia.EditVoicepack.InstallerApi;
 
 namespace Jaltavia.EditVoicepack.Client {
    public partial class App : Application {
@@ -48,6 +49,13 @@ namespace Jaltavia.EditVoicepack.Client {
       internal static ApplicationWindow AppWindow { get; private set; }
 
       protected override void OnStartup(StartupEventArgs e) {
+         // The elevated copy that an update of a protected installation starts runs that update
+         // and exits.
+         if (e.Args.Length == 2 && e.Args[0] == VoicepackUpdater.ElevatedUpdateSwitch) {
+            VoicepackUpdater.ExecuteElevated(e.Args[1]);
+            Shutdown();
+            return;
+         }
          var lookingForTroubleshootFolderArgument = false;
          // "/troubleshoot" takes the next argument that does not start with "/" as the folder;
          // with "/troubleshoot /x D:\t" the folder is D:\t. When the value is repeated, the last

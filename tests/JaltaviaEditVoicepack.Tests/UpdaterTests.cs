@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using Jaltavia.EditVoicepack.DataModel;
 using Jaltavia.EditVoicepack.DataModel.Gvp;
 using Jaltavia.EditVoicepack.DomainModel;
@@ -207,6 +208,27 @@ namespace Jaltavia.EditVoicepack.Tests
 
             Assert.IsType<UpdateVoicepackException>(updater.UpdateError);
             Assert.False(updater.IsCompleted);
+        }
+
+        [Fact]
+        public void ElevatedCopy_RunsTheUpdateItIsHanded_AndHandsBackItsError()
+        {
+            AddTelephony("KOALA AIR");
+            new FileDataMapper().Save(storage, includeBackup: true, isLicensed: true);
+            var arguments = Path.Combine(machine, "arguments.xml");
+            Func<string, string> execute = folder =>
+            {
+                File.WriteAllText(arguments, new XElement("ElevatedUpdate", new XAttribute("primary", installation), new XAttribute("updateAirlinesCfg", true),
+                    new XAttribute("isLicensed", true), new XAttribute("troubleShootFolder", machine), new XElement("Selected", folder)).ToString());
+                VoicepackUpdater.ExecuteElevated(arguments);
+                return File.ReadAllText(arguments + ".result");
+            };
+
+            Assert.Equal(string.Empty, execute(installation));
+            Assert.Equal("Koala air", new GvpHandler(GvpPath, GvpContentIdentifier.FS9).Identifiers["AIRLINE KOALA AIR"][0][0].Phrase);
+            Assert.Contains("callsign=KOALA AIR", File.ReadAllLines(Path.Combine(installation, "airlines.cfg")));
+
+            Assert.StartsWith("The folder \"" + machine + "\" does not contain a supported flight simulator", execute(machine));
         }
 
         /// <summary>

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using Jaltavia.EditVoicepack.DataModel;
@@ -18,7 +21,8 @@ namespace Jaltavia.EditVoicepack.InstallerApi
     /// saved tempos and extra variations (when it is a target of the voice set, from the voices of
     /// the set's source), a record of what was applied and, when asked, the telephony call signs in
     /// its original airlines.cfg (kept once as a backup); installations no longer selected get their
-    /// originals back. Runs in this process on a background thread and
+    /// originals back. Runs on a background thread, in this process or, when an installation it
+    /// writes requires elevation, in an elevated copy of the program that it waits for, and
     /// announces its properties through the SynchronizationContext current in
     /// <see cref="Execute"/> (inline without one), never before Execute returns.
     /// </summary>
@@ -28,6 +32,12 @@ namespace Jaltavia.EditVoicepack.InstallerApi
         /// Added to the phrase text of the modified messages when not licensed.
         /// </summary>
         internal const string EvaluationReference = " (EditVoicepack evaluation: https://homepage.example)";
+
+        /// <summary>
+        /// The command-line switch, followed by the arguments file, with which the program runs as
+        /// the elevated copy (<see cref="ExecuteElevated"/>).
+        /// </summary>
+        public const string ElevatedUpdateSwitch = "/elevatedupdate";
 
         private readonly string flightSimulatorFolder;
         private readonly object startLock = new object();
@@ -80,9 +90,9 @@ namespace Jaltavia.EditVoicepack.InstallerApi
         }
 
         /// <summary>
-        /// Starts the update of the installations in <paramref name="flightSimulatorFolders"/>. In
-        /// this process there is no window to own or keep silent (<paramref name="hWndParent"/>,
-        /// <paramref name="isSilent"/>); the tempos come from the saved settings, not from the legacy
+        /// Starts the update of the installations in <paramref name="flightSimulatorFolders"/>.
+        /// <paramref name="hWndParent"/> owns the elevation prompt; there is no window to keep
+        /// silent (<paramref name="isSilent"/>); the tempos come from the saved settings, not from the legacy
         /// acceleration level (<paramref name="unknownInt"/>), and <paramref name="unknownBool"/> is
         /// ignored. <paramref name="thirdPartyModsPath"/> is the list of third-party modification
         /// files the client wrote.
@@ -101,10 +111,32 @@ namespace Jaltavia.EditVoicepack.InstallerApi
                     lock (this.startLock)
                     {
                     }
-                    this.Run(updateAirlinesCfg, folders, deselected, isLicensed, thirdPartyModsPath);
+                    this.Run(hWndParent, updateAirlinesCfg, folders, deselected, isLicensed, thirdPartyModsPath);
                 })
                 { IsBackground = true }.Start();
             }
+        }
+
+        /// <summary>
+        /// The elevated copy's part: runs the update that <paramref name="argumentsFile"/> describes
+        /// in this process and writes its error's text (empty after success) into the file's
+        /// ".result" beside it.
+        /// </summary>
+        public static void ExecuteElevated(string argumentsFile)
+        {
+            var arguments = XElement.Parse(File.ReadAllText(argumentsFile));
+            SystemAccess.TroubleShootFolder = (string)arguments.Attribute("troubleShootFolder");
+            var folders = arguments.Elements("Selected").Select(folder => folder.Value).ToList();
+            // The voice sets' sources and targets are looked up as the client sees them.
+            FlightSimInfo.ReloadFlightSimulatorInstances();
+            foreach (var fsi in FlightSimInfo.GetFlightSimulatorInstances())
+            {
+                fsi.IsSelected = folders.Contains(fsi.FlightSimulatorFolder);
+            }
+            var updater = new VoicepackUpdater((string)arguments.Attribute("primary"));
+            updater.Run(null, (bool)arguments.Attribute("updateAirlinesCfg"), folders, arguments.Elements("Deselected").Select(folder => folder.Value).ToList(),
+                (bool)arguments.Attribute("isLicensed"), (string)arguments.Attribute("thirdPartyModsPath"));
+            File.WriteAllText(argumentsFile + ".result", updater.UpdateError?.InnerException.Message ?? string.Empty);
         }
 
         /// <summary>
@@ -201,10 +233,58 @@ namespace Jaltavia.EditVoicepack.InstallerApi
                    select result.Modification;
         }
 
-        private void Run(bool updateAirlinesCfg, List<string> folders, List<string> deselected, bool isLicensed, string thirdPartyModsPath)
+        /// <summary>
+        /// Runs the update in an elevated copy of the program, whose prompt
+        /// <paramref name="hWndParent"/> owns, and waits for its end; throws its error's text.
+        /// </summary>
+        private void RunElevated(IntPtr hWndParent, bool updateAirlinesCfg, List<string> folders, List<string> deselected, bool isLicensed, string thirdPartyModsPath)
+        {
+            this.Raise(nameof(this.IsCancelAllowed));
+            this.Report(50, "Updating with administrator rights...");
+            var argumentsFile = Path.GetTempFileName();
+            File.WriteAllText(argumentsFile, new XElement("ElevatedUpdate",
+                new XAttribute("primary", this.flightSimulatorFolder),
+                new XAttribute("updateAirlinesCfg", updateAirlinesCfg),
+                new XAttribute("isLicensed", isLicensed),
+                thirdPartyModsPath == null ? null : new XAttribute("thirdPartyModsPath", thirdPartyModsPath),
+                SystemAccess.TroubleShootFolder == null ? null : new XAttribute("troubleShootFolder", SystemAccess.TroubleShootFolder),
+                folders.Select(folder => new XElement("Selected", folder)),
+                deselected.Select(folder => new XElement("Deselected", folder))).ToString());
+            try
+            {
+                // A refused prompt throws a Win32Exception ("The operation was canceled by the user").
+                using (var child = Process.Start(new ProcessStartInfo(Assembly.GetEntryAssembly().Location, ElevatedUpdateSwitch + " \"" + argumentsFile + "\"")
+                    { UseShellExecute = true, Verb = "runas", ErrorDialog = true, ErrorDialogParentHandle = hWndParent }))
+                {
+                    child.WaitForExit();
+                }
+                var error = File.Exists(argumentsFile + ".result") ? File.ReadAllText(argumentsFile + ".result") : "The update with administrator rights ended without a result.";
+                if (error.Length > 0)
+                {
+                    throw new InvalidOperationException(error);
+                }
+            }
+            finally
+            {
+                File.Delete(argumentsFile);
+                File.Delete(argumentsFile + ".result");
+            }
+            this.Report(100, "The voice pack is updated.");
+        }
+
+        /// <param name="hWndParent">Null in the elevated copy, which runs the update itself.</param>
+        private void Run(IntPtr? hWndParent, bool updateAirlinesCfg, List<string> folders, List<string> deselected, bool isLicensed, string thirdPartyModsPath)
         {
             try
             {
+                var written = folders.Concat(deselected.Where(folder => SystemAccess.FileExists(FlightSimInfo.GetAppliedFile(folder))));
+                if (hWndParent.HasValue && written.Any(folder => new FlightSimInfo(folder).IsProcessElevationRequired(updateAirlinesCfg)))
+                {
+                    this.RunElevated(hWndParent.Value, updateAirlinesCfg, folders, deselected, isLicensed, thirdPartyModsPath);
+                    this.IsCompleted = true;
+                    this.Raise(nameof(this.IsCompleted));
+                    return;
+                }
                 this.IsCancelAllowed = true;
                 this.Raise(nameof(this.IsCancelAllowed));
                 var updates = new List<Action>();

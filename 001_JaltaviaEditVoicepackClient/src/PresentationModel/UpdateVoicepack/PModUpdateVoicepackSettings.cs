@@ -152,8 +152,8 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.UpdateVoicepack
                         {
                         // The result is cached until FlightSimulatorsPropertyChangedHandler resets
                         // it after a selection or count change. It depends on UpdateAirlinesCfg as
-                        // well as on the installations.
-                        this.isUacElevationRequired = this.FlightSimulators.AllInstances.Any(fs => fs.FlightSimInfo.IsProcessElevationRequired(this.UpdateAirlinesCfg));
+                        // well as on the installations that the update writes or restores.
+                        this.isUacElevationRequired = this.FlightSimulators.AllInstances.Where(fs => fs.IsSelected || fs.WillRemoveModifications).Any(fs => fs.FlightSimInfo.IsProcessElevationRequired(this.UpdateAirlinesCfg));
                         }
 
                     return this.isUacElevationRequired.Value;
