@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Jaltavia.EditVoicepack.DataModel;
 using Jaltavia.EditVoicepack.DataModel.Gvp;
+using Jaltavia.EditVoicepack.DomainModel;
 using Jaltavia.EditVoicepack.DomainModel.FlightSimulatorDefinitions;
 using Jaltavia.EditVoicepack.DomainModel.TroubleShoot;
 using Xunit;
@@ -182,6 +184,40 @@ namespace Jaltavia.EditVoicepack.Tests
             Assert.Equal(2, Assert.Single(LoadStorage().AllModifications).Groups.Count);
         }
 
+        [Fact]
+        public void TroubleshootFolder_OfWhatTheModelRegistered_LoadsTheInstallationAndItsModificationsAgain()
+        {
+            var storage = LoadStorage();
+            var modification = NewModification(storage);
+            storage.GetSpecialGroup(SpecialGroupType.MyModifications).Modifications.Add(modification);
+            new FileDataMapper().Save(storage, false, false);
+            Func<DataStorage> load = () =>
+            {
+                FlightSimInfo.ReloadFlightSimulatorInstances();
+                return Assert.Single(DataStorage.CreateDataStorages(DataStorageLoadType.LoadFromVoicepackAndDatabase, 2, dataStorages => { },
+                    (text, progress) => { }, (content, key) => null, (result, dataStorage) => { }, new CancelationRequester(), null));
+            };
+            var upload = new RegisteredForUpload();
+            Telemetry.TelemetryWriter = upload;
+            try
+            {
+                load();
+            }
+            finally
+            {
+                Telemetry.TelemetryWriter = null;
+            }
+            var folder = Path.Combine(machine, "Upload");
+            upload.CopyTo(folder);
+
+            SystemAccess.TroubleShootFolder = folder;
+            FlightSimInfo.GetFlightSimulatorInstances().Clear();
+            var loaded = load();
+
+            Assert.Equal(installation, Assert.Single(FlightSimInfo.GetFlightSimulatorInstances()).FlightSimulatorFolder);
+            Assert.Equal(Describe(modification), Describe(Assert.Single(loaded.AllModifications)));
+        }
+
         private DataStorage LoadStorage()
         {
             return FileDataMapper.Load(new GvpHandler(Path.Combine(installation, "voicepack.gvp"), GvpContentIdentifier.FS9));
@@ -224,6 +260,49 @@ namespace Jaltavia.EditVoicepack.Tests
         private static string DescribeGroup(Group group)
         {
             return string.Join("|", group.Id, group.Title, group.Description, group.Inclusion, group.CanCreate, group.Parent?.Id, group.Timestamp.ToString("o"), group.Modifications.Count);
+        }
+
+        /// <summary>
+        /// Keeps what the model registers for a support upload and copies it as the upload holds
+        /// it: each file under its path without the drive's colon, the values in Registry.txt.
+        /// </summary>
+        private sealed class RegisteredForUpload : ITelemetryWriter
+        {
+            private readonly List<string> files = new List<string>();
+            private readonly List<string> registryValues = new List<string>();
+
+            public void CollectFileInCaseOfError(string path) => files.Add(path);
+
+            public void CollectFolderInCaseOfError(string path, string pattern, bool recursive)
+            {
+                if (SystemAccess.DirectoryExists(path))
+                {
+                    files.AddRange(SystemAccess.EnumerateFiles(path, pattern, recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly));
+                }
+            }
+
+            public void CollectRegistryKeyInCaseOfError(string registryPath, string value) => registryValues.Add(registryPath + ":\t" + value);
+
+            public void CopyTo(string folder)
+            {
+                foreach (var file in files.Where(SystemAccess.FileExists))
+                {
+                    var copy = Path.Combine(folder, file.Replace(":", "").Trim('\\', '/'));
+                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                    File.Copy(SystemAccess.MapPath(file), copy, true);
+                }
+                File.WriteAllLines(Path.Combine(folder, "Registry.txt"), registryValues);
+            }
+
+            public void TrackEvent(string eventName, IDictionary<string, string> properties, IDictionary<string, double> metrics) { }
+
+            public void TrackException(Exception ex, IDictionary<string, string> properties, IDictionary<string, double> metrics) { }
+
+            public void TrackPageView(string name, TimeSpan viewDuration, IDictionary<string, string> properties, IDictionary<string, double> metrics) { }
+
+            public void TrackTraceInformation(string message, IDictionary<string, string> properties, IDictionary<string, double> metrics) { }
+
+            public string GetTelemetryUserId() => string.Empty;
         }
     }
 }

@@ -54,6 +54,7 @@ namespace Jaltavia.EditVoicepack.DataModel
             FlightSimulatorDefinition = FindDefinition(FlightSimulatorFolder, FlightSimulatorDefinition.SupportedFlightSimulators)
                 ?? throw new ArgumentException("The folder \"" + FlightSimulatorFolder + "\" does not contain a supported flight simulator with its voice pack (expected voicepack.gvp and one of: "
                     + string.Join(", ", FlightSimulatorDefinition.SupportedFlightSimulators.Select(d => d.MainExecutableFilename).Distinct()) + ").");
+            CollectFilesInCaseOfError();
         }
 
         private FlightSimInfo(string normalizedFolder, FlightSimulatorDefinition definition, bool isAutoDetected)
@@ -130,6 +131,9 @@ namespace Jaltavia.EditVoicepack.DataModel
         /// </summary>
         public static void ReloadFlightSimulatorInstances()
         {
+            // The data folder holds the fallback and added installations, the databases, the update
+            // settings and the add-on modifications.
+            Telemetry.CollectFolderInCaseOfError(FileDataMapper.DataFolder, "*", true);
             var found = new List<FlightSimInfo>();
             foreach (var definition in FlightSimulatorDefinition.SupportedFlightSimulators)
             {
@@ -164,6 +168,7 @@ namespace Jaltavia.EditVoicepack.DataModel
             foreach (var fsi in found.OrderBy(fsi => fsi.FlightSimulatorDefinition.DisplayOrder).ThenBy(fsi => fsi.FlightSimulatorFolder, StringComparer.OrdinalIgnoreCase))
             {
                 fsi.appliedAtReload = fsi.GetAppliedEditVoicepack(fsi.FlightSimulatorDefinition.GvpContentIdentifier);
+                fsi.CollectFilesInCaseOfError();
                 if (!instances.Contains(fsi))
                 {
                     instances.Add(fsi);
@@ -253,6 +258,17 @@ namespace Jaltavia.EditVoicepack.DataModel
             if (forceReload || appliedAtReload != GetAppliedEditVoicepack(FlightSimulatorDefinition.GvpContentIdentifier))
             {
                 IsReloadRequired = true;
+            }
+        }
+
+        /// <summary>
+        /// Adds the installation's files that the program reads to what a support upload contains.
+        /// </summary>
+        private void CollectFilesInCaseOfError()
+        {
+            foreach (var path in new[] { Path.Combine(FlightSimulatorFolder, FlightSimulatorDefinition.MainExecutableFilename), GvpFullPath, OriginalGvpBackupFullPath, GetAppliedFile(FlightSimulatorFolder), AirlinesCfgFile, OriginalAirlinesCfgBackupFile })
+            {
+                Telemetry.CollectFileInCaseOfError(path);
             }
         }
 

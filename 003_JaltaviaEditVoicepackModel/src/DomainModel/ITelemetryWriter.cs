@@ -22,6 +22,12 @@ namespace Jaltavia.EditVoicepack.DomainModel
         void CollectFileInCaseOfError(string path);
 
         /// <summary>
+        /// Adds the files in a folder that match <paramref name="pattern"/> (in its sub-folders too
+        /// when <paramref name="recursive"/>) to what a support upload contains.
+        /// </summary>
+        void CollectFolderInCaseOfError(string path, string pattern, bool recursive);
+
+        /// <summary>
         /// Adds a registry value ("key\value name") and what was read to what a support upload
         /// contains.
         /// </summary>

@@ -109,6 +109,11 @@ namespace Jaltavia.EditVoicepack.DomainModel
             Send(writer => writer.CollectFileInCaseOfError(path));
         }
 
+        internal static void CollectFolderInCaseOfError(string path, string pattern, bool recursive)
+        {
+            Send(writer => writer.CollectFolderInCaseOfError(path, pattern, recursive));
+        }
+
         internal static void CollectRegistryKeyInCaseOfError(string registryPath, string value)
         {
             Send(writer => writer.CollectRegistryKeyInCaseOfError(registryPath, value));

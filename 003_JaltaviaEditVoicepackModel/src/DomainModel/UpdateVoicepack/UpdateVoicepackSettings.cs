@@ -104,6 +104,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.UpdateVoicepack
 
         private static XElement Load(string path)
         {
+            Telemetry.CollectFileInCaseOfError(path);
             return SystemAccess.FileExists(path) ? XElement.Parse(SystemAccess.ReadAllText(path)) : null;
         }
 
