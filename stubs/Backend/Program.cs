@@ -29,23 +29,32 @@ var missingReports = new ConcurrentDictionary<string, MissingModificationsReport
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseUrls("http://127.0.0.1:5080");
 var app = builder.Build();
+var latest = app.Configuration.GetSection("LatestVersion").Get<ProductUpdate>();
 
-// Update check: <updatecheckurl><client version>?OSVersion=...; no new features (no newer
-// version), and the tables the client reads distributed modification updates from, with a
-// query-only SAS each.
-app.MapGet("/{version}", () => new ProductUpdate
+// Update check: <updatecheckurl><client version>?OSVersion=...; the tables the client reads
+// distributed modification updates from, with a query-only SAS each, and, when the setting
+// LatestVersion (Version, DownloadPageUrl, NewFeatures) names a version above the client's, that
+// version. Without it the client's version is the latest.
+app.MapGet("/{version}", (string version) =>
 {
-    ModificationUpdateParameters = updateTables.Select(t => new ModificationUpdateParameters
+    var newer = Version.TryParse(latest?.Version, out var latestVersion) && Version.TryParse(version, out var clientVersion) && clientVersion < latestVersion ? latest : null;
+    return new ProductUpdate
     {
-        VoiceSourceIdentifier = t.Key,
-        BaseUri = tableClient.BaseUri.ToString(),
-        TableName = t.Value.Name,
-        UpdateToken = t.Value.GetSharedAccessSignature(new SharedAccessTablePolicy
+        Version = newer?.Version,
+        DownloadPageUrl = newer?.DownloadPageUrl,
+        NewFeatures = newer?.NewFeatures,
+        ModificationUpdateParameters = updateTables.Select(t => new ModificationUpdateParameters
         {
-            Permissions = SharedAccessTablePermissions.Query,
-            SharedAccessExpiryTime = DateTimeOffset.UtcNow.AddDays(1)
-        })
-    }).ToList()
+            VoiceSourceIdentifier = t.Key,
+            BaseUri = tableClient.BaseUri.ToString(),
+            TableName = t.Value.Name,
+            UpdateToken = t.Value.GetSharedAccessSignature(new SharedAccessTablePolicy
+            {
+                Permissions = SharedAccessTablePermissions.Query,
+                SharedAccessExpiryTime = DateTimeOffset.UtcNow.AddDays(1)
+            })
+        }).ToList()
+    };
 });
 
 app.MapGet("/api/v1/DirectUris", () => new[]
