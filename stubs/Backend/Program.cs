@@ -4,6 +4,7 @@
 // stand-in for Azure Table and Blob storage (its public development account, ports 10000-10002).
 // Started by ../start-backend.sh; listens on http://127.0.0.1:5080/.
 using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
 using Jaltavia.EditVoicepack.BackendData;
 using Jaltavia.EditVoicepack.BackendData.ModificationDistribution;
 using Microsoft.WindowsAzure.Storage;
@@ -12,11 +13,24 @@ using Microsoft.WindowsAzure.Storage.Table;
 
 var account = CloudStorageAccount.DevelopmentStorageAccount;
 var tableClient = account.CreateCloudTableClient();
-// One table of DataUpdate rows per voice source (GvpContentIdentifier name).
+// One table of DataUpdate rows per voice source (GvpContentIdentifier name), holding from the
+// start the community updates of DataUpdates.json (by table name, each Payload uncompressed).
 var updateTables = new[] { "FS9", "Dovetail" }.ToDictionary(v => v, v => tableClient.GetTableReference("DataUpdates" + v));
+var shippedUpdates = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "DataUpdates.json")));
 foreach (var table in updateTables.Values)
 {
     await table.CreateIfNotExistsAsync();
+    foreach (var row in shippedUpdates[table.Name]?.AsArray() ?? new JsonArray())
+    {
+        await table.ExecuteAsync(TableOperation.InsertOrReplace(new DataUpdate
+        {
+            PartitionKey = (string)row["PartitionKey"],
+            RowKey = (string)row["RowKey"],
+            EntityType = (string)row["EntityType"],
+            Operation = (string)row["Operation"],
+            PayloadDecompressed = row["Payload"].ToJsonString()
+        }));
+    }
 }
 var errorDetails = account.CreateCloudBlobClient().GetContainerReference("uploaderrordetails");
 await errorDetails.CreateIfNotExistsAsync();
