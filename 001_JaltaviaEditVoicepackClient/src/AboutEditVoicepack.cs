@@ -115,6 +115,7 @@ namespace Jaltavia.EditVoicepack.Client {
             OnPropertyChanged(nameof(IsUptodate));
             OnPropertyChanged(nameof(CurrentFeatureText));
             OnPropertyChanged(nameof(IsFeatureListAvailable));
+            OnPropertyChanged(nameof(DownloadPageUrl));
          } catch (Exception) {
             // StatusText is raised after the try block, so this message also reaches the binding.
             StatusText = "Unable to determine if a new version is available. Visit www.product-site.example to check.";

@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.Windows;
+using System.Windows.Navigation;
 
 namespace Jaltavia.EditVoicepack.Client.BasicUI
 {
@@ -24,6 +26,11 @@ namespace Jaltavia.EditVoicepack.Client.BasicUI
         private void ReviewCheckBoxClick(object sender, RoutedEventArgs e)
         {
             IsReviewEnabledChanged?.Invoke();
+        }
+
+        private void DownloadHyperlinkRequestNavigate(object sender, RequestNavigateEventArgs e)
+        {
+            Process.Start(e.Uri.AbsoluteUri);
         }
     }
 }
