@@ -142,6 +142,7 @@ namespace Jaltavia.EditVoicepack.Client
 			{
 				specificSupportHomepageOption.Visibility = Visibility.Hidden;
 				supportPage.NavigateUri = new Uri(supportPageUri);
+				genericSupportPage.NavigateUri = supportPage.NavigateUri;
 			}
 			else
 			{
