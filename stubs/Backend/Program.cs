@@ -4,6 +4,7 @@
 // stand-in for Azure Table and Blob storage (its public development account, ports 10000-10002).
 // Started by ../start-backend.sh; listens on http://127.0.0.1:5080/.
 using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
 using Jaltavia.EditVoicepack.BackendData;
 using Jaltavia.EditVoicepack.BackendData.ModificationDistribution;
 using Microsoft.WindowsAzure.Storage;
@@ -12,11 +13,24 @@ using Microsoft.WindowsAzure.Storage.Table;
 
 var account = CloudStorageAccount.DevelopmentStorageAccount;
 var tableClient = account.CreateCloudTableClient();
-// One table of DataUpdate rows per voice source (GvpContentIdentifier name).
+// One table of DataUpdate rows per voice source (GvpContentIdentifier name), holding from the
+// start the community updates of DataUpdates.json (by table name, each Payload uncompressed).
 var updateTables = new[] { "FS9", "Dovetail" }.ToDictionary(v => v, v => tableClient.GetTableReference("DataUpdates" + v));
+var shippedUpdates = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "DataUpdates.json")));
 foreach (var table in updateTables.Values)
 {
     await table.CreateIfNotExistsAsync();
+    foreach (var row in shippedUpdates[table.Name]?.AsArray() ?? new JsonArray())
+    {
+        await table.ExecuteAsync(TableOperation.InsertOrReplace(new DataUpdate
+        {
+            PartitionKey = (string)row["PartitionKey"],
+            RowKey = (string)row["RowKey"],
+            EntityType = (string)row["EntityType"],
+            Operation = (string)row["Operation"],
+            PayloadDecompressed = row["Payload"].ToJsonString()
+        }));
+    }
 }
 var errorDetails = account.CreateCloudBlobClient().GetContainerReference("uploaderrordetails");
 await errorDetails.CreateIfNotExistsAsync();
@@ -29,23 +43,32 @@ var missingReports = new ConcurrentDictionary<string, MissingModificationsReport
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseUrls("http://127.0.0.1:5080");
 var app = builder.Build();
+var latest = app.Configuration.GetSection("LatestVersion").Get<ProductUpdate>();
 
-// Update check: <updatecheckurl><client version>?OSVersion=...; no new features (no newer
-// version), and the tables the client reads distributed modification updates from, with a
-// query-only SAS each.
-app.MapGet("/{version}", () => new ProductUpdate
+// Update check: <updatecheckurl><client version>?OSVersion=...; the tables the client reads
+// distributed modification updates from, with a query-only SAS each, and, when the setting
+// LatestVersion (Version, DownloadPageUrl, NewFeatures) names a version above the client's, that
+// version. Without it the client's version is the latest.
+app.MapGet("/{version}", (string version) =>
 {
-    ModificationUpdateParameters = updateTables.Select(t => new ModificationUpdateParameters
+    var newer = Version.TryParse(latest?.Version, out var latestVersion) && Version.TryParse(version, out var clientVersion) && clientVersion < latestVersion ? latest : null;
+    return new ProductUpdate
     {
-        VoiceSourceIdentifier = t.Key,
-        BaseUri = tableClient.BaseUri.ToString(),
-        TableName = t.Value.Name,
-        UpdateToken = t.Value.GetSharedAccessSignature(new SharedAccessTablePolicy
+        Version = newer?.Version,
+        DownloadPageUrl = newer?.DownloadPageUrl,
+        NewFeatures = newer?.NewFeatures,
+        ModificationUpdateParameters = updateTables.Select(t => new ModificationUpdateParameters
         {
-            Permissions = SharedAccessTablePermissions.Query,
-            SharedAccessExpiryTime = DateTimeOffset.UtcNow.AddDays(1)
-        })
-    }).ToList()
+            VoiceSourceIdentifier = t.Key,
+            BaseUri = tableClient.BaseUri.ToString(),
+            TableName = t.Value.Name,
+            UpdateToken = t.Value.GetSharedAccessSignature(new SharedAccessTablePolicy
+            {
+                Permissions = SharedAccessTablePermissions.Query,
+                SharedAccessExpiryTime = DateTimeOffset.UtcNow.AddDays(1)
+            })
+        }).ToList()
+    };
 });
 
 app.MapGet("/api/v1/DirectUris", () => new[]
