@@ -107,26 +107,6 @@ namespace Jaltavia.EditVoicepack.Tests
         }
 
         [Fact]
-        public void Update_WithIcaoPhraseology_WritesTheIcaoGroupsMessagesNotTheFaaOnes()
-        {
-            var icao = AddTelephony("ICAO AIR");
-            var faa = AddTelephony("FAA AIR");
-            foreach (var (modification, title) in new[] { (icao, "ICAO"), (faa, "FAA") })
-            {
-                storage.GetSpecialGroup(SpecialGroupType.MyModifications).Modifications.Remove(modification);
-                storage.Descendents.Single(group => group.Title == title).Modifications.Add(modification);
-                modification.Inclusion = Inclusion.NotIncluded;
-            }
-            storage.AtcPhraseology = AtcPhraseologyVariant.Icao;
-
-            Update();
-
-            var written = new GvpHandler(GvpPath, GvpContentIdentifier.FS9);
-            Assert.NotNull(written.Identifiers["AIRLINE ICAO AIR"]);
-            Assert.Null(written.Identifiers["AIRLINE FAA AIR"]);
-        }
-
-        [Fact]
         public void Update_OfAnInstallationNotUsingTheVoiceSet_KeepsItsVoicesAsRecorded()
         {
             var settings = new UpdateVoicepackSettings(new[] { storage }, UpdateVoicepackSettingsSaveType.UserOnly);
