@@ -242,6 +242,7 @@ namespace Jaltavia.EditVoicepack.InstallerApi
             this.Raise(nameof(this.IsCancelAllowed));
             this.Report(50, "Updating with administrator rights...");
             var argumentsFile = Path.GetTempFileName();
+            var resultFile = argumentsFile + ".result";
             File.WriteAllText(argumentsFile, new XElement("ElevatedUpdate",
                 new XAttribute("primary", this.flightSimulatorFolder),
                 new XAttribute("updateAirlinesCfg", updateAirlinesCfg),
@@ -258,7 +259,7 @@ namespace Jaltavia.EditVoicepack.InstallerApi
                 {
                     child.WaitForExit();
                 }
-                var error = File.Exists(argumentsFile + ".result") ? File.ReadAllText(argumentsFile + ".result") : "The update with administrator rights ended without a result.";
+                var error = File.Exists(resultFile) ? File.ReadAllText(resultFile) : "The update with administrator rights ended without a result.";
                 if (error.Length > 0)
                 {
                     throw new InvalidOperationException(error);
@@ -267,7 +268,7 @@ namespace Jaltavia.EditVoicepack.InstallerApi
             finally
             {
                 File.Delete(argumentsFile);
-                File.Delete(argumentsFile + ".result");
+                File.Delete(resultFile);
             }
             this.Report(100, "The voice pack is updated.");
         }
@@ -277,8 +278,9 @@ namespace Jaltavia.EditVoicepack.InstallerApi
         {
             try
             {
-                var written = folders.Concat(deselected.Where(folder => SystemAccess.FileExists(FlightSimInfo.GetAppliedFile(folder))));
-                if (hWndParent.HasValue && written.Any(folder => new FlightSimInfo(folder).IsProcessElevationRequired(updateAirlinesCfg)))
+                // The deselected installations that an update changed get their originals back.
+                var restored = deselected.Where(folder => SystemAccess.FileExists(FlightSimInfo.GetAppliedFile(folder))).ToList();
+                if (hWndParent.HasValue && folders.Concat(restored).Any(folder => new FlightSimInfo(folder).IsProcessElevationRequired(updateAirlinesCfg)))
                 {
                     this.RunElevated(hWndParent.Value, updateAirlinesCfg, folders, deselected, isLicensed, thirdPartyModsPath);
                     this.IsCompleted = true;
@@ -307,7 +309,7 @@ namespace Jaltavia.EditVoicepack.InstallerApi
                         this.Report(50 + (i * 50 / updates.Count), "Updating " + folders[i] + "...");
                         updates[i]();
                     }
-                    foreach (var folder in deselected.Where(folder => SystemAccess.FileExists(FlightSimInfo.GetAppliedFile(folder))))
+                    foreach (var folder in restored)
                     {
                         this.Report(100, "Restoring the original voice pack of " + folder + "...");
                         Restore(new FlightSimInfo(folder));
@@ -340,14 +342,15 @@ namespace Jaltavia.EditVoicepack.InstallerApi
             var content = fsi.FlightSimulatorDefinition.GvpContentIdentifier;
             // An installation that uses the voice set gets the voices of its source; one that does
             // not keeps its voices as recorded, and one that is no voice source its own voice pack.
-            var usesVoiceSet = UpdateVoicepackSettings.LoadVoiceSet(new GvpHandler(fsi.CurrentOriginalGvpFullPath, content)).TargetFlightSimulators
+            var own = new GvpHandler(fsi.CurrentOriginalGvpFullPath, content);
+            var usesVoiceSet = UpdateVoicepackSettings.LoadVoiceSet(own).TargetFlightSimulators
                 .Any(target => target.FlightSimulatorFolder == fsi.FlightSimulatorFolder);
             var source = (usesVoiceSet ? DataStorage.GetGvpSource(content) : null) ?? fsi;
             if (!source.FlightSimulatorDefinition.IsGvpSource)
             {
                 return () => Restore(fsi);
             }
-            var original = new GvpHandler(source.CurrentOriginalGvpFullPath, content);
+            var original = source.CurrentOriginalGvpFullPath == own.Path ? own : new GvpHandler(source.CurrentOriginalGvpFullPath, content);
             var storage = FileDataMapper.Load(original);
             var modifications = storage.GetAppliedModifications(false).Concat(ReadThirdPartyModifications(storage, thirdPartyModsPath)).ToList();
             var voiceSet = UpdateVoicepackSettings.LoadVoiceSet(original);
