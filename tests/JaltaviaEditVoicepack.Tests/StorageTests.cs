@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Jaltavia.EditVoicepack.DataModel;
 using Jaltavia.EditVoicepack.DataModel.Gvp;
 using Jaltavia.EditVoicepack.DomainModel;
@@ -122,6 +123,21 @@ namespace Jaltavia.EditVoicepack.Tests
             Assert.False(result.Modification.ImportedFromUnknownFsVersion);
             Assert.Same(storage, result.Modification.Storage);
             Assert.Equal(Describe(modification), Describe(result.Modification));
+        }
+
+        [Fact]
+        public void Phrase_OfANewModificationAndOfOneImportedWithoutIt_IsAnEmptyText()
+        {
+            var storage = LoadStorage();
+            var file = Path.Combine(machine, "AGNT_AC_IFR_CLEARANCE.evpmod");
+            var xml = XDocument.Parse(new FileDataMapper().GetModificationsXml(new[] { NewModification(storage) }));
+            xml.Descendants().Attributes("phrase").Remove();
+            xml.Save(file);
+
+            var result = Assert.Single(new FileDataMapper().Import(new[] { storage }, file, false, GvpContentIdentifier.Unknown));
+
+            Assert.Equal(string.Empty, new Modification(ModificationType.Phraseology, "AGNT_AC_IFR_CLEARANCE", storage, GvpContentIdentifier.FS9).Phrase);
+            Assert.Equal(string.Empty, result.Modification.Phrase);
         }
 
         [Fact]

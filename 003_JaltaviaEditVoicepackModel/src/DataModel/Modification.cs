@@ -29,7 +29,7 @@ namespace Jaltavia.EditVoicepack.DataModel
         private readonly Dictionary<int, SoundSegmentCollection> soundSegments = new Dictionary<int, SoundSegmentCollection>();
         private readonly Dictionary<int, WaveMarkerCollection> waveMarkers = new Dictionary<int, WaveMarkerCollection>();
         private string identifier;
-        private string phrase;
+        private string phrase = string.Empty;
         private string author;
         private string comment;
         private bool forceVariation;
@@ -90,7 +90,7 @@ namespace Jaltavia.EditVoicepack.DataModel
         public string Phrase
         {
             get { return phrase; }
-            set { Set(ref phrase, value); }
+            set { Set(ref phrase, value ?? string.Empty); }
         }
 
         /// <summary>
