@@ -50,10 +50,13 @@ namespace Jaltavia.EditVoicepack.Client {
 
       protected override void OnStartup(StartupEventArgs e) {
          // The elevated copy that an update of a protected installation starts runs that update
-         // and exits.
+         // and exits, also when it throws: a copy that has opened no window would not end by itself.
          if (e.Args.Length == 2 && e.Args[0] == VoicepackUpdater.ElevatedUpdateSwitch) {
-            VoicepackUpdater.ExecuteElevated(e.Args[1]);
-            Shutdown();
+            try {
+               VoicepackUpdater.ExecuteElevated(e.Args[1], EditVoicepackLicense.Instance.IsLicensed);
+            } finally {
+               Shutdown();
+            }
             return;
          }
          var lookingForTroubleshootFolderArgument = false;

@@ -191,7 +191,7 @@ namespace Jaltavia.EditVoicepack.Tests
         }
 
         [Fact]
-        public void ElevatedCopy_RunsTheUpdateItIsHanded_AndHandsBackItsError()
+        public void ElevatedCopy_RunsTheUpdateItIsHandedUnderItsOwnLicenceCheck_AndHandsBackItsError()
         {
             AddTelephony("KOALA AIR");
             new FileDataMapper().Save(storage, includeBackup: true, isLicensed: true);
@@ -200,12 +200,12 @@ namespace Jaltavia.EditVoicepack.Tests
             {
                 File.WriteAllText(arguments, new XElement("ElevatedUpdate", new XAttribute("primary", installation), new XAttribute("updateAirlinesCfg", true),
                     new XAttribute("isLicensed", true), new XAttribute("troubleShootFolder", machine), new XElement("Selected", folder)).ToString());
-                VoicepackUpdater.ExecuteElevated(arguments);
+                VoicepackUpdater.ExecuteElevated(arguments, false);
                 return File.ReadAllText(arguments + ".result");
             };
 
             Assert.Equal(string.Empty, execute(installation));
-            Assert.Equal("Koala air", new GvpHandler(GvpPath, GvpContentIdentifier.FS9).Identifiers["AIRLINE KOALA AIR"][0][0].Phrase);
+            Assert.Equal("Koala air" + VoicepackUpdater.EvaluationReference, new GvpHandler(GvpPath, GvpContentIdentifier.FS9).Identifiers["AIRLINE KOALA AIR"][0][0].Phrase);
             Assert.Contains("callsign=KOALA AIR", File.ReadAllLines(Path.Combine(installation, "airlines.cfg")));
 
             Assert.StartsWith("The folder \"" + machine + "\" does not contain a supported flight simulator", execute(machine));

@@ -122,7 +122,8 @@ namespace Jaltavia.EditVoicepack.InstallerApi
         /// in this process and writes its error's text (empty after success) into the file's
         /// ".result" beside it.
         /// </summary>
-        public static void ExecuteElevated(string argumentsFile)
+        /// <param name="isLicensed">The licence check of the elevated copy itself; the file does not carry it.</param>
+        public static void ExecuteElevated(string argumentsFile, bool isLicensed)
         {
             var arguments = XElement.Parse(File.ReadAllText(argumentsFile));
             SystemAccess.TroubleShootFolder = (string)arguments.Attribute("troubleShootFolder");
@@ -135,7 +136,7 @@ namespace Jaltavia.EditVoicepack.InstallerApi
             }
             var updater = new VoicepackUpdater((string)arguments.Attribute("primary"));
             updater.Run(null, (bool)arguments.Attribute("updateAirlinesCfg"), folders, arguments.Elements("Deselected").Select(folder => folder.Value).ToList(),
-                (bool)arguments.Attribute("isLicensed"), (string)arguments.Attribute("thirdPartyModsPath"));
+                isLicensed, (string)arguments.Attribute("thirdPartyModsPath"));
             File.WriteAllText(argumentsFile + ".result", updater.UpdateError?.InnerException.Message ?? string.Empty);
         }
 
@@ -237,7 +238,7 @@ namespace Jaltavia.EditVoicepack.InstallerApi
         /// Runs the update in an elevated copy of the program, whose prompt
         /// <paramref name="hWndParent"/> owns, and waits for its end; throws its error's text.
         /// </summary>
-        private void RunElevated(IntPtr hWndParent, bool updateAirlinesCfg, List<string> folders, List<string> deselected, bool isLicensed, string thirdPartyModsPath)
+        private void RunElevated(IntPtr hWndParent, bool updateAirlinesCfg, List<string> folders, List<string> deselected, string thirdPartyModsPath)
         {
             this.Raise(nameof(this.IsCancelAllowed));
             this.Report(50, "Updating with administrator rights...");
@@ -246,7 +247,6 @@ namespace Jaltavia.EditVoicepack.InstallerApi
             File.WriteAllText(argumentsFile, new XElement("ElevatedUpdate",
                 new XAttribute("primary", this.flightSimulatorFolder),
                 new XAttribute("updateAirlinesCfg", updateAirlinesCfg),
-                new XAttribute("isLicensed", isLicensed),
                 thirdPartyModsPath == null ? null : new XAttribute("thirdPartyModsPath", thirdPartyModsPath),
                 SystemAccess.TroubleShootFolder == null ? null : new XAttribute("troubleShootFolder", SystemAccess.TroubleShootFolder),
                 folders.Select(folder => new XElement("Selected", folder)),
@@ -282,7 +282,7 @@ namespace Jaltavia.EditVoicepack.InstallerApi
                 var restored = deselected.Where(folder => SystemAccess.FileExists(FlightSimInfo.GetAppliedFile(folder))).ToList();
                 if (hWndParent.HasValue && folders.Concat(restored).Any(folder => new FlightSimInfo(folder).IsProcessElevationRequired(updateAirlinesCfg)))
                 {
-                    this.RunElevated(hWndParent.Value, updateAirlinesCfg, folders, deselected, isLicensed, thirdPartyModsPath);
+                    this.RunElevated(hWndParent.Value, updateAirlinesCfg, folders, deselected, thirdPartyModsPath);
                     this.IsCompleted = true;
                     this.Raise(nameof(this.IsCompleted));
                     return;
