@@ -68,10 +68,10 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.Search
 				// is null and every indexed field is searched.
 				result.Add(new SearchQueryPart(fields?.Split(SearchQueryPart.FieldSplitCharList, StringSplitOptions.RemoveEmptyEntries), term.ToString(), regex, options));
 
-				// The fuzzy flag is not reset here, so after one '~' every later term is also
-				// phonetic.
+				// Each term's own '~' makes it phonetic; the flags start afresh for the next term.
 				mustMatch = false;
 				cantMatch = false;
+				fuzzy = false;
 				wasQuoted = false;
 				fields = null;
 				term.Clear();

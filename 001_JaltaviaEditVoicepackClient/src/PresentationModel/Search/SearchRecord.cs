@@ -104,8 +104,8 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.Search
 				return 1;
 
 			// Averages over matched fields only: an exact hit (1.0) plus a substring hit (0.9)
-			// gives 0.95. If nothing matched, termCount is 0.
-			return matchCount / termCount;
+			// gives 0.95. If nothing matched, the record scores 0.
+			return termCount == 0 ? 0 : matchCount / termCount;
 		}
 
 		/// <summary>
