@@ -41,6 +41,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 			// The addon group is always appended after the storage groups, so it stays the last
 			// root child.
 			items.Add(new PModAddonGroup(this));
+			disposableItems.AddRange(items);
 
 			dataStorage.PropertyChanged += DataStoragePropertyChangedHandler;
 		}
@@ -122,6 +123,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 		/// </summary>
 		public void Dispose()
 		{
+			dataStorage.PropertyChanged -= DataStoragePropertyChangedHandler;
 			var stack = new Stack<PModMyItem>(disposableItems);
 			while (stack.Count > 0)
 			{

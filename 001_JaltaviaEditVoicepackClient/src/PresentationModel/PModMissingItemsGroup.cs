@@ -64,11 +64,11 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
             requiredIdentifiers.ListChanged += RequiredIdentifiersListChangedHandler;
 
-            // The subscription is made only while third party modifications are still loading. The
-            // handler is an anonymous lambda, so Dispose cannot detach it.
+            // The subscription is made only while third party modifications are still loading;
+            // Dispose detaches it.
             if (!parent.PModDataStorage.AreThirdPartyModificationsLoaded)
             {
-                parent.PModDataStorage.PropertyChanged += (s, e) => { if (e.PropertyName == "AreThirdPartyModificationsLoaded") { RaisePropertyChanged("LoadingIndicatorVisibility"); } };
+                parent.PModDataStorage.PropertyChanged += DataStoragePropertyChanged;
             }
 
             // Runs after every handler is attached, so a change raised from here on passes through
@@ -82,6 +82,11 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
         void FlightSimMonitorPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
         {
             if (propertyChangedEventArgs.PropertyName == "IsLoadingAircraftCfgFiles") { RaisePropertyChanged("LoadingIndicatorVisibility"); }
+        }
+
+        void DataStoragePropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "AreThirdPartyModificationsLoaded") { RaisePropertyChanged("LoadingIndicatorVisibility"); }
         }
 
         void ChildItemCollectionChanged(object sender, NotifyCollectionChangedEventArgs notifyCollectionChangedEventArgs)
@@ -118,12 +123,14 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
 
         /// <summary>
-        /// Detaches the handlers held by the shared FlightSimMonitor instance and by the required
-        /// list; otherwise those long-lived sources would keep this group alive and updating.
+        /// Detaches the handlers held by the shared FlightSimMonitor instance, the data storage and
+        /// the required list; otherwise those long-lived sources would keep this group alive and
+        /// updating.
         /// </summary>
         public void Dispose()
         {
             FlightSimMonitor.Instance.PropertyChanged -= FlightSimMonitorPropertyChanged;
+            Parent.PModDataStorage.PropertyChanged -= DataStoragePropertyChanged;
             Items.CollectionChanged -= ChildItemCollectionChanged;
             requiredIdentifiers.ListChanged -= RequiredIdentifiersListChangedHandler;
             includedModMonitor.Dispose();
@@ -148,7 +155,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             {
                 case ListAction.Add: EvaluateNewRequired(listChangedEventArgs.Item); break;
                 case ListAction.Remove: EvaluateRemovedRequired(listChangedEventArgs.Item); break;
-                default: throw new NotSupportedException("Unknown list action: " + ListAction.Remove);
+                default: throw new NotSupportedException("Unknown list action: " + listChangedEventArgs.Action);
             }
         }
 
@@ -158,7 +165,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             {
                 case ListAction.Add: EvaluateNewModification(listChangedEventArgs.Item); break;
                 case ListAction.Remove: EvaluateRemovedModification(listChangedEventArgs.Item); break;
-                default: throw new NotSupportedException("Unknown list action: " + ListAction.Remove);
+                default: throw new NotSupportedException("Unknown list action: " + listChangedEventArgs.Action);
             }
         }
 

@@ -196,6 +196,12 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                 }
             }
 
+            // A hooked file or entry changed a value its rows show, e.g. its ATC model.
+            if (e is PropertyChangedEventArgs)
+            {
+                Resync();
+            }
+
             // Returning true reports the event as handled to the weak event manager.
             return true;
         }
@@ -242,10 +248,9 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
         }
 
         /// <summary>
-        /// Rebuilds AircraftCfgFiles and each file's Entries from the identifier's current owners.
-        /// The flag is cleared only when the dispatcher runs PerformResync at DataBind priority.
-        /// Until then, further calls return immediately, so a burst of changes does one pass and
-        /// later calls in that burst are skipped.
+        /// Queues PerformResync at DataBind priority. The flag is cleared only when the dispatcher
+        /// runs it; until then, further calls return immediately, so a burst of changes is covered
+        /// by the one pass that runs after it.
         /// </summary>
         void Resync()
         {
@@ -256,6 +261,19 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
             resyncNeeded = true;
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.DataBind, new Action(PerformResync));
+        }
+
+        /// <summary>
+        /// Rebuilds AircraftCfgFiles and each file's Entries from the identifier's current owners.
+        /// </summary>
+        void PerformResync()
+        {
+            if (!resyncNeeded)
+            {
+                return;
+            }
+
+            resyncNeeded = false;
 
             IEnumerable<MonitoredAircraftCfgFile> cfgFilesToTrack;
 
@@ -376,16 +394,6 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                     existingCfgEntries.Move(existingCfgEntries.IndexOf(item), targetSort.LastIndexOf(item));
                 }
             }
-        }
-
-        void PerformResync()
-        {
-            if (!resyncNeeded)
-            {
-                return;
-            }
-
-            resyncNeeded = false;
         }
 
         /// <summary>

@@ -494,8 +494,12 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
         private void ResyncAllItemsList()
         {
-            // The lookup is not cleared, so items already in it are overwritten rather than
-            // duplicated there.
+            // Items that left with the reset are unhooked and forgotten; the rest are added again.
+            foreach (var item in this.itemLookup.Values.Where(item => item.Items != null))
+            {
+                item.Items.CollectionChanged -= this.DescendantItemsCollectionChangedHandler;
+            }
+            this.itemLookup.Clear();
             this.AllItems.Clear();
             foreach (var item in this.Items)
             {
