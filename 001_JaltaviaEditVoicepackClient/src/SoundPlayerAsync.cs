@@ -50,10 +50,11 @@ namespace Jaltavia.EditVoicepack.Client
 
                 if (stoppedCallback != null)
                 {
-                    // The callback is cleared after it is invoked, so it runs at most once per
-                    // play.
-                    stoppedCallback();
+                    // The callback is cleared before it is invoked, so it runs at most once per
+                    // play, and a sound it starts keeps its own callback.
+                    var callback = stoppedCallback;
                     stoppedCallback = null;
+                    callback();
                 }
             }
         }

@@ -313,8 +313,9 @@ namespace Jaltavia.EditVoicepack.Client
                 Telemetry.PopPageContext();
             }
 
-            // Set values for next call.
-            lastPageType = currentPageType;
+            // Set values for next call. Before the first page there is no current page, so the
+            // originating page type stays the predecessor.
+            lastPageType = currentPageType ?? lastPageType;
             currentPageType = nextPageType;
             lastPageChange = DateTime.UtcNow;
 

@@ -275,15 +275,15 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
             if (oldCount != this.Count) {
                 this.OnPropertyChanged("Count");
-                // Properties that depend on emptiness or on the first item change only when the
-                // view goes from empty to non-empty.
+                // Emptiness changes only when the view goes from empty to non-empty; the
+                // properties read from the items can change with any item.
                 if (oldCount == 0) {
                     this.OnPropertyChanged("IsEmpty");
                     this.OnPropertyChanged("ContainItems");
-                    this.OnPropertyChanged("IsExperimental");
-                    this.OnPropertyChanged("FlightSimulatorFullTitle");
-                    this.OnPropertyChanged("FlightSimulatorId");
                 }
+                this.OnPropertyChanged("IsExperimental");
+                this.OnPropertyChanged("FlightSimulatorFullTitle");
+                this.OnPropertyChanged("FlightSimulatorId");
             }
         }
 
@@ -306,14 +306,14 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
             if (oldCount != this.Count) {
                 this.OnPropertyChanged("Count");
-                // The dependent properties are raised again only once the view is empty.
+                // Emptiness is raised again only once the view is empty.
                 if (this.Count == 0) {
                     this.OnPropertyChanged("IsEmpty");
                     this.OnPropertyChanged("ContainItems");
-                    this.OnPropertyChanged("IsExperimental");
-                    this.OnPropertyChanged("FlightSimulatorFullTitle");
-                    this.OnPropertyChanged("FlightSimulatorId");
                 }
+                this.OnPropertyChanged("IsExperimental");
+                this.OnPropertyChanged("FlightSimulatorFullTitle");
+                this.OnPropertyChanged("FlightSimulatorId");
             }
         }
 

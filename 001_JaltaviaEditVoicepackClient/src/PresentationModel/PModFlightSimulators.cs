@@ -31,7 +31,8 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             // already present in the lookup.
             WeakEvents.WeakListChangedEventManager<Jaltavia.EditVoicepack.DataModel.FlightSimInfo>.AddListener(FlightSimInfo.GetFlightSimulatorInstances(),
                 this);
-            // Set once at start-up; after that it is refreshed only when IsSelected changes.
+            // Set once at start-up; after that it is refreshed when IsSelected changes or an
+            // instance is removed.
             EnableOrDisableFS9Instances();
 
         }
@@ -99,6 +100,8 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                         // triggers the enable check.
                         this.instanceLookup[ev.Item.FlightSimulatorFolder].PropertyChanged -= this.FlightSimInfoPropertyChanged;
                         this.instanceLookup.Remove(ev.Item.FlightSimulatorFolder);
+                        // The removed instance may have been the one able to supply the voices.
+                        this.EnableOrDisableFS9Instances();
                         break;
                     default:
                         break;

@@ -100,13 +100,26 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
       }
       catch (TaskCanceledException)
       {
+        // Cancelled before anything played: the indicator goes out, and the button no longer
+        // counts as running unless another preview has started since.
+        img.Opacity = 0;
+        if (runningSoundButton == button)
+          runningSoundButton = null;
         return;
       }
 
       // Cancellation is checked between each costly step; returning null skips playback.
       var task = Task.Run(() =>
       {
-        var rawChunks = BuildWaveData(gvpHandler, voiceIndex, "AGNT_AC_IFR_CLEARANCE");
+        List<short[]> rawChunks;
+        uint samplesPerSecond;
+        // One build at a time: a cancelled build may still run, and both share the Random and
+        // the rate that BuildWaveData sets.
+        lock (ran)
+        {
+          rawChunks = BuildWaveData(gvpHandler, voiceIndex, "AGNT_AC_IFR_CLEARANCE");
+          samplesPerSecond = this.samplesPerSecond;
+        }
 
         if (cancellationToken.IsCancellationRequested)
         {
@@ -119,9 +132,7 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
           return null;
         }
 
-        // samplesPerSecond is read here, after BuildWaveData has set it on this same worker
-        // thread.
-        var newRawData = WaveFile.GetChangedSpeedRawWaveData(wholeRawData, this.samplesPerSecond, voiceSouce.PlayTempo, 0, new WaveMarkerCollection(null));
+        var newRawData = WaveFile.GetChangedSpeedRawWaveData(wholeRawData, samplesPerSecond, voiceSouce.PlayTempo, 0, new WaveMarkerCollection(null));
 
         if (cancellationToken.IsCancellationRequested)
         {
@@ -129,7 +140,7 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
         }
 
         // 16 bits per sample matches the short[] sample buffers.
-        var result = WaveFile.GetPCMWaveData(this.samplesPerSecond, 16, newRawData);
+        var result = WaveFile.GetPCMWaveData(samplesPerSecond, 16, newRawData);
 
         if (cancellationToken.IsCancellationRequested)
         {
@@ -138,9 +149,20 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
 
         return new WaveFile(result);
       });
-      WaveFile waveFile = await task;
+      WaveFile waveFile = null;
+      try
+      {
+        waveFile = await task;
+      }
+      catch (Exception exception)
+      {
+        ExceptionDialog.Show(Window.GetWindow(this), exception);
+      }
       if (waveFile == null)
       {
+        img.Opacity = 0;
+        if (runningSoundButton == button)
+          runningSoundButton = null;
         return;
       }
 

@@ -27,16 +27,16 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
                 this.hookedDataContext.PropertyChanged -= this.OnPropertyChanged;
             }
 
-            this.hookedDataContext = this.DataContext as INotifyPropertyChanged;
+            this.hookedDataContext = this.DataContext as PModUpdateVoicepackSettings;
 
             if (this.hookedDataContext != null)
             {
                 this.hookedDataContext.PropertyChanged += this.OnPropertyChanged;
+
+                this.configurationOverviewRichTextBox.Document = ((PModUpdateVoicepackSettings)this.hookedDataContext).Overview;
+
+                this.SetNextButtonText();
             }
-
-            this.configurationOverviewRichTextBox.Document = ((PModUpdateVoicepackSettings)this.hookedDataContext).Overview;
-
-            this.SetNextButtonText();
         }
 
         private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -38,15 +38,14 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
                 this.hookedDataContext.PropertyChanged -= this.OnPropertyChanged;
             }
 
-            this.hookedDataContext = this.DataContext as INotifyPropertyChanged;
+            this.hookedDataContext = this.DataContext as PModUpdateVoicepackSettings;
 
             if (this.hookedDataContext != null)
             {
                 this.hookedDataContext.PropertyChanged += this.OnPropertyChanged;
                 this.UpdateUacShieldVisibility();
+                this.configurationOverviewRichTextBox.Document = ((PModUpdateVoicepackSettings)this.hookedDataContext).Overview;
             }
-
-            this.configurationOverviewRichTextBox.Document = ((PModUpdateVoicepackSettings)this.hookedDataContext).Overview;
         }
 
         /// <summary>

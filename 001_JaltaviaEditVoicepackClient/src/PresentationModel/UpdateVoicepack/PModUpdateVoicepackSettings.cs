@@ -151,7 +151,8 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.UpdateVoicepack
                     if (!this.isUacElevationRequired.HasValue)
                         {
                         // The result is cached until FlightSimulatorsPropertyChangedHandler resets
-                        // it after a selection or count change. It depends on UpdateAirlinesCfg as
+                        // it after a selection or count change, or ModelPropertiesChangedHandler
+                        // after an UpdateAirlinesCfg change. It depends on UpdateAirlinesCfg as
                         // well as on the installations that the update writes or restores.
                         this.isUacElevationRequired = this.FlightSimulators.AllInstances.Where(fs => fs.IsSelected || fs.WillRemoveModifications).Any(fs => fs.FlightSimInfo.IsProcessElevationRequired(this.UpdateAirlinesCfg));
                         }
@@ -742,10 +743,15 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.UpdateVoicepack
             switch (e.PropertyName)
                 {
                 // Only these two model properties have pass-through properties here. Other model
-                // changes are not forwarded.
+                // changes are not forwarded. The cached elevation flag depends on UpdateAirlinesCfg.
                 case nameof(UpdateVoicepackSettings.ChangeSettings):
                 case nameof(UpdateVoicepackSettings.UpdateAirlinesCfg):
                     this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(e.PropertyName));
+                    if (e.PropertyName == nameof(UpdateVoicepackSettings.UpdateAirlinesCfg))
+                        {
+                        this.isUacElevationRequired = null;
+                        this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsUacElevationRequired)));
+                        }
                     break;
                 }
             }

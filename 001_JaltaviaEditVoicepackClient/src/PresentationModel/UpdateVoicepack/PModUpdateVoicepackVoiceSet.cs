@@ -57,9 +57,10 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.UpdateVoicepack
                     TargetFlightSimulatorInfosByType.Add(infos);
                 }
             }
-            // Targets holds simulators whose content identifier matches this voice set's handler
-            // and which are selected in the shared list.
-            Targets = new PModFlightSimInfoCollection(fsi => fsi.FlightSimulatorDefinition.GvpContentIdentifier == model.GvpHandler.GvpContentIdentifier && getFlightSimPMod(fsi).IsSelected, getFlightSimPMod);
+            // Targets holds simulators that use this voice set and which are selected in the
+            // shared list; it follows changes of the voice set's target list too.
+            Targets = new PModFlightSimInfoCollection(fsi => model.TargetFlightSimulators.Contains(fsi) && getFlightSimPMod(fsi).IsSelected, getFlightSimPMod);
+            WeakListChangedEventManager<FlightSimInfo>.AddListener(this.model.TargetFlightSimulators, Targets);
             Targets.CollectionChanged += TargetsCollectionChangedHandler;
         }
 
@@ -115,12 +116,12 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.UpdateVoicepack
         {
             PropertyChangedEventArgs pce = e as PropertyChangedEventArgs;
 
-            // Source changes affect only the speed and variation titles; UseInFlightSimTitle is
-            // not raised here.
+            // Source changes affect the titles built from the sources.
             if (sender == model.SourceFlightSimulators)
             {
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SpeedTitle)));
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(VoiceVariationTitle)));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(UseInFlightSimTitle)));
             }
             else if (sender == model.TargetFlightSimulators || sender is FlightSimInfo)
             {
