@@ -32,12 +32,12 @@ namespace Jaltavia.EditVoicepack.Client
         private CollectionViewSource collectionViewSource;
         internal ObservableCollection<Jaltavia.EditVoicepack.Client.PresentationModel.PModMyItem> DisplayedItems
         {
-            get { return (ObservableCollection<Jaltavia.EditVoicepack.Client.PresentationModel.PModMyItem>)this.listControl.ItemsSource; }
+            get { return (ObservableCollection<Jaltavia.EditVoicepack.Client.PresentationModel.PModMyItem>)this.collectionViewSource?.Source; }
             set
             {
                 // The view source is created once and reused, so changing the collection keeps the
-                // current sort order. Note that the getter casts ItemsSource, which is then the
-                // view and not the ObservableCollection.
+                // current sort order. ItemsSource holds the view; the getter reads the collection
+                // from the view source.
                 if (this.collectionViewSource == null)
                 {
                     this.collectionViewSource = new CollectionViewSource();

@@ -117,11 +117,11 @@ namespace Jaltavia.EditVoicepack.Client
                 this.currentSoundSegments = null;
             }
 
-            // With nothing selected this falls back to the first listed entry, so ItemsSource must
-            // already be set and non-empty.
-            var entry = (VoiceListEntry)this.voiceList.SelectedValue ?? this.voiceList.ItemsSource.Cast<VoiceListEntry>().First();
+            // With nothing selected this falls back to the first listed entry; without one (no
+            // modification shown yet, or no voices) no voice is shown.
+            var entry = (VoiceListEntry)this.voiceList.SelectedValue ?? this.voiceList.ItemsSource?.Cast<VoiceListEntry>().FirstOrDefault();
 
-            if (this.gvpHandler != null)
+            if (this.gvpHandler != null && entry != null)
             {
                 if (this.DataContext is PModModification pModModification)
                 {
@@ -132,7 +132,8 @@ namespace Jaltavia.EditVoicepack.Client
             }
 
             this.SegmentList.DataContext = this.currentSoundSegments;
-            this.copySegmentsFromVoiceControl.VoiceIndex = entry.VoiceNumber;
+            if (entry != null)
+                this.copySegmentsFromVoiceControl.VoiceIndex = entry.VoiceNumber;
         }
 
         private void UndoBufferActionHandler(object sender, UndoBufferActionEventArgs e)

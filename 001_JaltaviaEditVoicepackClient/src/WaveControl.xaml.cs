@@ -714,7 +714,7 @@ namespace Jaltavia.EditVoicepack.Client
                     double line = (double)t * pixelsPerSecond;
                     Line scaleLine = new Line();
                     this.container.Children.Add(scaleLine);
-                    scaleLine.Stroke = new SolidColorBrush(Colors.Black);
+                    scaleLine.Stroke = new SolidColorBrush(this.scaleColor);
                     scaleLine.StrokeThickness = 1;
                     scaleLine.X1 = line;
                     scaleLine.X2 = line;

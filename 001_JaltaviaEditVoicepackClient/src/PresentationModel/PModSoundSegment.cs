@@ -115,7 +115,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
 		public bool IsReadOnly
 		{
-			get { return Parent.Parent.IsReadOnly; }
+			get { return Parent.IsReadOnly; }
 		}
 
 		public virtual bool ReceiveWeakEvent(Type managerType, object sender, EventArgs e)

@@ -117,16 +117,16 @@ namespace Jaltavia.EditVoicepack.Client.Services
         }
 
         /// <summary>
-        /// Quotes a value that contains a comma, starts with a quote, or has a leading or trailing
-        /// space, and doubles its inner quotes. Example: `5" wide, tall` becomes `"5"" wide,
-        /// tall"`. A null or empty value writes nothing, but the separator is still written so the
-        /// column count stays fixed.
+        /// Quotes a value that contains a comma or a line break, starts with a quote, or has a
+        /// leading or trailing space, and doubles its inner quotes. Example: `5" wide, tall`
+        /// becomes `"5"" wide, tall"`. A null or empty value writes nothing, but the separator is
+        /// still written so the column count stays fixed.
         /// </summary>
         public void WriteField(TextWriter writer, string value, bool isLast)
         {
             if (!string.IsNullOrEmpty(value))
             {
-                bool quoted = value.Contains(",") || value.StartsWith("\"") || value.StartsWith(" ") || value.EndsWith(" ");
+                bool quoted = value.Contains(",") || value.Contains("\n") || value.Contains("\r") || value.StartsWith("\"") || value.StartsWith(" ") || value.EndsWith(" ");
                 if (quoted)
                 {
                     writer.Write("\"");

@@ -19,6 +19,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.Warnings
         private readonly PModMyItem item;
         private readonly HashSet<PModMyItem> hookedChildren = new HashSet<PModMyItem>();
         private bool alreadyDispatched;
+        private bool descendantCountsChanged;
 
         /// <summary>
         /// Subscription is deferred to idle priority because the item's Items and AllWarnings may
@@ -188,7 +189,9 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.Warnings
                 || e.PropertyName == nameof(CurrentState))
             {
                 // Many changes in one pass are coalesced into a single idle-time refresh instead
-                // of a cascade of notifications up the tree.
+                // of a cascade of notifications up the tree; a child roll-up among them is
+                // remembered for it.
+                descendantCountsChanged |= sender is PModChildWarning;
                 if (alreadyDispatched)
                 {
                     return;
@@ -202,8 +205,9 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.Warnings
                     RaisePropertyChanged(nameof(WarningText));
                     // Only a child roll-up changes the descendant counts; a sibling local warning
                     // on this item changes just the text and state.
-                    if (sender is PModChildWarning)
+                    if (descendantCountsChanged)
                     {
+                        descendantCountsChanged = false;
                         // When our child changes state, we can too 🤷‍♂️
                         RaisePropertyChanged(nameof(NumberOfDescendantsWithWarningsIncludingSelf));
                         RaisePropertyChanged(nameof(NumberOfDescendantWarningsIncludingSelf));
