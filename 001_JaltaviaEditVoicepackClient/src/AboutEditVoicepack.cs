@@ -102,14 +102,14 @@ namespace Jaltavia.EditVoicepack.Client {
             CurrentFeatureText = features.First();
             features.RemoveAt(0);
             features.Add(CurrentFeatureText);
-            // The timer is tied to the window's dispatcher and is never stopped, so it runs for as
-            // long as that dispatcher does.
+            // The timer is tied to the application's UI dispatcher (the window may not exist yet)
+            // and is never stopped, so it runs for as long as that dispatcher does.
             new DispatcherTimer(TimeSpan.FromSeconds(7), DispatcherPriority.Normal, (sender, args) => {
                CurrentFeatureText = features.First();
                features.RemoveAt(0);
                features.Add(CurrentFeatureText);
                OnPropertyChanged(nameof(CurrentFeatureText));
-            }, App.AppWindow.Dispatcher).Start();
+            }, System.Windows.Application.Current.Dispatcher).Start();
             OnPropertyChanged(nameof(StatusText));
             OnPropertyChanged(nameof(IsNewVersionAvailable));
             OnPropertyChanged(nameof(IsUptodate));

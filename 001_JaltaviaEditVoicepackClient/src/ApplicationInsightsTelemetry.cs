@@ -24,6 +24,8 @@ namespace Jaltavia.EditVoicepack.Client
 		private static readonly TelemetryClient TelemetryClient;
 		private static TelemetryLevel level;
 		private static SemaphoreSlim flushSemaphore = new SemaphoreSlim(1);
+		// Held here so the timer is not collected while the program runs.
+		private static Timer flushTimer;
 
 		static ApplicationInsightsTelemetry()
 		{
@@ -47,7 +49,7 @@ namespace Jaltavia.EditVoicepack.Client
 			// A license change switches the account id between user name and evaluation GUID.
 			EditVoicepackLicense.Instance.PropertyChanged += (sender, args) => SetLicenseProperties();
 			// Flushes every 15 seconds, the first time 15 seconds after start.
-			_ = new Timer(s => Flush()).Change(TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(15));
+			flushTimer = new Timer(s => Flush(), null, TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(15));
 
 			TelemetryClient.Context.Component.Version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 			SetLicenseProperties();

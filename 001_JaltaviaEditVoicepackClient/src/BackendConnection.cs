@@ -210,9 +210,9 @@ namespace Jaltavia.EditVoicepack.Client {
             tempClient.DefaultRequestHeaders.Add("X-EditVoicepack-Version", Assembly.GetExecutingAssembly().GetName().Version.ToString());
             tempClient.DefaultRequestHeaders.Add("Accept", "application/json");
             tempClient.DefaultRequestHeaders.Add("User-Agent", userAgent);
-            // The status code is not checked here; an error body that does not deserialize faults
-            // the task, and the backend is then treated as unavailable.
+            // An error status faults the task, and the backend is then treated as unavailable.
             var response = await tempClient.GetAsync(url);
+            response.EnsureSuccessStatusCode();
             var result = await response.Content.ReadAsAsync<ProductUpdate>();
             return result;
          }

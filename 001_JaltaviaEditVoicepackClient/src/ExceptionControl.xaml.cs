@@ -365,6 +365,7 @@ namespace Jaltavia.EditVoicepack.Client
 				this.uploadTask = UploadThenDisableButton(uploadCancellationTokenSource.Token);
 				if (!this.hookedWindow)
 				{
+					this.hookedWindow = true;
 					// Closing the window cancels a running upload so it does not continue after
 					// the dialog is gone.
 					Window.GetWindow(this).Closed += (s, ec) =>
@@ -393,6 +394,7 @@ namespace Jaltavia.EditVoicepack.Client
 				var id = await TroubleshootDataCollector.Run(exception, cancellationToken, UpdateProgress);
 
 				// A successful upload leaves the button disabled for good.
+				alreadyUploaded = true;
 				uploadToSupportButton.IsEnabled = false;
 				uploadToSupportButton.Content = "Upload Completed";
 				uploadId.Visibility = Visibility.Visible;
@@ -469,18 +471,18 @@ namespace Jaltavia.EditVoicepack.Client
 						{
 							subject += " " + uploadId.Text;
 						}
-						url += "?subject=" + Uri.EscapeUriString(subject);
-						url += "&body=" + Uri.EscapeUriString("Problem Description:\r\n[Enter text here]\r\n\r\nExpected Behavior:\r\n[Enter text here]\r\n\r\nHow do you get to the problem (step by step):\r\n[Enter text here]\r\n");
+						url += "?subject=" + Uri.EscapeDataString(subject);
+						url += "&body=" + Uri.EscapeDataString("Problem Description:\r\n[Enter text here]\r\n\r\nExpected Behavior:\r\n[Enter text here]\r\n\r\nHow do you get to the problem (step by step):\r\n[Enter text here]\r\n");
 						if (exception != null)
 						{
-							url += Uri.EscapeUriString("\r\nTechnical details:\r\n");
-							var urlWithException = url + Uri.EscapeUriString(GetExceptionDetails());
+							url += Uri.EscapeDataString("\r\nTechnical details:\r\n");
+							var urlWithException = url + Uri.EscapeDataString(GetExceptionDetails());
 							// The limit counts escaped characters. Above it, a prompt to use the
 							// copy button takes the place of the details.
 							if (urlWithException.Length > 8000)
 							{
 								// Too long, just use the "copy details to clipboard" button.
-								url += Uri.EscapeUriString("[Use the \"Copy details to clipboard\" button in the error dialog and paste the result here.]\r\n");
+								url += Uri.EscapeDataString("[Use the \"Copy details to clipboard\" button in the error dialog and paste the result here.]\r\n");
 							}
 							else
 							{

@@ -132,8 +132,9 @@ namespace Jaltavia.EditVoicepack.Client
                     // simulator shows as "Flight Simulator". An EditVoicepack process is kept only
                     // if its title starts with "EDITVOICEPACK X", so an untitled one, shown as
                     // "EditVoicepack", is dropped. Titles are sorted and listed once each.
-                    var list = processNames
-                        .SelectMany(name => Process.GetProcessesByName(name), (name, process) => new { name, process })
+                    var processes = processNames
+                        .SelectMany(name => Process.GetProcessesByName(name), (name, process) => new { name, process }).ToList();
+                    var list = processes
                         .Where(a => a.process.Id != Process.GetCurrentProcess().Id)
                         .Select(a => new { a, windowTitle = string.IsNullOrEmpty(a.process.MainWindowTitle) ? "Flight Simulator" : a.process.MainWindowTitle })
                         .Select(a => new { a, evpTitle = string.IsNullOrEmpty(a.a.process.MainWindowTitle) ? "EditVoicepack" : a.a.process.MainWindowTitle })
@@ -142,6 +143,8 @@ namespace Jaltavia.EditVoicepack.Client
                         .Select(a => new { a, windowTitle = a.isEditVoicepack ? a.a.evpTitle : a.a.a.windowTitle })
                         .OrderBy(a => a.windowTitle)
                         .Select(a => a.windowTitle).Distinct().ToList();
+                    // The titles are read; the processes' handles are released at once.
+                    processes.ForEach(a => a.process.Dispose());
                     if (list.Any())
                     {
                         this.OverlayVisibility = Visibility.Visible;

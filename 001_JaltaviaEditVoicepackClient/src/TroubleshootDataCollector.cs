@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -363,7 +364,7 @@ namespace Jaltavia.EditVoicepack.Client
         private static void AddPropertiesAndMetrics(JObject jObject, IDictionary<string, string> properties, IDictionary<string, double> metrics)
         {
             // UTC timestamp in ISO 8601 form with hundredths of a second and a trailing Z.
-            JProperty utc = new JProperty("utc", DateTime.UtcNow.ToString(@"yyyy-MM-dd\THH:mm:ss.ff\Z"));
+            JProperty utc = new JProperty("utc", DateTime.UtcNow.ToString(@"yyyy-MM-dd\THH:mm:ss.ff\Z", CultureInfo.InvariantCulture));
             jObject.Add(utc);
 
             // Elapsed time since startTime as days.hh:mm:ss.ff; 1 day 2 h 3 min 4.5 s gives
@@ -422,7 +423,7 @@ namespace Jaltavia.EditVoicepack.Client
         {
             var jsonLine = new JObject();
             jsonLine.Add("type", "pageview");
-            
+            jsonLine.Add("name", name);
             jsonLine.Add("duration", duration.ToString(@"d\.hh\:mm\:ss\.ff"));
             AddPropertiesAndMetrics(jsonLine, properties, metrics);
 
@@ -568,7 +569,15 @@ namespace Jaltavia.EditVoicepack.Client
                 if (this.currentBufferUsage > 0)
                     this.uploadIdTasks.Add(this.UploadCurrentBuffer());
 
-                Flush();
+                try
+                {
+                    Flush();
+                }
+                catch (AggregateException) when (this.AbortOnClose)
+                {
+                    // The cancelled uploads must not replace the error or cancellation that
+                    // aborted the upload.
+                }
 
                 if (!this.AbortOnClose)
                 {

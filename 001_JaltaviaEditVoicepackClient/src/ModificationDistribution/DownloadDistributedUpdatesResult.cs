@@ -186,7 +186,7 @@ namespace Jaltavia.EditVoicepack.Client.ModificationDistribution
                     ApplyModificationUpdate(update, dataStorage, groupLookup);
                     break;
                 case "Group":
-                    ApplyGroupUpdate(update, groupLookup);
+                    ApplyGroupUpdate(update, dataStorage, groupLookup);
                     break;
                 default:
                     throw new NotSupportedException("Unknown update entity type: " + update.EntityType);
@@ -196,7 +196,7 @@ namespace Jaltavia.EditVoicepack.Client.ModificationDistribution
         /// <summary>
         /// Create and Update are handled the same way; any other operation is silently ignored.
         /// </summary>
-        private void ApplyGroupUpdate(DataUpdate update, Dictionary<Guid, Group> groupsLookup)
+        private void ApplyGroupUpdate(DataUpdate update, DataStorage dataStorage, Dictionary<Guid, Group> groupsLookup)
         {
             var payload = JObject.Parse(update.PayloadDecompressed);
 
@@ -206,7 +206,8 @@ namespace Jaltavia.EditVoicepack.Client.ModificationDistribution
             {
                 case "Create":
                 case "Update":
-                    var parentId = Guid.Empty;
+                    // A group whose payload names no parent is a top-level group of the storage.
+                    var parentId = dataStorage.Id;
                     if (payload["parent"] != null)
                     {
                         parentId = new Guid(payload["parent"].Value<string>());
@@ -243,7 +244,8 @@ namespace Jaltavia.EditVoicepack.Client.ModificationDistribution
                 childGroups = existingGroup.Groups;
 
                 groupsLookup.Remove(id);
-                existingGroup.Parent.Groups.Remove(existingGroup);
+                // A group deleted earlier in the batch has no parent any more.
+                existingGroup.Parent?.Groups.Remove(existingGroup);
             }
 
             Group parent = null;
