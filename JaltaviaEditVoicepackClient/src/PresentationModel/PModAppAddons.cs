@@ -243,7 +243,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             }
             catch(Exception ex)
             {
-                if (ex is System.Web.HttpException httpException && httpException.GetHttpCode() == 409)
+                if (ex is System.Web.HttpException httpException && httpException.GetHttpCode() == (int)System.Net.HttpStatusCode.Conflict)
                 {
                     ex = new Exception("A modification with the same identifier has already been uploaded.");
                 }

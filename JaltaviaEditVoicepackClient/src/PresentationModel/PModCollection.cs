@@ -45,9 +45,9 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
         {
             DataModelItemsInserted(dataModelList, 0);
 
-            if (dataModelList is EventedList<D> weakList)
+            if (dataModelList is EventedList<D> eventedList)
             {
-                WeakListChangedEventManager<D>.AddListener(weakList, this);
+                WeakListChangedEventManager<D>.AddListener(eventedList, this);
             }
         }
 
@@ -79,7 +79,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
             this.presentationModelList.InsertRange(index, presentationModelItems);
             RaiseCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add,
-                (IList) presentationModelItems, index));
+                presentationModelItems, index));
             RaisePropertyChanged(nameof(Count));
         }
 
@@ -95,7 +95,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             }
             presentationModelList.RemoveRange(index, count);
             RaiseCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove,
-                (IList) removedPresentationModelItems, index));
+                removedPresentationModelItems, index));
             RaisePropertyChanged(nameof(Count));
         }
 

@@ -140,13 +140,13 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             if (this.IsVisible)
             {
                 var selected = this.entries.Where(entry => entry.IsSelected);
-                var selectedVisible = false;
+                var otherVoiceSelected = false;
                 foreach (var entry in selected)
                 {
-                    if (entry.VoiceIndex != this.VoiceIndex) selectedVisible = true; else entry.IsSelected = false;
+                    if (entry.VoiceIndex != this.VoiceIndex) otherVoiceSelected = true; else entry.IsSelected = false;
                 }
 
-                if (!selectedVisible)
+                if (!otherVoiceSelected)
                 {
                     foreach (var entry in this.Entries)
                     {

@@ -35,8 +35,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 			// first level.
 			foreach (var group in dataStorage.Groups)
 			{
-				PModGroup pModGroup = new PModGroup(group, this) {  IsExpanded = true };
-				items.Add(pModGroup);
+				items.Add(new PModGroup(group, this) {  IsExpanded = true });
 			}
 			// The addon group is always appended after the storage groups, so it stays the last
 			// root child.

@@ -236,8 +236,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
         }
 
         private void SourceAdded(Jaltavia.EditVoicepack.DataModel.FlightSimInfo item) {
-            var fsInfo = this.getOrCreatePresentationModel(item);
-            this.SourceAdded(fsInfo);
+            this.SourceAdded(this.getOrCreatePresentationModel(item));
         }
 
         /// <summary>

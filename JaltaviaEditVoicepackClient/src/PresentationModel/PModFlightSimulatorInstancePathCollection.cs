@@ -160,14 +160,14 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                         }
                         break;
                     case ListAction.Removed:
-                        var fsInfo = this.list[index];
+                        var removedFolder = this.list[index];
                         this.list.RemoveAt(ev.Index);
                         if (this.CollectionChanged != null) {
                             this.CollectionChanged(
                                 this,
                                 new NotifyCollectionChangedEventArgs(
                                     NotifyCollectionChangedAction.Remove,
-                                    fsInfo,
+                                    removedFolder,
                                     index));
                         }
                         break;

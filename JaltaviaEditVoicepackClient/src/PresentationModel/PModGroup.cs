@@ -85,8 +85,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                     case ModificationType.Authored:
                     case ModificationType.KeyValue:
                     case ModificationType.XmlTree:
-                        var missingItemsGroup = new PModMissingItemsGroup(Item.CanCreate, this);
-                        return new PModMissingItemsGroup[] { missingItemsGroup };
+                        return new PModMissingItemsGroup[] { new PModMissingItemsGroup(Item.CanCreate, this) };
                     default:
                         return new PModMyItem[0];
                 }

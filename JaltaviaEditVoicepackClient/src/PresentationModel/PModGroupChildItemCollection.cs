@@ -96,7 +96,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             {
                 // Match by reference, so a removal only drops the wrapper around that exact model
                 // object.
-                var toRemove = this.Items.Where(child => (object)item == (object)child.Item).ToList();
+                var toRemove = this.Items.Where(child => item == child.Item).ToList();
                 foreach (var r in toRemove) this.Remove(r);
             }
 
@@ -109,7 +109,6 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                 // Skip an item that is already wrapped, for example one this collection just added
                 // to the model itself, so it is not listed twice.
                 var newItems = (new[] { item })
-                    .Cast<MyItem>()
                     .Where(newItem => !existing.ContainsKey(newItem));
 
                 foreach (var newItem in newItems)
@@ -142,7 +141,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                 var oldModItems =
                     from item in e.OldItems.Cast<object>()
                     where item is PModModification
-                    select new { item, mod = (Modification)((PModModification)item).Item }
+                    select new { item, mod = ((PModModification)item).Item }
                     into a
                     where gr.Modifications.Contains(a.mod)
                     select a.mod;
@@ -182,8 +181,8 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
                     if (asMod != null)
                     {
-                        if (!gr.Modifications.Contains((Modification)asMod.Item))
-                            gr.Modifications.Add((Modification)asMod.Item);
+                        if (!gr.Modifications.Contains(asMod.Item))
+                            gr.Modifications.Add(asMod.Item);
                     }
                 }
             }

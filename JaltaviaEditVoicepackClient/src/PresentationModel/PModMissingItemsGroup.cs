@@ -184,8 +184,8 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
             int i;
             var missingModDisplayTitle = missingMod.DisplayTitle;
-            // A linear scan finds the first item whose title is not greater, keeping Items in
-            // ascending culture-sensitive title order; equal titles go before existing ones.
+            // A linear scan finds the first item whose title is not less than the new one, keeping
+            // Items in ascending culture-sensitive title order; equal titles go before existing ones.
             // Example: inserting "B" into ["A","C"] stops at i = 1.
             for (i = 0; i < Items.Count && missingModDisplayTitle.CompareTo(Items[i].DisplayTitle) > 0; i++) { }
 

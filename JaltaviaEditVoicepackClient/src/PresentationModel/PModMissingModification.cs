@@ -178,18 +178,18 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             if (sender is EventedList<AircraftCfgEntry> && e is ListChangedEventArgs<AircraftCfgEntry>)
             {
                 ListAction action = (e as ListChangedEventArgs<AircraftCfgEntry>).Action;
-                AircraftCfgEntry cfgFile = (e as ListChangedEventArgs<AircraftCfgEntry>).Item;
+                AircraftCfgEntry cfgEntry = (e as ListChangedEventArgs<AircraftCfgEntry>).Item;
 
                 switch (action)
                 {
                     case ListAction.Insert:
-                        HookItem(cfgFile);
+                        HookItem(cfgEntry);
                         break;
 
                     case ListAction.Remove:
                         // Drops the entry's property listener. Resync then removes its row and
                         // drops the owning file if no entry still uses it.
-                        UnhookItem(cfgFile);
+                        UnhookItem(cfgEntry);
                         break;
 
                     default: throw new NotSupportedException("Unknown list action: " + action.ToString());
@@ -219,8 +219,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
             WeakPropertyChangedEventManager.AddListener(cfgFile, this);
 
-            PModAircraftCfg model = new PModAircraftCfg();
-            hookedAircraftCfgs.Add(cfgFile, model);
+            hookedAircraftCfgs.Add(cfgFile, new PModAircraftCfg());
 
             if (allowResync)
             {

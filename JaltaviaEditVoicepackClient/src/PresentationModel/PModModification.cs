@@ -858,9 +858,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             if (dialog.ShowDialog(Application.Current.MainWindow) == true)
             {
                 var mapper = new FileDataMapper();
-                // This casts the base Item, so it relies on each view model wrapping a
-                // Modification.
-                var modifications = pmodModifications.Select(pmodMod => (Modification)pmodMod.Item);
+                var modifications = pmodModifications.Select(pmodMod => pmodMod.Item);
                 File.WriteAllText(dialog.FileName, mapper.GetModificationsXml(modifications), Encoding.UTF8);
             }
         }

@@ -71,13 +71,13 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             await flightSimInfo;
 
             // Data storages.
-            foreach (var fsPath in await dataStorages)
+            foreach (var dataStorage in await dataStorages)
             {
                 this.cancellationTokenSource.Token.ThrowIfCancellationRequested();
 
                 // Each data storage only gets the simulator info whose GvpContentIdentifier equals
                 // its own.
-                var child = new PModDataStorage(fsPath, this, (await flightSimInfo).Where(fsi => fsi.FlightSimInfo.FlightSimulatorDefinition.GvpContentIdentifier == fsPath.GvpContentIdentifier));
+                var child = new PModDataStorage(dataStorage, this, (await flightSimInfo).Where(fsi => fsi.FlightSimInfo.FlightSimulatorDefinition.GvpContentIdentifier == dataStorage.GvpContentIdentifier));
 
                 // Add item to the list used by XAML.
                 items.Add(child);
@@ -265,7 +265,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                 try
                 {
                     // Build pool of root modification levels
-                    var dataStoragesByModificationType = new Dictionary<string, PModGroup>();
+                    var groupsByModificationType = new Dictionary<string, PModGroup>();
                     // Keys look like "type|contentId"; if two groups share a key, the last one
                     // enumerated wins.
                     foreach (var descendentGroup in this.DescendentGroups)
@@ -277,7 +277,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                         }
 
                         var key = descendentGroup.CanCreate.ToString() + "|" + descendentGroup.GvpContentIdentifier.ToString();
-                        dataStoragesByModificationType[key] = descendentGroup;
+                        groupsByModificationType[key] = descendentGroup;
                     }
 
                     // Attempt to import it
@@ -305,7 +305,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                         PModGroup destinationGroup;
                         // An unmatched type aborts the rest of this file via the catch below;
                         // modifications already added from the same file stay added.
-                        if (!dataStoragesByModificationType.TryGetValue(key, out destinationGroup))
+                        if (!groupsByModificationType.TryGetValue(key, out destinationGroup))
                         {
                             throw new NotSupportedException("Unknown modification type: " + mod.ModificationType.ToString());
                         }
@@ -409,10 +409,10 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
                     {
                         for (var variationIndex = 0; variationIndex < id.Count; variationIndex++)
                         {
-                            var isExcluded = !includedModifications.Contains(new Tuple<string, int>(id.Text, variationIndex));
+                            var isIncluded = !includedModifications.Contains(new Tuple<string, int>(id.Text, variationIndex));
                             // The index is only reported when an identifier has more than one
                             // variation; a single one gets null.
-                            yield return new CsvExportableVariation(id, id[variationIndex], (id.Count > 1) ? variationIndex : (int?)null, isExcluded);
+                            yield return new CsvExportableVariation(id, id[variationIndex], (id.Count > 1) ? variationIndex : (int?)null, isIncluded);
                         }
                     }
                 }

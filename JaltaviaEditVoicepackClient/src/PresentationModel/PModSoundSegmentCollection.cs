@@ -133,7 +133,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 					// end 500 in a 1000-sample source maps to 1100 in a 2200-sample target.
 					var newEndSample = (int)((long)(int)newWave.SampleLength * soundSegment.SampleEnd / (int)oldWave.SampleLength);
 
-					if (newEndSample > (long)newWave.SampleLength) newEndSample = (int)newWave.SampleLength;
+					if (newEndSample > newWave.SampleLength) newEndSample = (int)newWave.SampleLength;
 
 					var newStartSample = (int)((long)(int)newWave.SampleLength * soundSegment.SampleStart / (int)oldWave.SampleLength);
 
@@ -159,7 +159,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 					// the target's length.
 					var targetWaveMarkerPosition = (int)((long)(int)targetWaveFile.SampleLength * sourceWaveMarker.Position / (int)sourceWaveFile.SampleLength);
 
-					if (targetWaveMarkerPosition > (long)targetWaveFile.SampleLength) targetWaveMarkerPosition = (int)targetWaveFile.SampleLength;
+					if (targetWaveMarkerPosition > targetWaveFile.SampleLength) targetWaveMarkerPosition = (int)targetWaveFile.SampleLength;
 					if (targetWaveMarkerPosition < 0) targetWaveMarkerPosition = 0;
 
 					var targetWaveMarker = targetWaveFile.WaveMarkers.AddNewItem(targetWaveMarkerPosition, false);

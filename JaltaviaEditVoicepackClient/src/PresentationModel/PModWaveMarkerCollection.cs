@@ -47,7 +47,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 			{
 				// Starts from this collection itself, so it is returned when it is a
 				// PModSoundSegmentCollection.
-				IHasVisualParent ancestor = this as IHasVisualParent;
+				IHasVisualParent ancestor = this;
 				while (ancestor != null)
 				{
 					if (ancestor is PModSoundSegmentCollection)
@@ -63,11 +63,11 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 		#region list methods
 		/// <summary>
 		/// Throws NullReferenceException when no sound segment collection ancestor exists, because
-		/// sec is used without a check.
+		/// soundSegmentCollection is used without a check.
 		/// </summary>
 		public PModWaveMarker AddNewItem(int sampleIndex, bool addToUndoBuffer)
 		{
-			PModSoundSegmentCollection sec = this.SoundSegmentCollection;
+			PModSoundSegmentCollection soundSegmentCollection = this.SoundSegmentCollection;
 			// The marker is added to the list by the WaveMarker constructor, and the loop finds
 			// the wrapper the collection made for it.
 			WaveMarker item = new WaveMarker(sampleIndex, "", this.DataModelList as WaveMarkerCollection);
@@ -84,12 +84,12 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 			if (addToUndoBuffer)
 			{
 				int index = this.IndexOf(pm);
-				MainForm.Instance.UndoBuffer.ListItemInserted(this, pm, index, sec.Modification, sec.VoiceIndex);
+				MainForm.Instance.UndoBuffer.ListItemInserted(this, pm, index, soundSegmentCollection.Modification, soundSegmentCollection.VoiceIndex);
 			}
 
 			// Coercion runs after the undo entry is made, so the entry captures marker positions
 			// from before the coercion.
-			sec.Modification.Item.CoerceMarkerPositions(sec.VoiceIndex);
+			soundSegmentCollection.Modification.Item.CoerceMarkerPositions(soundSegmentCollection.VoiceIndex);
 
 			return pm;
 		}
@@ -99,7 +99,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 			int index = this.IndexOf(marker);
 			if (index >= 0)
 			{
-				PModSoundSegmentCollection sec = this.SoundSegmentCollection;
+				PModSoundSegmentCollection soundSegmentCollection = this.SoundSegmentCollection;
 
 				// Recorded before removal so the undo entry keeps the index the marker had and the
 				// marker positions before the change.
@@ -107,12 +107,12 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 					this,
 					marker,
 					index,
-					sec.Modification,
-					sec.VoiceIndex);
+					soundSegmentCollection.Modification,
+					soundSegmentCollection.VoiceIndex);
 
 				this.RemoveAt(index);
 
-				sec.Modification.Item.CoerceMarkerPositions(sec.VoiceIndex);
+				soundSegmentCollection.Modification.Item.CoerceMarkerPositions(soundSegmentCollection.VoiceIndex);
 			}
 		}
 		#endregion

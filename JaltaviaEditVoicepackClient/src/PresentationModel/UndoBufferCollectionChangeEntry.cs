@@ -87,7 +87,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
 		public override IHasVisualParent VisualObject
 		{
-			get { return (IHasVisualParent)(this.list as IHasVisualParent); }
+			get { return this.list as IHasVisualParent; }
 		}
 
 	}

@@ -65,7 +65,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
 
 		public override IHasVisualParent VisualObject
 		{
-			get { return (IHasVisualParent)(this.containingObject as IHasVisualParent); }
+			get { return this.containingObject as IHasVisualParent; }
 		}
 	}
 }

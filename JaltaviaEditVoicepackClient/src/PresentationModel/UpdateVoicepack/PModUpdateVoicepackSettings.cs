@@ -208,10 +208,10 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.UpdateVoicepack
                     }
 
                 // add overview of selected settings
-                bool something = this.AddFlightSimulatorListToOverview(result);
+                bool anySelected = this.AddFlightSimulatorListToOverview(result);
                 // With no selected installation, the phraseology, call sign, tempo, Orbx and
                 // saving sections are left out. The removal list added above still appears.
-                if (!something)
+                if (!anySelected)
                     {
                     return result;
                     }
@@ -465,10 +465,10 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.UpdateVoicepack
                 {
                 result = true;
 
-                Paragraph paragraph1 = new Paragraph();
-                overview.Blocks.Add(paragraph1);
+                Paragraph updating = new Paragraph();
+                overview.Blocks.Add(updating);
 
-                paragraph1.Inlines.Add("These Flight Simulator installations will be updated:");
+                updating.Inlines.Add("These Flight Simulator installations will be updated:");
 
                 foreach (PModFlightSimInfoCollection simType in this.FlightSimulators.AllInstancesByType.Where(fst => fst.Any(st => st.IsSelected)))
                     {
@@ -487,37 +487,37 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.UpdateVoicepack
                                                       .Select(a => a.vs)
                                                       .FirstOrDefault();
 
-                    Paragraph paragraph2 = new Paragraph();
-                    overview.Blocks.Add(paragraph2);
-                    paragraph2.Margin = new Thickness(10, 0, 0, 0);
-                    paragraph2.Inlines.Add(new Bold(new Run(simType.FlightSimulatorFullTitle)));
+                    Paragraph simTypeParagraph = new Paragraph();
+                    overview.Blocks.Add(simTypeParagraph);
+                    simTypeParagraph.Margin = new Thickness(10, 0, 0, 0);
+                    simTypeParagraph.Inlines.Add(new Bold(new Run(simType.FlightSimulatorFullTitle)));
 
                     if (simType.IsExperimental)
                         {
-                        paragraph2.Inlines.Add(new Italic(new Run(" (Experimental)")));
+                        simTypeParagraph.Inlines.Add(new Italic(new Run(" (Experimental)")));
                         }
 
-                    paragraph2.Inlines.Add(new LineBreak());
+                    simTypeParagraph.Inlines.Add(new LineBreak());
 
                     if (voiceSet != null)
                         {
                         if (is64bit)
                             {
-                            paragraph2.Inlines.Add(new Run(voiceSet.NumberOfVariationsFor64BitTargetsText));
-                            paragraph2.Inlines.Add(new LineBreak());
+                            simTypeParagraph.Inlines.Add(new Run(voiceSet.NumberOfVariationsFor64BitTargetsText));
+                            simTypeParagraph.Inlines.Add(new LineBreak());
                             }
                         else
                             {
                             if (voiceSet.EnableVariationsFor32BitTargets)
                                 {
-                                paragraph2.Inlines.Add(new Run("One extra variation will be added for each original voice."));
+                                simTypeParagraph.Inlines.Add(new Run("One extra variation will be added for each original voice."));
                                 }
                             else
                                 {
-                                paragraph2.Inlines.Add(new Run("No extra variations, only the original voices will be used."));
+                                simTypeParagraph.Inlines.Add(new Run("No extra variations, only the original voices will be used."));
                                 }
 
-                            paragraph2.Inlines.Add(new LineBreak());
+                            simTypeParagraph.Inlines.Add(new LineBreak());
                             }
                         }
 
@@ -525,8 +525,8 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.UpdateVoicepack
                         {
                         Run run = new Run(instance.FlightSimulatorFolder);
                         run.Foreground = new SolidColorBrush(Colors.DarkGray);
-                        paragraph2.Inlines.Add(run);
-                        paragraph2.Inlines.Add(new LineBreak());
+                        simTypeParagraph.Inlines.Add(run);
+                        simTypeParagraph.Inlines.Add(new LineBreak());
                         }
                     }
                 }

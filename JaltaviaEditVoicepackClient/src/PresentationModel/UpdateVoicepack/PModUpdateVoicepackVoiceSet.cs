@@ -53,8 +53,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.UpdateVoicepack
                 // Otherwise only simulator types that are also among the sources are offered.
                 if (anyAllowUseInAnySim || model.SourceFlightSimulators.Any(fsi => fsi.FlightSimulatorDefinition.Id == definition.Id))
                 {
-                    PModFlightSimInfoCollection infos = new PModFlightSimInfoCollection(true, definition, fsi => new PModUpdateVoicepackTargetFlightSimInfo(this, getFlightSimPMod(fsi)));
-                    TargetFlightSimulatorInfosByType.Add(infos);
+                    TargetFlightSimulatorInfosByType.Add(new PModFlightSimInfoCollection(true, definition, fsi => new PModUpdateVoicepackTargetFlightSimInfo(this, getFlightSimPMod(fsi))));
                 }
             }
             // Targets holds simulators that use this voice set and which are selected in the

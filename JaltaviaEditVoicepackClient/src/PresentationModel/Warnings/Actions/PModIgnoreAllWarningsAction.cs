@@ -30,8 +30,8 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.Warnings.Actions
             {
                 var sourceState = owningWarning.CurrentState;
                 // Shown only when at least one other warning of this type is in the same state.
-                var c = AllWarnings.Count(w => w.CurrentState == sourceState);
-                return c > 1;
+                var sameStateCount = AllWarnings.Count(w => w.CurrentState == sourceState);
+                return sameStateCount > 1;
             }
         }
 
