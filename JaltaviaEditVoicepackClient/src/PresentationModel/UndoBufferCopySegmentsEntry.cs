@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Jaltavia.EditVoicepack.DataModel;
 using Jaltavia.EditVoicepack.DataModel.Collections;
 
@@ -55,37 +54,5 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             public int Position { get; set; }
             public string Name { get; set; }
         }
-    }
-
-    class UndoBufferImportModificationsEntry : UndoBufferEntry
-    {
-        private readonly Dictionary<PModModification, PModGroup> modifications = new Dictionary<PModModification, PModGroup>();
-
-        public UndoBufferImportModificationsEntry(IEnumerable<PModModification> modifications)
-        {
-            foreach (var m in modifications)
-            {
-                this.modifications.Add(m, (PModGroup)m.Parent);
-            }
-        }
-
-        public override void Undo()
-        {
-            foreach(var m in modifications)
-            {
-                m.Key.Delete();
-            }
-        }
-
-        public override void Redo()
-        {
-            foreach(var m in modifications)
-            {
-                m.Value.Items.Add(m.Key);
-            }
-        }
-
-        // An import that added nothing has no group to show.
-        public override IHasVisualParent VisualObject => modifications.Values.FirstOrDefault();
     }
 }
