@@ -40,14 +40,14 @@ namespace Jaltavia.EditVoicepack.DataModel
         /// Reads a RIFF/WAVE image: mono 16-bit PCM or IMA-ADPCM, with its markers in position
         /// order.
         /// </summary>
-        public WaveFile(byte[] pcmWaveData)
+        public WaveFile(byte[] waveData)
             : this()
         {
             var cuePositions = new Dictionary<int, int>();
             var labels = new Dictionary<int, string>();
             int format = 0, blockAlign = 0, sampleCount = 0;
             byte[] data = null;
-            var reader = new BinaryReader(new MemoryStream(pcmWaveData));
+            var reader = new BinaryReader(new MemoryStream(waveData));
             reader.BaseStream.Position = 12;
             while (reader.BaseStream.Position + 8 <= reader.BaseStream.Length)
             {

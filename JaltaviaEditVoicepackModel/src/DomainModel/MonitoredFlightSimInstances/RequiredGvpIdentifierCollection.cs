@@ -73,7 +73,7 @@ namespace Jaltavia.EditVoicepack.DomainModel.MonitoredFlightSimInstances
                 {
                     required = prefix == AirlinePrefix
                         ? new RequiredGvpIdentifierForAircraftCfgEntry(key.Item1, gvpContentIdentifier)
-                        : (RequiredGvpIdentifier)new RequiredGvpIdentifierForAircraftCfg(key.Item1, gvpContentIdentifier);
+                        : new RequiredGvpIdentifierForAircraftCfg(key.Item1, gvpContentIdentifier);
                     required.AddOwner(owner);
                     identifiers.Add(key, required);
                     GetList(prefix, gvpContentIdentifier).Add(required);
