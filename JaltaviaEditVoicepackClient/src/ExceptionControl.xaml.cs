@@ -296,12 +296,12 @@ namespace Jaltavia.EditVoicepack.Client
 			}
 			// Appends the scan logs from every ScanFlightSimulatorInstallationException found
 			// anywhere in the tree.
-			foreach (var scanBaseDirectoriesException in AllExceptions.OfType<ScanFlightSimulatorInstallationException>())
+			foreach (var scanException in AllExceptions.OfType<ScanFlightSimulatorInstallationException>())
 			{
 				result += "\r\n\r\nFlight Simulator installation scan log (any errors are likely to be identified at the end):\r\n";
-				result += scanBaseDirectoriesException.Log;
+				result += scanException.Log;
 				result += "\r\n\r\nFlight Simulator installation scan call chain:\r\n";
-				result += string.Join("\r\n", scanBaseDirectoriesException.FileNamePathsStack);
+				result += string.Join("\r\n", scanException.FileNamePathsStack);
 				
 			}
 			// The upload ID goes first so support can match pasted details to an upload.

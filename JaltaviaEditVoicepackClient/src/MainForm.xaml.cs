@@ -320,8 +320,7 @@ namespace Jaltavia.EditVoicepack.Client
             backgroundImage.Source = WorkAreaBackgroundImage;
 
             // 0.07 matches the Opacity set on backgroundImage in XAML.
-            var animation = new DoubleAnimation(0.07, new Duration(TimeSpan.FromSeconds(0.3)));
-            backgroundImage.BeginAnimation(OpacityProperty, animation);
+            backgroundImage.BeginAnimation(OpacityProperty, new DoubleAnimation(0.07, new Duration(TimeSpan.FromSeconds(0.3))));
         }
 
         private ImageSource WorkAreaBackgroundImage
@@ -611,7 +610,7 @@ namespace Jaltavia.EditVoicepack.Client
                         var message = NavigationRoot.ImportFiles(dlg.FileNames);
 
                         var reportWindow = new TextReportWindow();
-                        reportWindow.Owner = (Window)this;
+                        reportWindow.Owner = this;
                         reportWindow.textReport.Text = message;
                         reportWindow.ShowDialog();
                     }

@@ -221,7 +221,7 @@ namespace Jaltavia.EditVoicepack.Client
 
             private Queue<DataToCollect> GetResolved(Exception error, CancellationToken cancellationToken)
             {
-                var newCollection = new HashSet<string>();
+                var collectedTargetPaths = new HashSet<string>();
                 var resolved = new Queue<DataToCollect>();
 
                 var registryCollector = new StringListToCollect("Registry.txt");
@@ -277,8 +277,7 @@ namespace Jaltavia.EditVoicepack.Client
 
                 // The program's own folder is scanned recursively on every run, after the
                 // registered items.
-                var frontendFolder = new FolderToCollect(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "*.*", recursive: true);
-                queue.Enqueue(frontendFolder);
+                queue.Enqueue(new FolderToCollect(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "*.*", recursive: true));
 
                 while (queue.Count > 0)
                 {
@@ -296,10 +295,10 @@ namespace Jaltavia.EditVoicepack.Client
                             // Archive paths are compared in lower case, so sources whose entry
                             // names differ only in case produce one entry; the first one wins.
                             var pathLowerCase = resolvedItem.TargetPath.ToLowerInvariant();
-                            if (newCollection.Contains(pathLowerCase))
+                            if (collectedTargetPaths.Contains(pathLowerCase))
                                 continue;
 
-                            newCollection.Add(pathLowerCase);
+                            collectedTargetPaths.Add(pathLowerCase);
                             resolved.Enqueue(resolvedItem);
                         }
                     }
@@ -364,13 +363,11 @@ namespace Jaltavia.EditVoicepack.Client
         private static void AddPropertiesAndMetrics(JObject jObject, IDictionary<string, string> properties, IDictionary<string, double> metrics)
         {
             // UTC timestamp in ISO 8601 form with hundredths of a second and a trailing Z.
-            JProperty utc = new JProperty("utc", DateTime.UtcNow.ToString(@"yyyy-MM-dd\THH:mm:ss.ff\Z", CultureInfo.InvariantCulture));
-            jObject.Add(utc);
+            jObject.Add(new JProperty("utc", DateTime.UtcNow.ToString(@"yyyy-MM-dd\THH:mm:ss.ff\Z", CultureInfo.InvariantCulture)));
 
             // Elapsed time since startTime as days.hh:mm:ss.ff; 1 day 2 h 3 min 4.5 s gives
             // "1.02:03:04.50".
-            JProperty sinceStartTime = new JProperty("timeAfterStart", (DateTime.UtcNow - startTime).ToString(@"d\.hh\:mm\:ss\.ff"));
-            jObject.Add(sinceStartTime);
+            jObject.Add(new JProperty("timeAfterStart", (DateTime.UtcNow - startTime).ToString(@"d\.hh\:mm\:ss\.ff")));
 
 
             if (properties != null && properties.Count > 0)

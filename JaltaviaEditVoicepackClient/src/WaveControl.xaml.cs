@@ -192,10 +192,9 @@ namespace Jaltavia.EditVoicepack.Client
         }
 
         /// <summary>
-        /// The parameter names do not follow the order of the arguments passed in by the static
-        /// callback. The body reads WaveFile directly instead of using them.
+        /// The body reads WaveFile directly instead of using the parameters.
         /// </summary>
-        private void WaveFileChangedCallback(PModWaveFile oldValue, PModWaveFile newValue)
+        private void WaveFileChangedCallback(PModWaveFile newValue, PModWaveFile oldValue)
         {
             this.RehookEvents();
             this.UpdateWaveLine(true);
@@ -354,7 +353,7 @@ namespace Jaltavia.EditVoicepack.Client
             WaitHandle terminateEvent = (WaitHandle)terminateEventObject;
             WaitHandle[] waitEvents = { terminateEvent, this.waveLineMustBeRedrawnEvent };
             bool didRedraw = false;
-            bool errorWasDisplayed = true;
+            bool reportNextError = true;
             while (!terminateEvent.WaitOne(0))
             {
                 try
@@ -381,10 +380,10 @@ namespace Jaltavia.EditVoicepack.Client
                     // so loop and copy again.
                     if (WaitHandle.WaitAny(waitEvents, 0) != WaitHandle.WaitTimeout) continue;
                     
-                    short[] snapshotProcess = null;
+                    short[] rawSamples = null;
                     if (this.currentSnapshot != null)
                     {
-                        snapshotProcess = this.currentSnapshot.RawData;
+                        rawSamples = this.currentSnapshot.RawData;
 
                         // Ignore this update if another is waiting.
                         if (WaitHandle.WaitAny(waitEvents, 0) != WaitHandle.WaitTimeout) continue;
@@ -392,7 +391,7 @@ namespace Jaltavia.EditVoicepack.Client
 
                     double estimatedWidth = this.currentZoomLevel * this.currentControlWidth;
                     StreamGeometry geometry = new StreamGeometry();
-                    if (snapshotProcess != null && snapshotProcess.Length > 1 && this.currentControlWidth > 0 && this.currentControlHeight > 0)
+                    if (rawSamples != null && rawSamples.Length > 1 && this.currentControlWidth > 0 && this.currentControlHeight > 0)
                     {
                         using (StreamGeometryContext context = geometry.Open())
                         {
@@ -400,7 +399,7 @@ namespace Jaltavia.EditVoicepack.Client
                             // Denser data is drawn as a min/max band per pixel column instead. For
                             // example, 800 px at zoom 1 over 16000 samples gives 0.05 px per
                             // sample, so each column covers 20 samples.
-                            var xScaling = estimatedWidth / snapshotProcess.Length;
+                            var xScaling = estimatedWidth / rawSamples.Length;
                             // The full 16-bit sample range spans 90% of the control height around
                             // y = 0. For example, at a height of 200, a sample of 32767 lands near
                             // y = 90 and -32768 near y = -90.
@@ -409,9 +408,9 @@ namespace Jaltavia.EditVoicepack.Client
                             {
                                 Point currentPoint = new Point(0, 0);
                                 context.BeginFigure(currentPoint, false, false);
-                                for (int index2 = 0; index2 < snapshotProcess.Length; index2++)
+                                for (int sampleIndex = 0; sampleIndex < rawSamples.Length; sampleIndex++)
                                 {
-                                    Point point = new Point(xScaling * index2, yScaling * snapshotProcess[index2]);
+                                    Point point = new Point(xScaling * sampleIndex, yScaling * rawSamples[sampleIndex]);
                                     if (!point.Equals(currentPoint))
                                     {
                                         currentPoint = point;
@@ -431,12 +430,12 @@ namespace Jaltavia.EditVoicepack.Client
                                     // not including, round((x + 1) / xScaling). The end is capped
                                     // to the data length.
                                     var startSampleIndex = (int)Math.Round(currentX / xScaling);
-                                    var endSampleIndex = Math.Min(snapshotProcess.Length, (int)Math.Round(Math.Min(currentX + 1, estimatedWidth) / xScaling));
+                                    var endSampleIndex = Math.Min(rawSamples.Length, (int)Math.Round(Math.Min(currentX + 1, estimatedWidth) / xScaling));
                                     double top = short.MinValue;
                                     double bottom = short.MaxValue;
                                     for (int sampleIndex = startSampleIndex; sampleIndex < endSampleIndex; sampleIndex++)
                                     {
-                                        var sampleValue = snapshotProcess[sampleIndex] * yScaling;
+                                        var sampleValue = rawSamples[sampleIndex] * yScaling;
                                         top = Math.Max(sampleValue, top);
                                         bottom = Math.Min(sampleValue, bottom);
                                     }
@@ -447,8 +446,8 @@ namespace Jaltavia.EditVoicepack.Client
                                     bottomPoints[currentX] = new Point(currentX, top);
                                 }
 
-                                Point point2 = new Point(estimatedWidth, bottomPoints.Last().Y);
-                                context.BeginFigure(point2, true, true);
+                                Point figureStartPoint = new Point(estimatedWidth, bottomPoints.Last().Y);
+                                context.BeginFigure(figureStartPoint, true, true);
                                 for (int pointIndex = bottomPoints.Length - 1; pointIndex >= 0; pointIndex--)
                                 {
                                     Point point = bottomPoints[pointIndex];
@@ -464,9 +463,9 @@ namespace Jaltavia.EditVoicepack.Client
                                     if (pointIndex < topPoints.Length - 1 && topPoints[pointIndex + 1].Y == point.Y) continue;
                                     context.LineTo(point, true, true);
                                 }
-                                Point point3 = new Point(estimatedWidth, topPoints.Last().Y);
-                                context.LineTo(point3, true, true);
-                                if (!point3.Equals(point2)) context.LineTo(point2, true, true);
+                                Point figureEndPoint = new Point(estimatedWidth, topPoints.Last().Y);
+                                context.LineTo(figureEndPoint, true, true);
+                                if (!figureEndPoint.Equals(figureStartPoint)) context.LineTo(figureStartPoint, true, true);
                             }
 
                             // This segment is not stroked, but it still counts toward the geometry
@@ -540,16 +539,16 @@ namespace Jaltavia.EditVoicepack.Client
                             }));
                     }
                     didRedraw = true;
-                    errorWasDisplayed = true;
+                    reportNextError = true;
                 }
                 catch (Exception e)
                 {
                     // Only the first failure of a run is reported. A successful pass re-enables
                     // reporting.
-                    if (errorWasDisplayed)
+                    if (reportNextError)
                     {
                         Telemetry.TrackException(e);
-                        errorWasDisplayed = false;
+                        reportNextError = false;
                     }
                 }
             }
@@ -602,12 +601,12 @@ namespace Jaltavia.EditVoicepack.Client
             // Only a partial range is copied. The full range passes the array as it is.
             if (startSample > 0 || endSample < rawSamples.Length)
             {
-                var newRawSamples = rawSamples;
+                var allRawSamples = rawSamples;
                 rawSamples = new short[endSample - startSample];
-                Array.Copy(newRawSamples, startSample, rawSamples, 0, rawSamples.Length);
+                Array.Copy(allRawSamples, startSample, rawSamples, 0, rawSamples.Length);
             }
             byte[] waveData = Jaltavia.EditVoicepack.DataModel.WaveFile.GetAdpcmWaveData(
-                (uint)this.WaveFile.SamplesPerSecond, rawSamples, (WaveMarkerCollection)null);
+                (uint)this.WaveFile.SamplesPerSecond, rawSamples, null);
 
             // Time to play the file is exactly the number of samples divided by the SampleRate.
             var timeToPlayFile = (double)rawSamples.Length / this.WaveFile.SamplesPerSecond;
@@ -711,13 +710,13 @@ namespace Jaltavia.EditVoicepack.Client
                 // Decimal keeps repeated addition exact, so labels like 0.3s do not drift.
                 for (decimal t = scaleLabelInterval; t < (decimal)sampleLengthInSeconds; t += scaleLabelInterval)
                 {
-                    double line = (double)t * pixelsPerSecond;
+                    double lineX = (double)t * pixelsPerSecond;
                     Line scaleLine = new Line();
                     this.container.Children.Add(scaleLine);
                     scaleLine.Stroke = new SolidColorBrush(this.scaleColor);
                     scaleLine.StrokeThickness = 1;
-                    scaleLine.X1 = line;
-                    scaleLine.X2 = line;
+                    scaleLine.X1 = lineX;
+                    scaleLine.X2 = lineX;
                     scaleLine.Y1 = 0;
                     scaleLine.Y2 = this.sizer.ActualHeight;
                     this.scaleUIElements.Add(scaleLine);
@@ -733,7 +732,7 @@ namespace Jaltavia.EditVoicepack.Client
                     this.container.Children.Add(scaleLabel);
                     this.scaleUIElements.Add(scaleLabel);
                     Canvas.SetTop(scaleLabel, 0);
-                    Canvas.SetLeft(scaleLabel, line);
+                    Canvas.SetLeft(scaleLabel, lineX);
                 }
             }
             this.DrawMarkers();
@@ -993,9 +992,9 @@ namespace Jaltavia.EditVoicepack.Client
         {
             if (managerType == typeof(WeakPropertyChangedEventManager) && sender == this.WaveFile)
             {
-                var propertyName = (PropertyChangedEventArgs)e;
+                var propertyChangedArgs = (PropertyChangedEventArgs)e;
 
-                switch (propertyName.PropertyName)
+                switch (propertyChangedArgs.PropertyName)
                 {
                     // Only a change to the sample data needs a new snapshot and redraw.
                     case "RawData":

@@ -139,13 +139,13 @@ namespace Jaltavia.EditVoicepack.Client
                         theImage.Source = sideImage;
                         outerImage.Children.Add(theImage);
 
-                        Image faucetImage = new Image();
-                        faucetImage.HorizontalAlignment = HorizontalAlignment.Right;
-                        faucetImage.VerticalAlignment = VerticalAlignment.Top;
-                        faucetImage.Margin = new Thickness(12);
-                        faucetImage.Source = IconImage;
-                        faucetImage.Height = 48;
-                        outerImage.Children.Add(faucetImage);
+                        Image iconImage = new Image();
+                        iconImage.HorizontalAlignment = HorizontalAlignment.Right;
+                        iconImage.VerticalAlignment = VerticalAlignment.Top;
+                        iconImage.Margin = new Thickness(12);
+                        iconImage.Source = IconImage;
+                        iconImage.Height = 48;
+                        outerImage.Children.Add(iconImage);
 
                         outerContentControl.Children.Add(outerImage);
                     }
@@ -169,12 +169,12 @@ namespace Jaltavia.EditVoicepack.Client
                     outerPageHeader.SetValue(DockPanel.DockProperty, Dock.Top);
                     outerContentControl.Children.Add(outerPageHeader);
 
-                    Image faucetImage = new Image();
-                    faucetImage.Source = IconImage;
-                    faucetImage.Height = 48;
-                    faucetImage.Margin = new Thickness(4);
-                    faucetImage.SetValue(DockPanel.DockProperty, Dock.Right);
-                    outerPageHeader.Children.Add(faucetImage);
+                    Image iconImage = new Image();
+                    iconImage.Source = IconImage;
+                    iconImage.Height = 48;
+                    iconImage.Margin = new Thickness(4);
+                    iconImage.SetValue(DockPanel.DockProperty, Dock.Right);
+                    outerPageHeader.Children.Add(iconImage);
 
                     pageTitle.SetValue(DockPanel.DockProperty, Dock.Top);
                     pageTitle.FontSize *= 1.1;
