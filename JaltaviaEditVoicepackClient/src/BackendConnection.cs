@@ -213,8 +213,7 @@ namespace Jaltavia.EditVoicepack.Client {
             // An error status faults the task, and the backend is then treated as unavailable.
             var response = await tempClient.GetAsync(url);
             response.EnsureSuccessStatusCode();
-            var result = await response.Content.ReadAsAsync<ProductUpdate>();
-            return result;
+            return await response.Content.ReadAsAsync<ProductUpdate>();
          }
       }
 

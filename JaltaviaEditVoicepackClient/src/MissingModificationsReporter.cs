@@ -72,23 +72,23 @@ namespace Jaltavia.EditVoicepack.Client
 					return;
 				hasReported = true;
 
-				var requiredStringAndGvpContentIdentifiers = FlightSimMonitor.Instance.RequiredGvpIdentifiers
+				var missingStringAndGvpContentIdentifiers = FlightSimMonitor.Instance.RequiredGvpIdentifiers
 					.Select(req => new { req, key = new StringAndGvpContentIdentifierKey(req.GvpIdentifier, req.GvpContentIdentifier) })
 					.Where(a => !availableIdentifiers.Contains(a.key))
 					.Select(a => a.key)
 					.ToArray();
 
-				Telemetry.SetPageMetric("Missing Modifications", requiredStringAndGvpContentIdentifiers.Count());
+				Telemetry.SetPageMetric("Missing Modifications", missingStringAndGvpContentIdentifiers.Count());
 				Telemetry.TrackTraceInformation("ReportMissingModifications");
 
-				if (!requiredStringAndGvpContentIdentifiers.Any())
+				if (!missingStringAndGvpContentIdentifiers.Any())
 					return;
 
 				// Each key is sent as its string identifier and content identifier joined by a
 				// pipe.
 				var report = new MissingModificationsReport {
 					LastReportingToken = Settings.Default.LastReportMissingIdentifiersToken,
-					MissingIdentifiers = requiredStringAndGvpContentIdentifiers.Select(m => m.StringIdentifier + "|" + m.GvpContentIdentifier)
+					MissingIdentifiers = missingStringAndGvpContentIdentifiers.Select(m => m.StringIdentifier + "|" + m.GvpContentIdentifier)
 				};
 				var task = BackendConnection.PostAsync<MissingModificationsReport, string>("/MissingModifications", report);
 				task.ContinueWith(t => {

@@ -39,9 +39,8 @@ namespace Jaltavia.EditVoicepack.Client
                 // The old value is taken from the tree's event, not from lastDisplayedItem, so
                 // listeners see the tree's own previous selection. It becomes null when that node
                 // is not a PModMyItem.
-                RoutedEventArgs changedEventArgs = new RoutedPropertyChangedEventArgs<Jaltavia.EditVoicepack.Client.PresentationModel.PModMyItem>
-                    (e.OldValue as Jaltavia.EditVoicepack.Client.PresentationModel.PModMyItem, newItem, NavigatorView.DisplayedNodeChangedEvent);
-                this.RaiseEvent(changedEventArgs);
+                this.RaiseEvent(new RoutedPropertyChangedEventArgs<Jaltavia.EditVoicepack.Client.PresentationModel.PModMyItem>
+                    (e.OldValue as Jaltavia.EditVoicepack.Client.PresentationModel.PModMyItem, newItem, NavigatorView.DisplayedNodeChangedEvent));
             }
         }
 
@@ -112,9 +111,9 @@ namespace Jaltavia.EditVoicepack.Client
                 dispatcherOperation.Abort();
             }
         }
-        private static Object ExitFrameOperation(Object obj)
+        private static Object ExitFrameOperation(Object frame)
         {
-            ((DispatcherFrame)obj).Continue = false;
+            ((DispatcherFrame)frame).Continue = false;
             return null;
         }
 

@@ -54,9 +54,8 @@ namespace Jaltavia.EditVoicepack.Client
 
             // A double-click has no previous node, so the old value is null. Listeners must accept
             // a null OldValue.
-            RoutedEventArgs newEventArgs = new RoutedPropertyChangedEventArgs<Jaltavia.EditVoicepack.Client.PresentationModel.PModMyItem>
-                (null, item, NodeItemsListView.DisplayedNodeChangedEvent);
-            this.RaiseEvent(newEventArgs);
+            this.RaiseEvent(new RoutedPropertyChangedEventArgs<Jaltavia.EditVoicepack.Client.PresentationModel.PModMyItem>
+                (null, item, NodeItemsListView.DisplayedNodeChangedEvent));
         }
 
         internal event RoutedPropertyChangedEventHandler<Jaltavia.EditVoicepack.Client.PresentationModel.PModMyItem> DisplayedNodeChanged
@@ -215,8 +214,8 @@ namespace Jaltavia.EditVoicepack.Client
                 // Only the first sort description is checked. With none set, the default has a
                 // null PropertyName, so the first click always sorts ascending. A second click on
                 // the same column flips to descending, and a third returns to ascending.
-                var priorDirection = this.collectionViewSource.SortDescriptions.FirstOrDefault();
-                if (priorDirection.PropertyName == field && priorDirection.Direction == ListSortDirection.Ascending)
+                var priorSortDescription = this.collectionViewSource.SortDescriptions.FirstOrDefault();
+                if (priorSortDescription.PropertyName == field && priorSortDescription.Direction == ListSortDirection.Ascending)
                     newDirection = ListSortDirection.Descending;
                 this.collectionViewSource.SortDescriptions.Clear();
                 this.collectionViewSource.SortDescriptions.Add(new SortDescription(field, newDirection));

@@ -47,9 +47,8 @@ namespace Jaltavia.EditVoicepack.Client
                     List<VoiceListEntry> sortedVoiceList = new List<VoiceListEntry>(this.gvpHandler.Voices.Count);
                     for (int i = 0; i < this.gvpHandler.Voices.Count; ++i)
                     {
-                        VoiceListEntry voiceListEntry = new VoiceListEntry(this.gvpHandler.Voices[i], i,
-                                                                           pModModification.NoSoundSegmentWarnings[i]);
-                        sortedVoiceList.Add(voiceListEntry);
+                        sortedVoiceList.Add(new VoiceListEntry(this.gvpHandler.Voices[i], i,
+                                                               pModModification.NoSoundSegmentWarnings[i]));
                     }
 
                     // Orders by the voice number parsed from each name. Voices named with numbers
@@ -103,8 +102,7 @@ namespace Jaltavia.EditVoicepack.Client
             }
             catch (Exception ex)
             {
-                Window owner = Window.GetWindow(this) ?? ApplicationWindow.CurrentTopLevelWindow;
-                ExceptionDialog.Show(owner, ex);
+                ExceptionDialog.Show(Window.GetWindow(this) ?? ApplicationWindow.CurrentTopLevelWindow, ex);
             }
         }
         
@@ -125,8 +123,7 @@ namespace Jaltavia.EditVoicepack.Client
             {
                 if (this.DataContext is PModModification pModModification)
                 {
-                    var pModWaveFile = pModModification.GetWaveFile(entry.VoiceNumber);
-                    this.MainWaveControl.WaveFile = pModWaveFile;
+                    this.MainWaveControl.WaveFile = pModModification.GetWaveFile(entry.VoiceNumber);
                     this.currentSoundSegments = pModModification.GetSoundSegments(entry.VoiceNumber);
                 }
             }

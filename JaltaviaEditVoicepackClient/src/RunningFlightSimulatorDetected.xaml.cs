@@ -134,7 +134,7 @@ namespace Jaltavia.EditVoicepack.Client
                     // "EditVoicepack", is dropped. Titles are sorted and listed once each.
                     var processes = processNames
                         .SelectMany(name => Process.GetProcessesByName(name), (name, process) => new { name, process }).ToList();
-                    var list = processes
+                    var titles = processes
                         .Where(a => a.process.Id != Process.GetCurrentProcess().Id)
                         .Select(a => new { a, windowTitle = string.IsNullOrEmpty(a.process.MainWindowTitle) ? "Flight Simulator" : a.process.MainWindowTitle })
                         .Select(a => new { a, evpTitle = string.IsNullOrEmpty(a.a.process.MainWindowTitle) ? "EditVoicepack" : a.a.process.MainWindowTitle })
@@ -145,14 +145,14 @@ namespace Jaltavia.EditVoicepack.Client
                         .Select(a => a.windowTitle).Distinct().ToList();
                     // The titles are read; the processes' handles are released at once.
                     processes.ForEach(a => a.process.Dispose());
-                    if (list.Any())
+                    if (titles.Any())
                     {
                         this.OverlayVisibility = Visibility.Visible;
 
                         this.FlightSimulatorTitles.Clear();
                         // At most four titles are shown, and the list is rebuilt on every tick
                         // while the overlay is visible.
-                        foreach (var item in list.Take(4))
+                        foreach (var item in titles.Take(4))
                         {
                             this.FlightSimulatorTitles.Add(item);
                         }

@@ -112,18 +112,18 @@ namespace Jaltavia.EditVoicepack.Client
                     rootElement.Remove();
                     // The x namespace is needed for x:Name, which OnTextChanged uses to find the
                     // two images.
-                    XNamespace fNamespace = "http://schemas.microsoft.com/winfx/2006/xaml";
+                    XNamespace xNamespace = "http://schemas.microsoft.com/winfx/2006/xaml";
 
                     // 4. create the new root node
                     parent.Add(new XElement(xmlns + "DockPanel",
                         new XElement(xmlns + "Image",
-                            new XAttribute(fNamespace + "Name", "MagnifyingGlassIcon"),
+                            new XAttribute(xNamespace + "Name", "MagnifyingGlassIcon"),
                             new XAttribute("Source", "{StaticResource ZoomIcon}"),
                             new XAttribute("DockPanel.Dock", "Right"),
                             new XAttribute("Width", "14"),
                             new XAttribute("Margin", "2")),
                         new XElement(xmlns + "Image",
-                            new XAttribute(fNamespace + "Name", "DeleteIcon"),
+                            new XAttribute(xNamespace + "Name", "DeleteIcon"),
                             new XAttribute("Source", "{StaticResource DeleteSimpleIcon}"),
                             new XAttribute("DockPanel.Dock", "Right"),
                             new XAttribute("Visibility", "Collapsed"),

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace Jaltavia.EditVoicepack.Client
 {
-    ///<summary>View for the "Recordings" tab.</summary>
+    ///<summary>View with the search box above the navigator.</summary>
     public partial class SearchView: UserControl
     {
         ///<summary>Initializes a new instance of the <see cref="SearchView"/> class.</summary>

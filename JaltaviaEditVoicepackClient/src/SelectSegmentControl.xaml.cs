@@ -197,10 +197,10 @@ namespace Jaltavia.EditVoicepack.Client
             {
               // Variation in the chosen direction goes to the front first, and Identifier is then
               // inserted before it. This leaves Identifier primary and Variation secondary.
-              var idSortDescription = this.List.Items.SortDescriptions
+              var variationSortDescription = this.List.Items.SortDescriptions
                 .First(sd => sd.PropertyName == "Variation" && sd.Direction == direction);
-              this.List.Items.SortDescriptions.Remove(idSortDescription);
-              this.List.Items.SortDescriptions.Insert(0, idSortDescription);
+              this.List.Items.SortDescriptions.Remove(variationSortDescription);
+              this.List.Items.SortDescriptions.Insert(0, variationSortDescription);
             }
 
             // remove identical sort description and add to beginning
@@ -228,7 +228,7 @@ namespace Jaltavia.EditVoicepack.Client
       {
         // An identifier with one variation is stored with -1, so its row shows no variation
         // suffix.
-        var forcedVariation = identifier.Count == 1;
+        var hasSingleVariation = identifier.Count == 1;
         for (int variation = 0; variation < identifier.Count; variation++)
         {
           // filter for identifiers that don't actually have an associated segment (i.e. sound binding)
@@ -236,7 +236,7 @@ namespace Jaltavia.EditVoicepack.Client
             continue;
 
           // filter for identifiers that don't have associated text
-          bool hasCharts = false;
+          bool hasChars = false;
           // Text inside braces does not count. "{x}" is skipped, while "{x} turn" is kept because
           // it has letters outside the braces.
           bool braceEscaped = false;
@@ -250,16 +250,16 @@ namespace Jaltavia.EditVoicepack.Client
             {
               if (char.IsLetterOrDigit(c))
               {
-                hasCharts = true;
+                hasChars = true;
                 break;
               }
             }
           }
 
-          if (!hasCharts)
+          if (!hasChars)
             continue;
 
-          segments.Add(new SegmentSelectionData(identifier, forcedVariation ? -1 : variation));
+          segments.Add(new SegmentSelectionData(identifier, hasSingleVariation ? -1 : variation));
         }
       }
       this.availableSegments = segments.AsReadOnly();
@@ -292,12 +292,10 @@ namespace Jaltavia.EditVoicepack.Client
       await Task.Delay(100);
 
       // The index is built on a pool thread so the UI stays responsive while typing starts.
-      var engine = await Task.Run(() => new SearchEngine<SegmentSelectionData, uint>(
+      return await Task.Run(() => new SearchEngine<SegmentSelectionData, uint>(
         this.availableSegments,
         (s) => s.UniqueId,
         (s) => s.SearchFields));
-
-      return engine;
     }
 
     /// <summary>
@@ -327,8 +325,7 @@ namespace Jaltavia.EditVoicepack.Client
       var variation = segmentData.Variation;
 
       // play sound
-      WaveFile waveFile = gvpIdentifier[variation][this.VoiceIndex].GetWaveFile();
-      SoundPlayerAsync.PlaySound(waveFile, null);
+      SoundPlayerAsync.PlaySound(gvpIdentifier[variation][this.VoiceIndex].GetWaveFile(), null);
       // Selects the row that was played, so a following double-click adds that row.
       this.List.SelectedItem = segmentData;
     }

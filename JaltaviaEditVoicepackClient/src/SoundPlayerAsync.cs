@@ -64,11 +64,10 @@ namespace Jaltavia.EditVoicepack.Client
         ///<param name="stoppedCallback">The callback after the sound stopped being played.</param>
         public static void PlaySound(WaveFile waveFile, Action stoppedCallback)
         {
-            byte[] byteArray = waveFile.GetPcmWaveData(16);
-            PlaySound(byteArray, stoppedCallback, waveFile.Duration);
+            PlaySound(waveFile.GetPcmWaveData(16), stoppedCallback, waveFile.Duration);
         }
 
-        ///<summary>Plays a sound if it has the .wav extension.</summary>
+        ///<summary>Plays an in-memory .wav image.</summary>
         ///<param name="immutableBytesToPlay">The immutable bytes to play.</param>
         ///<param name="stoppedCallback">The callback after the sound stopped being played.</param>
         ///<param name="duration">The sound duration.</param>
@@ -89,8 +88,7 @@ namespace Jaltavia.EditVoicepack.Client
 
             // SND_MEMORY treats the pointer as a whole in-memory WAV image. SND_ASYNC returns at
             // once, so the buffer stays pinned until Stop.
-            SoundFlags flags = SoundFlags.SND_ASYNC | SoundFlags.SND_MEMORY;
-            PlaySound(gcHandle.Value.AddrOfPinnedObject(), UIntPtr.Zero, (uint)flags);
+            PlaySound(gcHandle.Value.AddrOfPinnedObject(), UIntPtr.Zero, (uint)(SoundFlags.SND_ASYNC | SoundFlags.SND_MEMORY));
 
             // PlaySound is hanging the entire UI thread, got multiple crash reports for this.
             // I begrudgingly changed to use async with a timeout to deal with this -- it stinks
