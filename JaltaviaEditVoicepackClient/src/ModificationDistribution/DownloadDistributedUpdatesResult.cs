@@ -92,8 +92,7 @@ namespace Jaltavia.EditVoicepack.Client.ModificationDistribution
             catch (AggregateException exception)
             {
                 // Throws the first inner exception with its original stack trace instead of the
-                // AggregateException wrapper; the throw after it never runs but satisfies the
-                // compiler.
+                // AggregateException wrapper; the throw after it never runs.
                 ExceptionDispatchInfo.Capture(exception.InnerException).Throw();
                 throw;
             }
@@ -146,8 +145,7 @@ namespace Jaltavia.EditVoicepack.Client.ModificationDistribution
                 segmentToken = segment.ContinuationToken;
                 if (segment.Results != null)
                 {
-                    // Union removes repeated rows across segments, and the sequence is evaluated
-                    // lazily until the constructor sorts it.
+                    // The sequence is evaluated lazily until the constructor sorts it.
                     updates = updates.Union(segment.Results);
                 }
             } while (segmentToken != null);
@@ -194,7 +192,8 @@ namespace Jaltavia.EditVoicepack.Client.ModificationDistribution
         }
 
         /// <summary>
-        /// Create and Update are handled the same way; any other operation is silently ignored.
+        /// Create and Update are handled the same way, Delete removes the group; any other
+        /// operation is silently ignored.
         /// </summary>
         private void ApplyGroupUpdate(DataUpdate update, DataStorage dataStorage, Dictionary<Guid, Group> groupsLookup)
         {

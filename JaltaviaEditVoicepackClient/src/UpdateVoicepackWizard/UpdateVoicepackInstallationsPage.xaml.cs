@@ -72,16 +72,16 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
         //
         // Find the root element (should be our wizard window)
         //
-        DependencyObject child = VisualTreeHelper.GetParent(this);
+        DependencyObject ancestor = VisualTreeHelper.GetParent(this);
 
         // Walk up the visual tree so that the dialog is owned by, and modal to, the window hosting
         // this page.
-        while (!(child is Window))
+        while (!(ancestor is Window))
         {
-          child = VisualTreeHelper.GetParent(child);
+          ancestor = VisualTreeHelper.GetParent(ancestor);
         }
 
-        bool? continueOperation = openFileDialog.ShowDialog((Window)child);
+        bool? continueOperation = openFileDialog.ShowDialog((Window)ancestor);
 
         // ShowDialog gives null or false on cancel; only an explicit true adds a path.
         if (continueOperation.HasValue && continueOperation.Value)

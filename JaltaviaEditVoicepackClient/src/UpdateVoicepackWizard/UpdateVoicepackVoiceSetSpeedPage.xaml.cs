@@ -41,7 +41,7 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
     /// Set by BuildWaveData from the most recently read recording.
     /// </summary>
     uint samplesPerSecond = 0;
-    Random ran = new Random();
+    Random random = new Random();
 
 
     /// <summary>
@@ -115,7 +115,7 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
         uint samplesPerSecond;
         // One build at a time: a cancelled build may still run, and both share the Random and
         // the rate that BuildWaveData sets.
-        lock (ran)
+        lock (random)
         {
           rawChunks = BuildWaveData(gvpHandler, voiceIndex, "AGNT_AC_IFR_CLEARANCE");
           samplesPerSecond = this.samplesPerSecond;
@@ -197,7 +197,7 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
     {
       var identifier = "";
 
-      identifier = identifiers[ran.Next(identifiers.Length)];
+      identifier = identifiers[random.Next(identifiers.Length)];
       // Empty entries make a part optional: 9 digits plus 3 "" give a 3-in-12 chance that the
       // digit is left out.
       if (string.IsNullOrEmpty(identifier))
@@ -206,7 +206,7 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
       var gvpIdentifier = gvpHandler.Identifiers[identifier];
 
       // One variant is picked at random; voiceIndex then selects this voice's recording of it.
-      int index = ran.Next(gvpIdentifier.Count);
+      int index = random.Next(gvpIdentifier.Count);
 
       var gvpSoundAndPhrase = gvpIdentifier[index][voiceIndex];
       var file = gvpSoundAndPhrase.GetWaveFile();

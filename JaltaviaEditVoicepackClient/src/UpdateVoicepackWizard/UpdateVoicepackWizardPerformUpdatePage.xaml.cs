@@ -125,8 +125,7 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
                 {
                     this.ProgressText = settings.Loader.NavigationRoot.LoadStatusText;
 
-                    var delay = Task.Delay(1000);
-                    var completedTask = await Task.WhenAny(delay, settings.Loader.LoadFinished, cancelTaskCompletionSource.Task);
+                    var completedTask = await Task.WhenAny(Task.Delay(1000), settings.Loader.LoadFinished, cancelTaskCompletionSource.Task);
                     if (cancelTaskCompletionSource.Task == completedTask)
                     {
                         return;
@@ -146,11 +145,11 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
 
                 // we need to make sure the data files are saved so they can be updated
                 // this can take a while, so we will do the save in the background
-                var saveStart = new Stopwatch();
-                saveStart.Start();
+                var saveStopwatch = new Stopwatch();
+                saveStopwatch.Start();
 
                 // The save always runs to the end; cancellation is only checked after it.
-                await this.SaveEditVoicepackData(saveStart);
+                await this.SaveEditVoicepackData(saveStopwatch);
 
                 string thirdPartyModPathsFilePath = null;
                 if (!this.cancellationTokenSource.IsCancellationRequested)
@@ -201,7 +200,7 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
             return filepath;
         }
 
-        private async Task SaveEditVoicepackData(Stopwatch saveStart)
+        private async Task SaveEditVoicepackData(Stopwatch saveStopwatch)
         {
             var saveTasks = new List<Task>();
             foreach (var dataStorage in this.navigationRoot.DataStorages)
@@ -225,10 +224,10 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
             {
                 await saveTask;
             }
-            saveStart.Stop();
+            saveStopwatch.Stop();
 
             // Milliseconds to seconds, e.g. 2500 ms is recorded as 2.5.
-            Telemetry.SetPageMetric("Update Save Time", saveStart.ElapsedMilliseconds / 1000.0d);
+            Telemetry.SetPageMetric("Update Save Time", saveStopwatch.ElapsedMilliseconds / 1000.0d);
             this.SetPageMetrics(this.navigationRoot);
         }
 

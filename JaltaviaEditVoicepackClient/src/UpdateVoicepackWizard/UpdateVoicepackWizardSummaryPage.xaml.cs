@@ -71,8 +71,7 @@ namespace Jaltavia.EditVoicepack.Client.UpdateVoicepackWizard
         /// </summary>
         private void UpdateUacShieldVisibility()
         {
-            bool uacElevationRequired = ((PModUpdateVoicepackSettings)this.hookedDataContext).IsUacElevationRequired;
-            this.UacShieldOnNextButton = uacElevationRequired;
+            this.UacShieldOnNextButton = ((PModUpdateVoicepackSettings)this.hookedDataContext).IsUacElevationRequired;
         }
     }
 }
