@@ -858,8 +858,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
             if (dialog.ShowDialog(Application.Current.MainWindow) == true)
             {
                 var mapper = new FileDataMapper();
-                var modifications = pmodModifications.Select(pmodMod => pmodMod.Item);
-                File.WriteAllText(dialog.FileName, mapper.GetModificationsXml(modifications), Encoding.UTF8);
+                File.WriteAllText(dialog.FileName, mapper.GetModificationsXml(pmodModifications.Select(pmodMod => pmodMod.Item)), Encoding.UTF8);
             }
         }
 
@@ -1004,7 +1003,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
         /// <summary>
         /// Gets the JSON string for the modification.
         /// </summary>
-        /// <param name="replaceId">Whether to replace the modification id or create a new one.</param>
+        /// <param name="replaceId">Whether to write a new id instead of the modification's own.</param>
         /// <returns>The modification JSON.</returns>
         public string GetModificationJson(bool replaceId)
         {

@@ -20,8 +20,7 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel
         {
             // Nodes are created once here; the set does not follow later changes to the source
             // modifications.
-            var modItems = modificationsForReview.Select(mod => new PModModification(mod, this));
-            this.items = new ObservableCollection<PModMyItem>(modItems);
+            this.items = new ObservableCollection<PModMyItem>(modificationsForReview.Select(mod => new PModModification(mod, this)));
         }
 
         public override string Description => "Uploaded modifications awaiting review";

@@ -9,10 +9,10 @@ namespace Jaltavia.EditVoicepack.Client.PresentationModel.Warnings
     /// </summary>
     public class PModForceVariationUnknownIdentifierWarning : PModModificationWarning
     {
-        internal PModForceVariationUnknownIdentifierWarning(PModModification m) : base(m)
+        internal PModForceVariationUnknownIdentifierWarning(PModModification modification) : base(modification)
         {
-            m.PropertyChanged += ModificationPropertyChangedHandler;
-            Actions.Add(new PModDisableForceVariationForUnknownIdentifierWarningAction(m));
+            modification.PropertyChanged += ModificationPropertyChangedHandler;
+            Actions.Add(new PModDisableForceVariationForUnknownIdentifierWarningAction(modification));
         }
 
         private void ModificationPropertyChangedHandler(object sender, PropertyChangedEventArgs e)
