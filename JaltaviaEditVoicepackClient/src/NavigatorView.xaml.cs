@@ -64,8 +64,8 @@ namespace Jaltavia.EditVoicepack.Client
         }
 
         /// <summary>
-        /// Walks up the Parent chain recursively. It stops at the first item whose Parent is null,
-        /// and that root item itself is never expanded.
+        /// Walks up the Parent chain recursively and expands every ancestor, up to and including
+        /// the one whose Parent is null. The item itself is not expanded.
         /// </summary>
         private void ExpandAncestors(Jaltavia.EditVoicepack.Client.PresentationModel.PModMyItem item)
         {

@@ -515,7 +515,7 @@ namespace Jaltavia.EditVoicepack.Client
 
             private SemaphoreSlim uploadThrottle = new SemaphoreSlim(maxConcurrentUploads);
             private SemaphoreSlim memoryThrottle = new SemaphoreSlim(maxBlocksInMemory);
-            private List<Task<string>> uploadIdTasks = new List<Task<string>>();
+            private List<Task<string>> blockIdTasks = new List<Task<string>>();
 
 
             private byte[] currentBuffer = new byte[blockSize];
@@ -564,7 +564,7 @@ namespace Jaltavia.EditVoicepack.Client
                 }
 
                 if (this.currentBufferUsage > 0)
-                    this.uploadIdTasks.Add(this.UploadCurrentBuffer());
+                    this.blockIdTasks.Add(this.UploadCurrentBuffer());
 
                 try
                 {
@@ -578,9 +578,9 @@ namespace Jaltavia.EditVoicepack.Client
 
                 if (!this.AbortOnClose)
                 {
-                    var blockIdentifiers = new List<string>(this.uploadIdTasks.Count);
+                    var blockIdentifiers = new List<string>(this.blockIdTasks.Count);
 
-                    foreach (var task in this.uploadIdTasks)
+                    foreach (var task in this.blockIdTasks)
                     {
                         // Tasks are stored in the order their blocks were cut, so committing their
                         // IDs in list order reassembles the bytes exactly as written.
@@ -593,7 +593,7 @@ namespace Jaltavia.EditVoicepack.Client
 
             public override void Flush()
             {
-                foreach (var task in this.uploadIdTasks)
+                foreach (var task in this.blockIdTasks)
                     task.Wait();
             }
 
@@ -603,7 +603,7 @@ namespace Jaltavia.EditVoicepack.Client
                 {
                     // Waits for one pending upload at a time and reports after each, until none
                     // remain; cancellation makes WaitAny throw OperationCanceledException.
-                    Task[] tasksToWaitFor = this.uploadIdTasks.Where(t => !t.IsCanceled && !t.IsCompleted && !t.IsFaulted).ToArray();
+                    Task[] tasksToWaitFor = this.blockIdTasks.Where(t => !t.IsCanceled && !t.IsCompleted && !t.IsFaulted).ToArray();
                     if (!tasksToWaitFor.Any())
                         return;
 
@@ -645,7 +645,7 @@ namespace Jaltavia.EditVoicepack.Client
                     // 2 MiB except possibly the last.
                     if (currentBufferUsage == currentBuffer.Length)
                     {
-                        this.uploadIdTasks.Add(this.UploadCurrentBuffer());
+                        this.blockIdTasks.Add(this.UploadCurrentBuffer());
 
                         currentBuffer = new byte[currentBuffer.Length];
                         currentBufferUsage = 0;

@@ -117,9 +117,9 @@ namespace Jaltavia.EditVoicepack.Client
         }
 
         /// <summary>
-        /// Return true to keep the window open for now. The page must then invoke the callback,
-        /// which is the window's Close, once closing may go ahead. The base page never blocks
-        /// closing.
+        /// Return true to keep the window open for now. The page must then invoke the callback
+        /// (the wizard window's Close, or the application window's return to the main menu) once
+        /// closing may go ahead. The base page never blocks closing.
         /// </summary>
         public virtual bool CancelWindowClosing(System.Action callbackWhenWindowCanClose)
         {
